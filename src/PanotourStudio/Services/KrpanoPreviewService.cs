@@ -1,0 +1,68 @@
+using PanotourStudio.Models;
+
+namespace PanotourStudio.Services;
+
+public sealed class KrpanoPreviewService
+{
+    /// <summary>
+    /// Each instance gets its own folder, so two open editors never write into the same preview.
+    /// </summary>
+    private readonly string root = Path.Combine(Path.GetTempPath(), "PanotourStudio", "Preview", Guid.NewGuid().ToString("N"));
+    public string PreviewFolder => root;
+
+    public KrpanoPreviewService()
+    {
+        Directory.CreateDirectory(root);
+    }
+
+    public string BuildPreview(TourProject project, string firstSceneId, long editingExpiry = 0)
+    {
+        // Created again in case the temp folder was cleared since construction.
+        Directory.CreateDirectory(root);
+        var templateRoot = FindTemplateRoot();
+        var start = firstSceneId;
+        var exportProject = StartFromRequestedScene(project, start);
+        KrpanoExporter.Export(exportProject, root, templateRoot, new KrpanoExportOptions(true, start, null, false, editingExpiry));
+        return Path.Combine(root, "tour.xml");
+    }
+
+    private static TourProject StartFromRequestedScene(TourProject project, string firstSceneId)
+    {
+        // krpano loads the first scene in the root level first, so reorder only
+        // this temporary preview copy.
+        if (string.IsNullOrWhiteSpace(firstSceneId))
+        {
+            return project;
+        }
+
+        // OrderByDescending is stable: the requested scene moves first and the rest keep their
+        // order; an unknown id leaves the order unchanged.
+        var scenes = project.Scenes
+            .OrderByDescending(scene => scene.Id == firstSceneId)
+            .ToList();
+        // Shallow copy: Groups and Library are shared with the real project, so only the scene
+        // order differs.
+        return new TourProject
+        {
+            Name = project.Name,
+            Groups = project.Groups,
+            Scenes = scenes,
+            Library = project.Library,
+            FilePath = project.FilePath
+        };
+    }
+
+    private static string? FindTemplateRoot()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+        {
+            var candidate = Path.Combine(dir.FullName, "Templates");
+            if (File.Exists(Path.Combine(candidate, "krpano", "tour.template.xml"))) return candidate;
+        }
+
+        // Four levels up from the app folder; null when neither location has the template.
+        var fallback = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "Templates"));
+        return File.Exists(Path.Combine(fallback, "krpano", "tour.template.xml")) ? fallback : null;
+    }
+
+}
