@@ -1,11 +1,12 @@
-namespace App.Support;
-
 using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
+
+// Declared below the usings so that Localization names the string namespace, not WPF's class.
+namespace App.Support;
 
 /// <summary>
 /// Hosts one web view under a toolbar with back, forward and reload buttons; each window is owned

@@ -1,0 +1,16 @@
+namespace PanotourStudio.Packaging;
+
+/// <summary>Texts and name parts of the project package dialogs.</summary>
+internal static class PtsConstants
+{
+    public const string ImportFilter = "项目包|*.ptspkg";
+    public const string PackageFolderTitle = "选择打包输出文件夹";
+    public const string DefaultPackageName = "未命名项目";
+    public const string PackageNameSeparator = "_";
+    public const string PackageTimestampFormat = "yyyyMMdd_HHmmss";
+    public const string PackagingButtonText = "正在打包…";
+    public const string PackageButtonText = "打包项目";
+    public const string PackageDoneMessage = "项目已打包：";
+    public const string PackageDoneTitle = "打包完成";
+    public const string PackageFailedTitle = "打包失败";
+}
