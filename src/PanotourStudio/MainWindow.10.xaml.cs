@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void HotspotColorButton(object sender, RoutedEventArgs e)
+    private async void HotspotColor_Click(object sender, RoutedEventArgs e)
     {
         if (_item == null)
         {

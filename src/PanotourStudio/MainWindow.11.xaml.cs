@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -6,7 +8,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using PanotourStudio.Dialogs;
 using PanotourStudio.Models;
-using PanotourStudio.Rendering;
 using PanotourStudio.Security;
 using PanotourStudio.Services;
 using Drawing = System.Drawing;
@@ -25,7 +26,7 @@ public partial class MainWindow { private async void Import(object s, RoutedEven
  /// the default name. The timestamp suffix gives each export its own folder. The nested finally
  /// always resets the flag and the button, even when the failure dialog itself throws.
  /// </summary>
- private async void PackageProject(object sender, RoutedEventArgs e) { if(_packagingProject || _importingPanorama) return; var dialog=new OpenFolderDialog { Title=PtsConstants.PackageFolderTitle }; if(dialog.ShowDialog(this) != true) return; Keyboard.ClearFocus(); var project=ProjectStore.Restore(ProjectStore.Snapshot(_project)); var invalid=Path.GetInvalidFileNameChars(); var name=string.Concat(project.Name.Select(c=>invalid.Contains(c) ? '_' : c)).Trim().TrimEnd('.'); if(string.IsNullOrWhiteSpace(name)) name=PtsConstants.DefaultPackageName; var outputPath=Path.Combine(dialog.FolderName, name+PtsConstants.PackageNameSeparator+DateTime.Now.ToString(PtsConstants.PackageTimestampFormat)); _packagingProject=true; try { try { var button=sender as System.Windows.Controls.Button; if(button is not null) { button.IsEnabled=false; button.Content=PtsConstants.PackagingButtonText; } var progress=new Progress<string>(status => { if(sender is System.Windows.Controls.Button b) b.ToolTip=status; }); var result=await Task.Run(() => ProjectPackage.Export(project, outputPath, progress)); System.Windows.MessageBox.Show(this, PtsConstants.PackageDoneMessage+result, PtsConstants.PackageDoneTitle, MessageBoxButton.OK, MessageBoxImage.Information); } catch(Exception ex) { System.Windows.MessageBox.Show(this, ex.Message, PtsConstants.PackageFailedTitle, MessageBoxButton.OK, MessageBoxImage.Warning); } } finally { _packagingProject=false; if(sender is System.Windows.Controls.Button button) { button.IsEnabled=true; button.Content=PtsConstants.PackageButtonText; button.ToolTip=null; } } }
+ private async void PackageProject_Click(object sender, RoutedEventArgs e) { if(_packagingProject || _importingPanorama) return; var dialog=new OpenFolderDialog { Title=PtsConstants.PackageFolderTitle }; if(dialog.ShowDialog(this) != true) return; Keyboard.ClearFocus(); var project=ProjectStore.Restore(ProjectStore.Snapshot(_project)); var invalid=Path.GetInvalidFileNameChars(); var name=string.Concat(project.Name.Select(c=>invalid.Contains(c) ? '_' : c)).Trim().TrimEnd('.'); if(string.IsNullOrWhiteSpace(name)) name=PtsConstants.DefaultPackageName; var outputPath=Path.Combine(dialog.FolderName, name+PtsConstants.PackageNameSeparator+DateTime.Now.ToString(PtsConstants.PackageTimestampFormat)); _packagingProject=true; try { try { var button=sender as System.Windows.Controls.Button; if(button is not null) { button.IsEnabled=false; button.Content=PtsConstants.PackagingButtonText; } var progress=new Progress<string>(status => { if(sender is System.Windows.Controls.Button b) b.ToolTip=status; }); var result=await Task.Run(() => ProjectPackage.Export(project, outputPath, progress)); System.Windows.MessageBox.Show(this, PtsConstants.PackageDoneMessage+result, PtsConstants.PackageDoneTitle, MessageBoxButton.OK, MessageBoxImage.Information); } catch(Exception ex) { System.Windows.MessageBox.Show(this, ex.Message, PtsConstants.PackageFailedTitle, MessageBoxButton.OK, MessageBoxImage.Warning); } } finally { _packagingProject=false; if(sender is System.Windows.Controls.Button button) { button.IsEnabled=true; button.Content=PtsConstants.PackageButtonText; button.ToolTip=null; } } }
  /// <summary>
  /// A screen-fixed element is re-centred by subtracting the corner average, so corners
  /// (10,0),(30,0),(30,20),(10,20) become (-10,-10),(10,-10),(10,10),(-10,10). Otherwise it moves to

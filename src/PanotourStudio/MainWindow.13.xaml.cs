@@ -108,7 +108,7 @@ namespace PanotourStudio
             await UpdateSceneSettingsPreviewAsync();
         }
 
-        private async void SandSpot_DragCompleted(object sender, MouseButtonEventArgs e)
+        private async void SandEditor_MouseUp(object sender, MouseButtonEventArgs e)
         {
             if (!_draggingSandSpot) return;
             _draggingSandSpot = false;
@@ -116,7 +116,7 @@ namespace PanotourStudio
             await UpdateSceneSettingsPreviewAsync();
         }
 
-        private async void SandTargetBox_Changed(object sender, RoutedEventArgs e)
+        private async void SandTarget_SelectionChanged(object sender, RoutedEventArgs e)
         {
             if (_updating) return;
             if (SandSpotsList.SelectedItem is SandTableSpot selected && SandTargetBox.SelectedItem is TourScene target)
@@ -138,7 +138,7 @@ namespace PanotourStudio
             await TryAsync(async () => { await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.MT()); }, showError: true);
         }
 
-        private async void SceneAutoRoamBox_Changed(object sender, RoutedEventArgs e)
+        private async void SceneAutoRoam_Click(object sender, RoutedEventArgs e)
         {
             if (_updating || _scene == null) return;
             _scene.AutoRoam = SceneAutoRoamBox.IsChecked == true;

@@ -24,22 +24,10 @@ public partial class MainWindow : Window
         Page = 7,
     }
 
-    private async Task RefreshPreviewAsync(bool forceRefresh)
+    private async Task RefreshPreviewAsync(bool forceRefresh = false)
     {
         if (!_previewReady || _scene is null) return;
         await TryAsync(() => RunPreviewRefreshAsync(forceRefresh), true);
-    }
-
-    private async Task RetryPreviewAsync()
-    {
-        if (!_previewReady) return;
-        await TryAsync(RetryPreviewCoreAsync, true);
-    }
-
-    private async Task UpdateScenePreviewAsync()
-    {
-        if (!_previewReady || _scene is null) return;
-        await TryAsync(UpdateScenePreviewCoreAsync, true);
     }
 
     private async Task ShowSelectedHotspotInPreviewAsync()

@@ -15,38 +15,12 @@ using Localization;
 using Microsoft.Win32;
 using PanotourStudio.Models;
 using PanotourStudio.Services;
+using PanotourStudio.Dialogs;
 
 namespace PanotourStudio;
 
 public partial class MainWindow : Window
 {
-    private async Task InitializePreviewAsync()
-    {
-        Title = AppBuildInfo.DisplayTitle;
-        AddHotspotButton.Click += async (_, _) => await AddHotspotAsync();
-        CancelHotspotButton.Click += (_, _) => CancelIconClick();
-        AddSceneButton.Click += AddScene_Click;
-        DeleteSceneButton.Click += DeleteScene_Click;
-        _previewDebounceTimer.Tick += (_, _) => { _previewDebounceTimer.Stop(); RefreshPreviewAsync(false); };
-
-        try
-        {
-            await PanoWebView.EnsureCoreWebView2Async();
-            var core = PanoWebView.CoreWebView2;
-            core.NewWindowRequested += (_, args) => BrowserWindow.OnNewWindowRequested((Window)this, core, UiStrings.CW(), _previewService.PreviewFolder, args);
-            core.WebMessageReceived += PanoWebView_WebMessageReceived;
-            _previewService.StartHost();
-            core.Navigate(_previewService.PreviewUrl);
-        }
-        catch (Exception exception)
-        {
-            DiagnosticLog.Write(exception);
-            _previewReady = false;
-            PanoWebView.Visibility = Visibility.Collapsed;
-            PrimaryActionButton.Content = UiStrings.ad;
-            PreviewStatusText.Text = UiStrings.bh + exception.Message;
-        }
-    }
     private void PanoWebView_WebMessageReceived(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
     {
         try
@@ -134,7 +108,7 @@ public partial class MainWindow : Window
             }
             if (message?.Kind == UiStrings.ca())
             {
-                _ = UndoProjectAsync();
+                _ = UndoAsync();
                 return;
             }
             if (message?.Kind == UiStrings.cB())
@@ -465,13 +439,13 @@ public partial class MainWindow : Window
             var exporter = new TourExporter();
             try
             {
-                _scene.Tiles = await Task.Run(() => exporter.CreateWebTiles(_scene.Panorama, Path.Combine(_previewService.PreviewFolder, UiStrings.cZ()), _scene.Id.ToString("N"), true));
+                _scene.Tiles = await Task.Run(() => exporter.CreateWebTiles(_scene.PanoramaPath, Path.Combine(_previewService.PreviewFolder, UiStrings.cZ()), _scene.Id, true));
             }
             finally { exporter.Dispose(); }
         }
         catch
         {
-            PreviewStatusText.Text = UiStrings.da;
+            PreviewStatusText.Text = UiStrings.da();
         }
     }
     private async void Preview_Click(object sender, RoutedEventArgs e)
@@ -489,13 +463,13 @@ public partial class MainWindow : Window
                 _ = _previewService.Build(_project);
                 PanoWebView.Visibility = Visibility.Visible;
                 _previewReady = true;
-                PrimaryActionButton.Content = UiStrings.db;
+                PrimaryActionButton.Content = UiStrings.db();
             }
             RefreshPreviewAsync(true);
         }
         catch (Exception exception)
         {
-            MessageBox.Show(this, UiStrings.dc + exception.Message, UiStrings.dd, MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, UiStrings.dc() + exception.Message, UiStrings.dd(), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -545,7 +519,7 @@ public partial class MainWindow : Window
         // While a project has scenes but no preview yet, the primary button opens the preview.
         // Otherwise it saves the project as a package.
         if (_project.Scenes.Count > 0 && !_previewReady) Preview_Click(sender, e);
-        else if (await SaveProjectAsPackageAsync(true)) MessageBox.Show(this, UiStrings.@do + Environment.NewLine + _project.FilePath, UiStrings.dp, MessageBoxButton.OK, MessageBoxImage.Information);
+        else if (await SaveProjectAsPackageAsync(true)) MessageBox.Show(this, UiStrings.@do() + Environment.NewLine + _project.FilePath, UiStrings.dp(), MessageBoxButton.OK, MessageBoxImage.Information);
     }
     private bool CheckSceneExportLimit(TourProject project, bool allowed, string reason)
     {
@@ -555,29 +529,11 @@ public partial class MainWindow : Window
         MessageBox.Show(this, reason + UiStrings.ct(), UiStrings.cU(), MessageBoxButton.OK, MessageBoxImage.Information);
         return false;
     }
-    /// <summary>Локально проверяет лицензию и окончательный размер выбранного архива до открытия файла.</summary>
-    private async Task<bool> CanAddSceneAsync()
-    {
-        try
-        {
-            string path = _scene?.Panorama.SourcePath ?? "";
-            // The file size must leave 1024 bytes of headroom below the package limit. A missing
-            // or empty source path rejects the addition.
-            if (path.Length == 0 || !File.Exists(path) || new FileInfo(path).Length > _project.Settings.MaximumPackageBytes - 1024) return false;
-            using var archive = ZipFile.OpenRead(path);
-            return PurchaseActivationService.CanPublishZip(_project, archive) && await AdditionalSceneFitsLimitAsync(archive);
-        }
-        catch (Exception exception)
-        {
-            DiagnosticLog.Write(exception);
-            return false;
-        }
-    }
     private async void AddScene_Click(object sender, RoutedEventArgs e)
     {
         try
         {
-            if (!CheckSceneExportLimit(_project, WebProtectionService.AllowsSceneExport(), UiStrings.du) || !await CanAddSceneAsync()) return;
+            if (!CheckSceneExportLimit(_project, WebProtectionService.AllowsSceneExport(), UiStrings.du()) || !await CanAddSceneAsync()) return;
             var path = PickPanoramaFile();
             if (path is null || path.Length == 0) return;
             PackageImportReport report = new();
@@ -586,8 +542,8 @@ public partial class MainWindow : Window
             TourScene? scene = await Task.Run(() => ProjectStore.ImportScene(path, _project.Scenes.Count + 1, sceneName, report));
             string? error = null;
             // On rejection, the imported scene files are cleared before the warning is shown.
-            if (scene is null || PanotourStudio.Services.WebProtectionService.WebProtectionError(_project, scene, out error) is not null) { PanotourStudio.Services.ProjectStore.ClearSceneFiles(path); MessageBox.Show(this, error ?? UiStrings.dv, UiStrings.dw, MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            string displayPath = UiStrings.dx + sceneName + UiStrings.dy + report.ReplacedSceneName;
+            if (scene is null || PanotourStudio.Services.WebProtectionService.WebProtectionError(_project, scene, out error) is not null) { PanotourStudio.Services.ProjectStore.ClearSceneFiles(path); MessageBox.Show(this, error ?? UiStrings.dv(), UiStrings.dw(), MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            string displayPath = UiStrings.dx() + sceneName + UiStrings.dy() + report.ReplacedSceneName;
             if (_project.Scenes.Count > 0)
             {
                 TourExporter? destinationExporter = new(), sourceExporter = new();
@@ -595,15 +551,15 @@ public partial class MainWindow : Window
                 {
                     // Every added scene is compared against the first scene's panorama. If the
                     // check returns true, the addition is refused.
-                    if (await Task.Run(() => sourceExporter.SameFqCam(_project.Scenes[0].Panorama, scene.Panorama)))
+                    if (await Task.Run(() => sourceExporter.SameFqCam(_project.Scenes[0].PanoramaPath, scene.PanoramaPath)))
                     {
-                        PanotourStudio.Services.ProjectStore.RestoreDisplay(scene, scene.Panorama);
-                        MessageBox.Show(this, UiStrings.dz, UiStrings.dB, MessageBoxButton.OK, MessageBoxImage.Error);
+                        PanotourStudio.Services.ProjectStore.RestoreDisplay(scene, scene.PanoramaPath);
+                        MessageBox.Show(this, UiStrings.dz(), UiStrings.dB(), MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
                     // The new scene takes the first scene's width, so all scenes share one source
                     // width.
-                    scene.Panorama.SourceWidth = (await Task.Run(() => destinationExporter.SceneSize(_project.Scenes[0].Panorama))).Width;
+                    scene.Panorama.SourceWidth = (await Task.Run(() => destinationExporter.SceneSize(_project.Scenes[0].PanoramaPath))).Width;
                 }
                 finally { destinationExporter.Dispose(); sourceExporter.Dispose(); }
             }
@@ -611,9 +567,9 @@ public partial class MainWindow : Window
             RefreshAll();
             await SaveProjectAsPackageAsync(false);
             await LoadScene(scene, false);
-            MessageBox.Show(this, UiStrings.dC(displayPath), UiStrings.dD, MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, UiStrings.dC(displayPath), UiStrings.dD(), MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        catch (Exception exception) { DiagnosticLog.Write(exception); MessageBox.Show(this, UiStrings.dE + exception.Message, UiStrings.ct(), MessageBoxButton.OK, MessageBoxImage.Error); }
+        catch (Exception exception) { DiagnosticLog.Write(exception); MessageBox.Show(this, UiStrings.dE() + exception.Message, UiStrings.ct(), MessageBoxButton.OK, MessageBoxImage.Error); }
     }
     private async void DeleteScene_Click(object sender, RoutedEventArgs e)
     {
@@ -624,26 +580,8 @@ public partial class MainWindow : Window
         catch (Exception exception)
         {
             DiagnosticLog.Write(exception);
-            MessageBox.Show(this, UiStrings.dF + exception.Message, UiStrings.ct(), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, UiStrings.dF() + exception.Message, UiStrings.ct(), MessageBoxButton.OK, MessageBoxImage.Error);
         }
-    }
-    private async Task DeleteSceneAsync(TourScene? target)
-    {
-        // Only the scene currently selected can be deleted.
-        if (target is null || !ReferenceEquals(target, _scene) || _project.Scenes.Count == 0) return;
-        if (MessageBox.Show(this, UiStrings.dG + target.Name + UiStrings.dH, UiStrings.dI, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
-        // Panorama and audio files are cleared before the scene leaves the list.
-        PanotourStudio.Services.ProjectStore.ClearSceneFiles(target.Panorama.SourcePath);
-        PanotourStudio.Services.ProjectStore.ClearSceneFiles(target.BackgroundMusic.AudioPath);
-        _project.Scenes.Remove(target);
-        _scene = _project.Scenes.FirstOrDefault();
-        _item = null;
-        // When the last scene is removed, the editor falls back to the global module with nothing
-        // loaded.
-        if (_scene is null) { _activeModule = EditorModule.Global; RefreshAll(); return; }
-        _scene.SandTable.IsEnabled = true;
-        await SaveProjectAsPackageAsync(false);
-        await LoadScene(_scene, false);
     }
 
     private async Task AddHotspotAsync(string? iconPath = null, Point? dropPosition = null)
@@ -669,7 +607,7 @@ public partial class MainWindow : Window
                 {
                     string displayedName = iconName;
                     iconName = ProjectStore.ObfuscatedPackageName();
-                    MessageBox.Show(this, UiStrings.dJ + displayedName + UiStrings.dK, UiStrings.dL, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(this, UiStrings.dJ() + displayedName + UiStrings.dK(), UiStrings.dL(), MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 string iconPackagePath = await Task.Run(() => PanotourStudio.Services.PresentationAssetPackageService.Import(_project, source, iconName));
                 string icon = Path.Combine(_project.AssetsRootFolder, iconPackagePath);
@@ -692,7 +630,7 @@ public partial class MainWindow : Window
                 if (_scene.Panorama.Format == "Tiled Mesh") alt = Math.Clamp(alt - drop, Math.Max(-Math.Min(45, angularHeight), _scene.Panorama.MinimumViewAtv + .25), Math.Min(Math.Min(45, angularHeight), _scene.Panorama.MaximumViewAtv - .25)); else if (Math.Abs(alt) > half) alt = Math.Min(pole, angularHeight) * Math.Sign(alt); else alt = Math.Clamp(alt - drop, Math.Max(-half, _scene.Panorama.MinimumViewAtv + .25), Math.Min(half, _scene.Panorama.MaximumViewAtv - .25));
                 element.Ath = dropPosition?.X ?? 0;
                 // The imported file must exist before the element takes its path.
-                if (!File.Exists(icon)) throw new FileNotFoundException(UiStrings.dM, icon);
+                if (!File.Exists(icon)) throw new FileNotFoundException(UiStrings.dM(), icon);
                 element.IconPath = iconPackagePath;
                 element.IconWidth = 9;
                 element.Atv = alt;
@@ -713,20 +651,20 @@ public partial class MainWindow : Window
                 RefreshProperties();
             }
         }
-        catch (Exception exception) { _scene.Elements.Remove(element); MessageBox.Show(this, UiStrings.dN + exception.Message, UiStrings.cU(), MessageBoxButton.OK, MessageBoxImage.Error); }
+        catch (Exception exception) { _scene.Elements.Remove(element); MessageBox.Show(this, UiStrings.dN() + exception.Message, UiStrings.cU(), MessageBoxButton.OK, MessageBoxImage.Error); }
     }
     private async void DeleteElement_Click(object sender, RoutedEventArgs e)
     {
         try
         {
             if (!HasSelectedEditorElement()) return;
-            if (MessageBox.Show(this, UiStrings.dO, UiStrings.cU(), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            if (MessageBox.Show(this, UiStrings.dO(), UiStrings.cU(), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             DeleteSelectedEditorElement();
         }
         catch (Exception exception)
         {
             DiagnosticLog.Write(exception);
-            MessageBox.Show(this, UiStrings.dP + exception.Message, UiStrings.ct(), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, UiStrings.dP() + exception.Message, UiStrings.ct(), MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }

@@ -45,12 +45,12 @@ public partial class MainWindow : Window
                 _item.Atv = root.GetProperty("atv").GetDouble();
                 // Corners are stored clockwise from top-left; keep this order, since the four
                 // points describe the placed rectangle.
-                _item.ContentCorners = new[]
+                _item.ContentCorners = new List<PagePoint>
                 {
-                    new TourPoint(root.GetProperty("topLeft").GetProperty("ath").GetDouble(), root.GetProperty("topLeft").GetProperty("atv").GetDouble()),
-                    new TourPoint(root.GetProperty("topRight").GetProperty("ath").GetDouble(), root.GetProperty("topRight").GetProperty("atv").GetDouble()),
-                    new TourPoint(root.GetProperty("bottomRight").GetProperty("ath").GetDouble(), root.GetProperty("bottomRight").GetProperty("atv").GetDouble()),
-                    new TourPoint(root.GetProperty("bottomLeft").GetProperty("ath").GetDouble(), root.GetProperty("bottomLeft").GetProperty("atv").GetDouble())
+                    new PagePoint { Ath = root.GetProperty("topLeft").GetProperty("ath").GetDouble(), Atv = root.GetProperty("topLeft").GetProperty("atv").GetDouble() },
+                    new PagePoint { Ath = root.GetProperty("topRight").GetProperty("ath").GetDouble(), Atv = root.GetProperty("topRight").GetProperty("atv").GetDouble() },
+                    new PagePoint { Ath = root.GetProperty("bottomRight").GetProperty("ath").GetDouble(), Atv = root.GetProperty("bottomRight").GetProperty("atv").GetDouble() },
+                    new PagePoint { Ath = root.GetProperty("bottomLeft").GetProperty("ath").GetDouble(), Atv = root.GetProperty("bottomLeft").GetProperty("atv").GetDouble() }
                 };
                 // Without a local file the old content would not fit the new type, so it is reset
                 // to Mix defaults while the new position and corners are kept.
@@ -576,7 +576,7 @@ public partial class MainWindow : Window
         if (_scene is null) return;
         // Reset builds a new sand table from the scene panorama and saves it before the preview is
         // told.
-        _scene.SandTable = SceneSandTable.Create(_scene.Panorama, HotspotLibrary.IsImage(_scene.Panorama));
+        _scene.SandTable = SceneSandTable.Create(_scene.PanoramaPath, HotspotLibrary.IsImage(_scene.PanoramaPath));
         await TourProjectFile.UpdateSceneSettingsAsync(_project.ProjectFilePath, _scene);
         RefreshProperties();
         await PanoWebView.ExecuteScriptAsync($"window.PANOTOUR_RESET_SAND && window.PANOTOUR_RESET_SAND({JsonSerializer.Serialize(_scene.SandTable, TourProjectFile.Options)})");
@@ -595,18 +595,18 @@ public partial class MainWindow : Window
         // source.
         if (_scene is null || _project.Scenes.All(x => x == _scene)) return;
         SandThumbnailInSceneBox.IsChecked = false;
-        foreach (var source in _project.Scenes.Where(x => x != _scene && HotspotLibrary.IsImage(x.Panorama)))
+        foreach (var source in _project.Scenes.Where(x => x != _scene && HotspotLibrary.IsImage(x.PanoramaPath)))
         {
-            var assetName = HotspotLibrary.AssetName(source.Panorama);
+            var assetName = HotspotLibrary.AssetName(source.PanoramaPath);
             if (assetName == null) continue;
             // Elements are matched by the packaged path when there is one, otherwise by the raw
             // panorama path.
-            var oldPath = _project.PackageFilePath(source.Panorama) ?? source.Panorama;
+            var oldPath = _project.PackageFilePath(source.PanoramaPath) ?? source.PanoramaPath;
             for (var index = 0; index < source.Elements.Count; index++)
             {
                 var element = source.Elements[index];
                 if (!HotspotLibrary.HasImageRasterFilter(element) || element.Url != oldPath) continue;
-                element.Icon = _scene.Panorama;
+                element.Icon = _scene.PanoramaPath;
                 element.IconStyle = assetName;
                 element.IconStretch = HotspotIconStretch.Fit;
                 // Index and state lists grow together, so entry i of one belongs to entry i of the

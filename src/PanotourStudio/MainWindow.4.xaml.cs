@@ -96,35 +96,6 @@ public partial class MainWindow : Window
         PrimaryActionButton.Content = _activeModule == EditorModule.Hotspot ? Strings.Get("AddHotspot") : _activeModule == EditorModule.View ? Strings.Get("AddView") : Strings.Get("Update");
     }
 
-    private async Task RefreshPreviewAsync(bool force = false)
-    {
-        // The sand table has its own preview. It hides the panorama view and returns before the
-        // panorama file check.
-        if (_activeModule == EditorModule.SandTable)
-        {
-            Preview.Visibility = Visibility.Hidden;
-            SandTablePreview.Visibility = Visibility.Visible;
-            PreviewPreparation.Visibility = Visibility.Visible;
-            PreviewPreparationText.Text = Strings.Get("SandTableLoading");
-            await EnterSandPreviewAsync();
-            return;
-        }
-        // Audio preview keeps playing only while the Audio module is active. Any other module
-        // stops it before the preview reloads.
-        if (_activeModule != EditorModule.Audio)
-            await PreviewAudio.StopAsync();
-
-        var path = _scene?.PanoramaPath;
-        // A blank path or a file that no longer exists leaves the preparation overlay collapsed
-        // and skips loading.
-        var visible = !string.IsNullOrWhiteSpace(path) && File.Exists(path);
-        Preview.Visibility = Visibility.Hidden;
-        SandTablePreview.Visibility = Visibility.Hidden;
-        PreviewPreparation.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
-        if (!visible) return;
-        await PreparePreviewAsync(path!, force);
-    }
-
     /// <summary>
     /// Pushes nothing while _updating is set, so changes made while fields are being filled do not
     /// send partial state to the preview.
@@ -136,26 +107,6 @@ public partial class MainWindow : Window
     }
 
     private Task UpdateSelectedHotspotIconPreviewAsync() => UpdateSelectedHotspotPreviewAsync();
-
-    private async Task<bool> AddHotspotToPreviewAsync(SceneElement item)
-    {
-        if (!await EnsureElementPreviewReadyAsync()) return false;
-        var url = JsonSerializer.Serialize(HotspotPreviewUrl(item));
-        try
-        {
-            // The URL is JSON-serialized so it lands in the script as a quoted, escaped string
-            // literal. ExecuteScriptAsync returns the script's result as JSON, so a successful
-            // addHotspot call, which returns nothing, comes back as the text "null".
-            var result = await Preview.CoreWebView2.ExecuteScriptAsync($"window.studio && window.studio.addHotspot({url}, {DoubleText(item.Yaw)}, {DoubleText(item.Pitch)}, {DoubleText(item.Scale)})");
-            // Any other result, including a missing window.studio, counts as failure, and the same
-            // goes for a thrown exception.
-            return string.Equals(result, "null", StringComparison.Ordinal);
-        }
-        catch
-        {
-            return false;
-        }
-    }
 
     /// <summary>
     /// Restarting the timer pushes the tick back, so a burst of edits causes only one preview
@@ -172,17 +123,6 @@ public partial class MainWindow : Window
     /// file.
     /// </summary>
     private bool HasPreviewInput() => _scene != null && File.Exists(_scene.Is3D ? _scene.World3D.SourcePath : _scene.PanoramaPath);
-
-    private async Task<ViewInfo?> GetCurrentViewAsync()
-    {
-        var result = await Preview.CoreWebView2.ExecuteScriptAsync("window.studio && window.studio.getView()");
-        // "null" means the page's studio object is missing or has no view yet.
-        if (result == "null") return null;
-        using var document = JsonDocument.Parse(result);
-        var root = document.RootElement;
-        // The view JSON must hold yaw, pitch and fov as numbers. A missing property throws here.
-        return new ViewInfo(root.GetProperty("yaw").GetDouble(), root.GetProperty("pitch").GetDouble(), (float)root.GetProperty("fov").GetDouble());
-    }
 
     /// <summary>
     /// Returns null if the dialog is cancelled or if MediaInput rejects the file. A rejection is

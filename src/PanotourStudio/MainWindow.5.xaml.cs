@@ -449,7 +449,7 @@ public partial class MainWindow
         VoiceVolumeSlider.ValueChanged += AudioSettings_Changed;
         RemoveVoiceOverButton.Click += RemoveMedia_Click;
 
-        EditPictureButton.Click += EditPicture_Click;
+        EditPictureButton.Click += EditPictureAdjustmentClicked;
         // Every weather and sun control feeds Effects_Changed, including slider drags and both
         // check directions.
         SunEnabledBox.Checked += Effects_Changed;
@@ -505,7 +505,7 @@ public partial class MainWindow
         ResetSandTableButton.Click += ResetSandTable_Click;
 
         AddSceneButton.Click += AddScene_Click;
-        DeleteSceneButton.Click += DeleteScene_Click;
+        DeleteSceneButton.Click += DeleteScene_OnClick;
         SceneList.SelectionChanged += SceneList_SelectionChanged;
         // The preview events tunnel before the ListBox handles the press, so a drag can start
         // without first being swallowed by selection. DragOver and Drop are raised only when the

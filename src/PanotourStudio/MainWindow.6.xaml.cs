@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Localization;
 using PanotourStudio.Models;
-using PanotourStudio.Pages;
 using PanotourStudio.Services;
 using Microsoft.Web.WebView2.Core;
 using WinForms = System.Windows.Forms;
@@ -203,7 +202,7 @@ public partial class MainWindow : Window
             Window._scene = Window._project.Scenes.FirstOrDefault();
             Window._item = null;
             Window._pageItem = null;
-            Window.RefreshAll(initializeMediaLibrary: true);
+            Window.RefreshAll(true);
             Window.RememberProject(Request.Path);
             // true is passed for the first preview of a freshly opened project.
             await Window.RefreshPreviewAsync(true);
@@ -232,7 +231,7 @@ public partial class MainWindow : Window
             var panel = new StackPanel { Margin = new Thickness(4, 8, 4, 10) };
             // A section opens expanded only when its header text appears in ExpandedHeaders, so
             // the expanded state is keyed by header text.
-            var expander = new Expander { Header = header, Content = panel, IsExpanded = ExpandedHeaders.Contains(header), Margin = new Thickness(0, 10, 0, 0) };
+            var expander = new Expander { Header = header, Tag = header, Content = panel, IsExpanded = ExpandedHeaders.Contains(header), Margin = new Thickness(0, 10, 0, 0) };
             Window.HotspotDetailsPanel.Children.Add(expander);
             return panel;
         }

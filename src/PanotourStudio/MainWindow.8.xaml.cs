@@ -141,7 +141,7 @@ public partial class MainWindow : Window
         await UpdateSceneSettingsPreviewAsync();
     }
 
-    private async void RemoveSandSpot_OnClick(object sender, RoutedEventArgs e)
+    private async void DeleteSandSpot_Click(object sender, RoutedEventArgs e)
     {
         if (_scene != null && SandSpotsList.SelectedItem is SandTableSpot spot)
         {

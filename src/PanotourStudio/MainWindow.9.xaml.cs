@@ -10,7 +10,7 @@ namespace PanotourStudio
 {
     public partial class MainWindow : Window
     {
-        private async void EditInteractionsClicked(object sender, RoutedEventArgs e)
+        private async void EditInteractions_Click(object sender, RoutedEventArgs e)
         {
             if (!_previewReady || _scene == null)
             {
@@ -40,7 +40,7 @@ namespace PanotourStudio
             await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.Mw() + JsonSerializer.Serialize(target) + Localization.UiStrings.cW() + JsonSerializer.Serialize(payload) + Localization.UiStrings.IH());
         }
 
-        private async void EditLanguagesClicked(object sender, RoutedEventArgs e)
+        private async void EditLanguages_Click(object sender, RoutedEventArgs e)
         {
             if (!_previewReady || _scene == null)
             {
@@ -68,7 +68,7 @@ namespace PanotourStudio
             await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.Mx() + JsonSerializer.Serialize(new PictureRef<string, string, PictureAdjustment>(_scene.Id, _scene.Name, _scene.Picture)) + Localization.UiStrings.IH());
         }
 
-        private async void EditElementTypeClicked(object sender, RoutedEventArgs e)
+        private async void EditPresentation_Click(object sender, RoutedEventArgs e)
         {
             if (!_previewReady || _scene == null)
             {
@@ -87,7 +87,7 @@ namespace PanotourStudio
             await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.MY() + JsonSerializer.Serialize(target) + Localization.UiStrings.My() + JsonSerializer.Serialize(type) + Localization.UiStrings.MZ() + JsonSerializer.Serialize(new SceneItemRef<string, string>(_scene.Id, id)) + Localization.UiStrings.IH());
         }
 
-        private async void EditProjectPresentationClicked(object sender, RoutedEventArgs e)
+        private async void EditProjectPresentation_Click(object sender, RoutedEventArgs e)
         {
             // Project presentation needs no scene, so only preview readiness is checked, and the
             // user is told when it is not ready.
@@ -101,7 +101,7 @@ namespace PanotourStudio
             await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.mA() + JsonSerializer.Serialize(_project) + Localization.UiStrings.cW() + JsonSerializer.Serialize(new ProjectRef<string, string>(_scene?.Id, _project.Name)) + Localization.UiStrings.IH());
         }
 
-        private async void EditRichTextClicked(object sender, RoutedEventArgs e)
+        private async void EditRichText_Click(object sender, RoutedEventArgs e)
         {
             if (!_previewReady || _scene == null)
             {
@@ -128,7 +128,7 @@ namespace PanotourStudio
             await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.ma() + content + Localization.UiStrings.mB() + JsonSerializer.Serialize(_scene.Id) + Localization.UiStrings.mb() + JsonSerializer.Serialize(id) + Localization.UiStrings.mC());
         }
 
-        private async void EditSubtitlesClicked(object sender, RoutedEventArgs e)
+        private async void EditSubtitles_Click(object sender, RoutedEventArgs e)
         {
             var state = new SubtitleEditorState();
             // In the page module only the page item is edited; otherwise the scene element is

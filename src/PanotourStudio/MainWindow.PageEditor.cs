@@ -11,6 +11,7 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using PanotourStudio.Models;
 using PanotourStudio.Services;
+using PanotourStudio.Dialogs;
 
 namespace PanotourStudio;
 
@@ -550,8 +551,8 @@ public partial class MainWindow
 
         // The old overlay is cleared before the element is loaded, so the preview never shows two
         // copies.
-        await Latest.ExecuteScriptAsync("clearPageOverlay();");
-        await Latest.ExecuteScriptAsync("loadPage(" + JsonSerializer.Serialize(PageItem(_pageItem)) + ");");
+        await PanoWebView.ExecuteScriptAsync("clearPageOverlay();");
+        await PanoWebView.ExecuteScriptAsync("loadPage(" + JsonSerializer.Serialize(PageItem(_pageItem)) + ");");
     }
 
     private string[] PickFrameFiles()

@@ -162,20 +162,6 @@ public partial class MainWindow
         }
     }
 
-    private static async Task TryAsync(Func<Task> action, bool showErrors)
-    {
-        try
-        {
-            await action();
-        }
-        catch (Exception ex)
-        {
-            // Failures are always swallowed; showErrors only decides whether the user sees them.
-            if (showErrors)
-                System.Windows.MessageBox.Show(ex.Message, Localization.UiStrings.df(), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
-        }
-    }
-
     private async Task UndoAsync()
     {
         if (!_restoringUndo)
@@ -219,8 +205,4 @@ public partial class MainWindow
         }
     }
 
-    private async Task RunGuardedAsync()
-    {
-        await TryAsync(adk, false);
-    }
 }

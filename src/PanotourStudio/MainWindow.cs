@@ -29,28 +29,30 @@ public partial class MainWindow
             return;
         }
 
-        var local = AddSection(UiStrings.aK());
+        var details = new ElementDetailsContext { Window = this, Element = element, ExpandedHeaders = localExpanded };
+        var local = details.AddSection(UiStrings.aK());
 
         if (element.Type is SceneElementType.Mix or SceneElementType.Image)
         {
-            var corners = AddSection(UiStrings.ak());
+            var corners = details.AddSection(UiStrings.ak());
             ComboBox quadControls = new();
             quadControls.ItemsSource = new[] { UiStrings.aL(), UiStrings.al() };
             // Exactly four stored corners selects the second entry; any other count, including
             // zero or a partial list, shows the first.
             quadControls.SelectedIndex = element.ContentCorners.Count == 4 ? 1 : 0;
             corners.Children.Add(quadControls);
-            quadControls.SelectionChanged += OnCornersSelectionChanged;
+            var cornersHandler = new ContentCornersHandler { ContentCornersCombo = quadControls, Owner = details };
+            quadControls.SelectionChanged += cornersHandler.OnCornersSelectionChanged;
             Button centerQuad = new Button { Content = UiStrings.aM(), Margin = new Thickness(0, 6, 0, 0) };
             corners.Children.Add(centerQuad);
-            centerQuad.Click += OnCornersClicked;
+            centerQuad.Click += cornersHandler.OnCornersClicked;
         }
 
         // Icon size edits re-run the deformation step because the corner quad depends on the icon
         // box; content size edits below use HotspotUpdating instead.
-        AddSizeRow(local, () => element.IconWidth, () => element.IconHeight, value => { element.IconWidth = value; HotspotDeformation(element); }, value => { element.IconHeight = value; HotspotDeformation(element); }, () => element.IconAspectLocked, value => element.IconAspectLocked = value);
+        details.AddSizeRow(local, () => element.IconWidth, () => element.IconHeight, value => { element.IconWidth = value; HotspotDeformation(element); }, value => { element.IconHeight = value; HotspotDeformation(element); }, () => element.IconAspectLocked, value => element.IconAspectLocked = value);
 
-        var style = AddSection(UiStrings.am());
+        var style = details.AddSection(UiStrings.am());
         style.Children.Add(new TextBlock { Text = UiStrings.aN() });
         ComboBox fontControls = new ComboBox();
         fontControls.ItemsSource = FontNames.Choices;
@@ -61,22 +63,23 @@ public partial class MainWindow
         style.Children.Add(fontControls);
         // The final flag passed to AddSlider is true only for ranges from 0 to 1 (opacity, volume,
         // chroma), and false for sliders with whole-unit ranges such as this 10 to 96 font size.
-        AddSlider(style, UiStrings.an(), element.TitleFontSize, 10, 96, value => { element.TitleFontSize = value; HotspotStyle(element); }, false);
-        AddColorButton(style, UiStrings.aO(), () => element.TitleFontColor, value => { element.TitleFontColor = value; HotspotStyle(element); });
-        AddColorButton(style, UiStrings.ao(), () => element.TitleBackgroundColor, value => { element.TitleBackgroundColor = value; HotspotStyle(element); });
-        AddSlider(style, UiStrings.aP(), element.TitleOpacity, 0, 1, value => { element.TitleOpacity = value; HotspotStyle(element); }, true);
+        details.AddSlider(style, UiStrings.an(), element.TitleFontSize, 10, 96, value => { element.TitleFontSize = value; HotspotStyle(element); }, false);
+        details.AddColorButton(style, UiStrings.aO(), () => element.TitleFontColor, value => { element.TitleFontColor = value; HotspotStyle(element); });
+        details.AddColorButton(style, UiStrings.ao(), () => element.TitleBackgroundColor, value => { element.TitleBackgroundColor = value; HotspotStyle(element); });
+        details.AddSlider(style, UiStrings.aP(), element.TitleOpacity, 0, 1, value => { element.TitleOpacity = value; HotspotStyle(element); }, true);
 
         // Every content-bearing type gets a layout size; types not listed here only have the icon
         // size above.
         if (element.Type is SceneElementType.Album or SceneElementType.Text or SceneElementType.Mix or SceneElementType.Video or SceneElementType.Viewer or SceneElementType.Image or SceneElementType.Model3D)
         {
-            var layout = AddSection(UiStrings.ap());
-            AddSizeRow(layout, () => element.Width, () => element.Height, value => { element.Width = value; HotspotUpdating(element); }, value => { element.Height = value; HotspotUpdating(element); }, () => element.ContentAspectLocked, value => element.ContentAspectLocked = value);
+            var layout = details.AddSection(UiStrings.ap());
+            details.AddSizeRow(layout, () => element.Width, () => element.Height, value => { element.Width = value; HotspotUpdating(element); }, value => { element.Height = value; HotspotUpdating(element); }, () => element.ContentAspectLocked, value => element.ContentAspectLocked = value);
         }
 
         if (element.Type is SceneElementType.Text or SceneElementType.Mix or SceneElementType.Image)
         {
-            var caption = AddSection(UiStrings.aQ());
+            var caption = details.AddSection(UiStrings.aQ());
+            var alignHandler = new TextAlignHandler { Owner = details };
             if (element.Type is SceneElementType.Mix or SceneElementType.Image)
             {
                 caption.Children.Add(new TextBlock { Text = UiStrings.aq() });
@@ -86,17 +89,18 @@ public partial class MainWindow
                 // must match the ItemsSource order on the line above; any unrecognised value falls
                 // back to index 1.
                 captionPosition.SelectedIndex = element.CaptionPosition switch { var value when value == UiStrings.aT() => 0, var value when value == UiStrings.at() => 2, var value when value == UiStrings.aU() => 3, _ => 1 };
-                captionPosition.SelectionChanged += OnPositionChanged;
                 caption.Children.Add(captionPosition);
                 ComboBox captionWritingMode = new ComboBox();
                 captionWritingMode.ItemsSource = new[] { UiStrings.au(), UiStrings.aV() };
                 // Only a match with the second mode string picks index 1; everything else,
                 // including an empty value, shows the first mode.
                 captionWritingMode.SelectedIndex = element.CaptionWritingMode == UiStrings.av() ? 1 : 0;
-                captionWritingMode.SelectionChanged += OnWritingModeChanged;
+                var captionHandler = new CaptionHandler { PositionCombo = captionPosition, WritingModeCombo = captionWritingMode, Parent = alignHandler };
+                captionPosition.SelectionChanged += captionHandler.OnPositionChanged;
+                captionWritingMode.SelectionChanged += captionHandler.OnWritingModeChanged;
                 caption.Children.Add(captionWritingMode);
-                AddSlider(caption, UiStrings.aW(), element.CaptionWidth, 0, 100, value => { element.CaptionWidth = value; RefreshLayout(); }, false);
-                AddSlider(caption, UiStrings.aw(), element.CaptionHeight, 0, 100, value => { element.CaptionHeight = value; RefreshLayout(); }, false);
+                details.AddSlider(caption, UiStrings.aW(), element.CaptionWidth, 0, 100, value => { element.CaptionWidth = value; RefreshLayout(); }, false);
+                details.AddSlider(caption, UiStrings.aw(), element.CaptionHeight, 0, 100, value => { element.CaptionHeight = value; RefreshLayout(); }, false);
             }
 
             ComboBox textAlign = new ComboBox();
@@ -104,12 +108,13 @@ public partial class MainWindow
             // Index 0 is the fallback for any unknown alignment, so an unset value displays as the
             // first option.
             textAlign.SelectedIndex = element.TextAlign switch { var value when value == UiStrings.ay() => 1, var value when value == UiStrings.aU() => 2, _ => 0 };
-            textAlign.SelectionChanged += OnTextAlignChanged;
+            alignHandler.AlignCombo = textAlign;
+            textAlign.SelectionChanged += alignHandler.OnTextAlignChanged;
             caption.Children.Add(textAlign);
-            AddCheckBox(caption, UiStrings.aZ(), element.Bold, value => { element.Bold = value; RefreshPreview(); RefreshPropertyDescriptions(); });
-            AddCheckBox(caption, UiStrings.az(), element.Italic, value => { element.Italic = value; RefreshPreview(); RefreshPropertyDescriptions(); });
-            AddCheckBox(caption, UiStrings.BA(), element.Underline, value => { element.Underline = value; RefreshPreview(); RefreshPropertyDescriptions(); });
-            AddSlider(caption, UiStrings.Ba(), element.LetterSpacing, 0, 30, value => { element.LetterSpacing = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
+            details.AddCheckBox(caption, UiStrings.aZ(), element.Bold, value => { element.Bold = value; RefreshPreview(); RefreshPropertyDescriptions(); });
+            details.AddCheckBox(caption, UiStrings.az(), element.Italic, value => { element.Italic = value; RefreshPreview(); RefreshPropertyDescriptions(); });
+            details.AddCheckBox(caption, UiStrings.BA(), element.Underline, value => { element.Underline = value; RefreshPreview(); RefreshPropertyDescriptions(); });
+            details.AddSlider(caption, UiStrings.Ba(), element.LetterSpacing, 0, 30, value => { element.LetterSpacing = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
             // A LineHeight of zero or less means the line height follows the font; a positive
             // value is an explicit height.
             CheckBox lineHeightFollowsFont = new CheckBox { Content = UiStrings.BB(), IsChecked = element.LineHeight <= 0 };
@@ -117,7 +122,7 @@ public partial class MainWindow
             StackPanel lineHeightControls = new StackPanel { IsEnabled = element.LineHeight > 0 };
             // The slider still needs a starting value while the line height follows the font, so
             // 24 is shown until the user turns the explicit height on.
-            AddSlider(lineHeightControls, UiStrings.Bb(), element.LineHeight > 0 ? element.LineHeight : 24, 10, 200, value => { element.LineHeight = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
+            details.AddSlider(lineHeightControls, UiStrings.Bb(), element.LineHeight > 0 ? element.LineHeight : 24, 10, 200, value => { element.LineHeight = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
             // Unticking reads the current slider value back into the model, clamped to at least 1,
             // so turning the explicit height on never stores zero and thereby flips straight back
             // to following the font.
@@ -127,7 +132,7 @@ public partial class MainWindow
 
         if (element.Type is SceneElementType.Viewer or SceneElementType.Model3D)
         {
-            var media = AddSection(element.Type == SceneElementType.Viewer ? UiStrings.Bc() : UiStrings.BC());
+            var media = details.AddSection(element.Type == SceneElementType.Viewer ? UiStrings.Bc() : UiStrings.BC());
             Button swapAssets;
             Button removeAssets;
             if (element.Type == SceneElementType.Viewer)
@@ -137,23 +142,23 @@ public partial class MainWindow
                 var maximum = Math.Max(1, element.Assets.Count);
                 // The box shows frames counted from 1 while FrameStart is stored from 0; entering
                 // 3 stores 2, and anything below 1 stores 0.
-                AddNumberBox(media, UiStrings.BD(), Math.Clamp(element.FrameStart + 1, 1, maximum), 1, maximum, value => { element.FrameStart = Math.Max(0, (int)value - 1); RefreshPreview(); });
-                AddSlider(media, UiStrings.Bd(), element.FrameRate, 1, 24, value => element.FrameRate = value, false);
-                AddCheckBox(media, UiStrings.BE(), element.FrameAutoPlay, value => element.FrameAutoPlay = value);
+                details.AddNumberBox(media, UiStrings.BD(), Math.Clamp(element.FrameStart + 1, 1, maximum), 1, maximum, value => { element.FrameStart = Math.Max(0, (int)value - 1); RefreshPreview(); });
+                details.AddSlider(media, UiStrings.Bd(), element.FrameRate, 1, 24, value => element.FrameRate = value, false);
+                details.AddCheckBox(media, UiStrings.BE(), element.FrameAutoPlay, value => element.FrameAutoPlay = value);
                 Button frameFolder = new Button { Content = UiStrings.Be() };
                 frameFolder.Click += (_, _) => SelectSceneFrames();
                 media.Children.Add(frameFolder);
             }
             else
             {
-                AddSlider(media, UiStrings.BF(), element.ModelYaw, -180, 180, value => { element.ModelYaw = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
+                details.AddSlider(media, UiStrings.BF(), element.ModelYaw, -180, 180, value => { element.ModelYaw = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
                 // Pitch stops at plus or minus 85 rather than 90, keeping the view short of
                 // straight up or straight down.
-                AddSlider(media, UiStrings.Bf(), element.ModelPitch, -85, 85, value => { element.ModelPitch = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
-                AddSlider(media, UiStrings.BG(), element.ModelLight, 0, 6, value => { element.ModelLight = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
-                AddColorButton(media, UiStrings.ao(), () => element.ModelBackgroundColor, value => { element.ModelBackgroundColor = value; RefreshPreview(); });
-                AddCheckBox(media, UiStrings.Bg(), element.ModelTransparent, value => { element.ModelTransparent = value; RefreshPreview(); });
-                AddCheckBox(media, UiStrings.BE(), element.ModelAutoRotate, value => element.ModelAutoRotate = value);
+                details.AddSlider(media, UiStrings.Bf(), element.ModelPitch, -85, 85, value => { element.ModelPitch = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
+                details.AddSlider(media, UiStrings.BG(), element.ModelLight, 0, 6, value => { element.ModelLight = value; RefreshPreview(); RefreshPropertyDescriptions(); }, false);
+                details.AddColorButton(media, UiStrings.ao(), () => element.ModelBackgroundColor, value => { element.ModelBackgroundColor = value; RefreshPreview(); });
+                details.AddCheckBox(media, UiStrings.Bg(), element.ModelTransparent, value => { element.ModelTransparent = value; RefreshPreview(); });
+                details.AddCheckBox(media, UiStrings.BE(), element.ModelAutoRotate, value => element.ModelAutoRotate = value);
             }
             Button newAssets = new Button { Content = UiStrings.BH(), Margin = new Thickness(0, 8, 0, 0) };
             swapAssets = newAssets;
@@ -167,17 +172,17 @@ public partial class MainWindow
 
         if (element.Type is SceneElementType.Video or SceneElementType.Viewer)
         {
-            var playback = AddSection(UiStrings.Bi());
-            AddSlider(playback, UiStrings.BJ(), element.MediaVolume, 0, 1, value => { element.MediaVolume = value; RefreshPreview(); }, true);
-            AddCheckBox(playback, UiStrings.Bj(), element.MediaLoop, value => element.MediaLoop = value);
-            AddCheckBox(playback, UiStrings.BK(), element.PauseOtherMedia, value => element.PauseOtherMedia = value);
+            var playback = details.AddSection(UiStrings.Bi());
+            details.AddSlider(playback, UiStrings.BJ(), element.MediaVolume, 0, 1, value => { element.MediaVolume = value; RefreshPreview(); }, true);
+            details.AddCheckBox(playback, UiStrings.Bj(), element.MediaLoop, value => element.MediaLoop = value);
+            details.AddCheckBox(playback, UiStrings.BK(), element.PauseOtherMedia, value => element.PauseOtherMedia = value);
             if (element.Type == SceneElementType.Video)
             {
                 // Start time is capped at 86400 seconds, one full day.
-                AddNumberBox(playback, UiStrings.Bk(), element.MediaStart, 0, 86400, value => element.MediaStart = value);
+                details.AddNumberBox(playback, UiStrings.Bk(), element.MediaStart, 0, 86400, value => element.MediaStart = value);
                 var posterText = new TextBlock { Text = Path.GetFileName(element.VideoPoster), TextWrapping = TextWrapping.Wrap };
                 Button choosePoster = new Button { Content = UiStrings.BL(), Margin = new Thickness(0, 8, 0, 0) };
-                choosePoster.Click += (_, _) => SelectVideoPoster();
+                choosePoster.Click += new VideoOptionsContext { FileNameLabel = posterText, Owner = details }.OnBrowseClick;
                 Button clearPoster = new Button { Content = UiStrings.Bl() };
                 // Clearing updates both the model and the label directly because the panel is not
                 // rebuilt after this click.
@@ -186,13 +191,13 @@ public partial class MainWindow
                 playback.Children.Add(posterText);
                 playback.Children.Add(clearPoster);
 
-                var chroma = AddSection(UiStrings.BM());
-                AddCheckBox(chroma, UiStrings.Bm(), element.ChromaEnabled, value => element.ChromaEnabled = value);
+                var chroma = details.AddSection(UiStrings.BM());
+                details.AddCheckBox(chroma, UiStrings.Bm(), element.ChromaEnabled, value => element.ChromaEnabled = value);
                 // A null colour from the picker falls back to pure green, so the key colour is
                 // never left unset.
-                AddColorButton(chroma, UiStrings.BN(), () => element.ChromaKeyColor, value => element.ChromaKeyColor = value ?? "#00FF00");
-                AddSlider(chroma, UiStrings.Bn(), element.ChromaTolerance, 0, 1, value => element.ChromaTolerance = value, true);
-                AddSlider(chroma, UiStrings.BO(), element.ChromaSoftness, 0, 1, value => element.ChromaSoftness = value, true);
+                details.AddColorButton(chroma, UiStrings.BN(), () => element.ChromaKeyColor, value => element.ChromaKeyColor = value ?? "#00FF00");
+                details.AddSlider(chroma, UiStrings.Bn(), element.ChromaTolerance, 0, 1, value => element.ChromaTolerance = value, true);
+                details.AddSlider(chroma, UiStrings.BO(), element.ChromaSoftness, 0, 1, value => element.ChromaSoftness = value, true);
             }
         }
     }

@@ -145,7 +145,7 @@ public partial class MainWindow
         }
     }
 
-    private async void HotspotAssetActionClicked(object sender, RoutedEventArgs e)
+    private async void AlbumAsset_Click(object sender, RoutedEventArgs e)
     {
         if (_item == null || AlbumAssetsList.SelectedItem is not HotspotAsset asset) return;
         // An empty list gets the selected asset added first so the move or remove below has an

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Windows;
 using System.Windows.Controls;
 using System.Text.Json;
-using PanotourStudio.Managed;
 using PanotourStudio.Models;
 using PanotourStudio.Services;
 using System.Security.Cryptography;
@@ -143,7 +142,7 @@ public partial class MainWindow : Window
         // The delay equals the system double-click time. A second click arriving inside that
         // window can then cancel the single-click action before it applies.
         _iconClickTimer.Interval = TimeSpan.FromMilliseconds(System.Windows.Forms.SystemInformation.DoubleClickTime);
-        _iconClickTimer.Tick += (_, _) => ApplyPendingIconClick();
+        _iconClickTimer.Tick += (_, _) => ApplyPendingIconImage();
 
         foreach (var list in new[] { IconStyleList, UserIconList })
         {
@@ -220,17 +219,6 @@ public partial class MainWindow : Window
         _pendingIconPath = null;
     }
 
-    private async void ApplyPendingIconClick()
-    {
-        var item = _pendingIconItem;
-        var path = _pendingIconPath;
-        CancelIconClick();
-        // The queued click is dropped if the selection changed while waiting, or if an update is
-        // in progress.
-        if (item == null || path == null || item != _item || _updating) return;
-        await RefreshPreviewKeepingCameraAsync(new PreviewIconResult(item.Id, path, IsUserIconPath(path)), RefreshMode.Full);
-    }
-
     private bool ConfirmNonEmptyExport()
     {
         var window = new Window
@@ -270,7 +258,7 @@ public partial class MainWindow : Window
         PreviewKeyDown += async (_, e) =>
         {
             if (Keyboard.Modifiers != ModifierKeys.Control || e.IsRepeat || IsTextEntry(e.OriginalSource)) return;
-            if (e.Key == Key.Z) { e.Handled = true; await UndoProjectAsync(); }
+            if (e.Key == Key.Z) { e.Handled = true; await UndoAsync(); }
             else if (e.Key == Key.Y) { e.Handled = true; await RedoProjectAsync(); }
         };
     }
@@ -298,28 +286,6 @@ public partial class MainWindow : Window
         // first.
         if (_undoStates.Count > 101) _undoStates.RemoveAt(0);
     }
-
-    private async Task UndoProjectAsync()
-    {
-        if (EditingText || _exporting) return;
-        // The last entry is always the current state, so undo needs at least two entries.
-        if (_undoStates.Count <= 1) return;
-        // The current state moves to redo, and the one beneath it becomes current and is restored.
-        _redoStates.Push(_undoStates[^1]); _undoStates.RemoveAt(_undoStates.Count - 1);
-        var state = _undoStates[^1];
-        await RestoreProjectStateAsync(state);
-    }
-
-    private async Task RedoProjectAsync()
-    {
-        if (EditingText || _exporting || _redoStates.Count == 0) return;
-        var state = _redoStates.Pop();
-        // The redone state is pushed back as current, so a following undo returns to it.
-        _undoStates.Add(state);
-        await RestoreProjectStateAsync(state);
-    }
-
-    private async void Redo_Click(object sender, RoutedEventArgs e) => await RedoProjectAsync();
 
     private List<string> ReadRecentProjects()
     {
@@ -365,6 +331,6 @@ public partial class MainWindow : Window
     private async void RecentProject_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (_refreshingRecent || RecentProjectsBox.SelectedItem is not RecentProjectEntry recent || recent.Path.Length == 0) return;
-        await RestoreProjectStateAsync(recent.Path);
+        await TryAsync(new ProjectOpenContext { Request = recent, Window = this }.OpenProjectAsync);
     }
 }

@@ -41,7 +41,8 @@ public enum SceneElementType
     Viewer = 7,
     Image = 8,
     Hotspot = 9,
-    Model3D = 10
+    Model3D = 10,
+    None = 11
 }
 
 public enum InteractionTrigger

@@ -14,7 +14,8 @@ public enum WebOpenMode
     LegacyInline = 0,
     NewWindow = 1,
     CurrentWindow = 2,
-    Dialog = 3
+    Dialog = 3,
+    None = 4
 }
 
 /// <summary>

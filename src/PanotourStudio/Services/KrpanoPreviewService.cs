@@ -9,6 +9,7 @@ public sealed class KrpanoPreviewService
     /// </summary>
     private readonly string root = Path.Combine(Path.GetTempPath(), "PanotourStudio", "Preview", Guid.NewGuid().ToString("N"));
     public string PreviewFolder => root;
+    public string PreviewUrl => throw new NotImplementedException();
 
     public KrpanoPreviewService()
     {
@@ -25,6 +26,8 @@ public sealed class KrpanoPreviewService
         KrpanoExporter.Export(exportProject, root, templateRoot, new KrpanoExportOptions(true, start, null, false, editingExpiry));
         return Path.Combine(root, "tour.xml");
     }
+
+    public string Build(TourProject project) => throw new NotImplementedException();
 
     private static TourProject StartFromRequestedScene(TourProject project, string firstSceneId)
     {

@@ -1,0 +1,29 @@
+namespace PanotourStudio.Services;
+
+public static class AppPaths
+{
+    /// <summary>The program's own folder.</summary>
+    public static string Directory => AppContext.BaseDirectory;
+}
+
+public static class FrameworkConstants
+{
+    public const double Deg2Rad = Math.PI / 180;
+}
+
+public static class DiagnosticLog
+{
+    // Beside the window's other per-user files (appearance, recent projects).
+    private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PanotourStudio", "diagnostic.log");
+
+    public static void Write(Exception exception)
+    {
+        // The log must never turn a handled failure into a new one.
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            File.AppendAllText(FilePath, $"{DateTimeOffset.Now:O} {exception}{Environment.NewLine}");
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+    }
+}

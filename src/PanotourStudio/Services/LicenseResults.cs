@@ -1,0 +1,12 @@
+namespace PanotourStudio.Security;
+
+/// <summary>The licence server's answer to an editing check.</summary>
+public sealed record LicenseCheck(bool Allowed, string Reason)
+{
+    // Some callers read the same answer under these names.
+    public bool AllowEditing => Allowed;
+    public string Message => Reason;
+}
+
+/// <summary>The answer to an export request; SceneLimit is null when the server sent none.</summary>
+public sealed record ExportLicense(bool CanExportScene, string Reason, int? SceneLimit);
