@@ -334,7 +334,6 @@ public partial class MainWindow
                 SwitchSceneList.ItemsSource = _project.Scenes.Where(other => other != scene).ToList();
             }
             var item = _item;
-            CurrentItemTitle.Text = item?.Name ?? "";
             ElementTypeBox.SelectedItem = item?.Type;
             ItemNameBox.Text = item?.Name ?? "";
             ItemTextBox.Text = item?.Text ?? "";
