@@ -148,7 +148,13 @@ public partial class MainWindow
         await RefreshPreviewAsync(true);
     }
 
+    // Placeholders of issue 5.
     private Task ExportAsync(TourProject project, string folder, string busyText, string doneText, bool openFolder, bool overwrite) => throw new NotImplementedException();
+
+    // Placeholders of issue 6.
+    private Task<PanoramaRender> Render() => throw new NotImplementedException();
+
+    // Placeholders of issue 7.
     private bool ValidateCarouselFrame(string path) => throw new NotImplementedException();
     private void SelectAssetReplacement() => throw new NotImplementedException();
     private void RemoveAssetBinding() => throw new NotImplementedException();
@@ -156,8 +162,29 @@ public partial class MainWindow
     private Task StorePage() => throw new NotImplementedException();
     private void ApplyStyle(PageElement page) => throw new NotImplementedException();
     private Task<bool> RejectOpenPresentation(string action) => throw new NotImplementedException();
-    private Task<PanoramaRender> Render() => throw new NotImplementedException();
+
+    // Placeholders of issue 8.
+    private void License_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+
+    // Placeholders of issue 9.
     private void RefreshSandEditor() => throw new NotImplementedException();
+    private void HotspotFilter_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+    private void HotspotGroup_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+    private void HotspotOrder_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+    private void HotspotGroupAssignment_Changed(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
+    private void HotspotTextStyle_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+    private void IconList_PreviewLeftButtonDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
+    private void IconList_PreviewMouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
+    private void IconList_PreviewKeyUp(object sender, KeyEventArgs e) => throw new NotImplementedException();
+    private void SandEditor_MouseDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
+    private void SandEditor_MouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
+    private void SandSpots_SelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
+    private void SceneList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
+    private void SceneList_PreviewMouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
+    private void SceneList_DragOver(object sender, DragEventArgs e) => throw new NotImplementedException();
+    private void SceneList_Drop(object sender, DragEventArgs e) => throw new NotImplementedException();
+    private void OpenWebsite_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
+    private void ExportVideo_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
 
     private sealed partial class SceneViewChangeContext
     {
@@ -216,25 +243,6 @@ public partial class MainWindow
 
         internal bool TargetsRemovedScene(SandTableSpot spot) => spot.TargetSceneId == Scene.Id;
     }
-
-    private void HotspotFilter_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void HotspotGroup_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void HotspotOrder_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void HotspotGroupAssignment_Changed(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
-    private void HotspotTextStyle_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void IconList_PreviewLeftButtonDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
-    private void IconList_PreviewMouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void IconList_PreviewKeyUp(object sender, KeyEventArgs e) => throw new NotImplementedException();
-    private void SandEditor_MouseDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
-    private void SandEditor_MouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void SandSpots_SelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
-    private void SceneList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
-    private void SceneList_PreviewMouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void SceneList_DragOver(object sender, DragEventArgs e) => throw new NotImplementedException();
-    private void SceneList_Drop(object sender, DragEventArgs e) => throw new NotImplementedException();
-    private void OpenWebsite_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void ExportVideo_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void License_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
 
     private sealed class SubtitleEditorState
     {
