@@ -27,3 +27,15 @@ public static class DiagnosticLog
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }
 }
+
+/// <summary>The program's settings, read from settings.json in its folder; a missing file or key reads as null.</summary>
+public static class AppSettings
+{
+    private static readonly Lazy<Dictionary<string, string>> Values = new(() =>
+    {
+        var path = Path.Combine(AppPaths.Directory, "settings.json");
+        return File.Exists(path) ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? [] : [];
+    });
+
+    public static string? Get(string name) => Values.Value.TryGetValue(name, out var value) && value.Length > 0 ? value : null;
+}
