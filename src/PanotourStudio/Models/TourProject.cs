@@ -6,6 +6,8 @@ public sealed class TourProject
 {
     /// <summary>The number format of the inspector's size and number boxes.</summary>
     public const string BillingFieldCulture = "0.###";
+    /// <summary>The folder beside the project file that holds the project's own files.</summary>
+    public const string AssetsFolderName = "assets";
 
     public string Name { get; set; } = "新项目";
     public List<string> Groups { get; set; } = [];
