@@ -13,6 +13,9 @@ public static class TourProjectFile
 
     private static readonly JsonSerializerOptions Indented = new(Options) { WriteIndented = true };
 
+    // Settings edits fire writes without waiting for the last one; each reads and writes the whole file.
+    private static readonly Lock FileLock = new();
+
     public static bool HasLocalAsset(string path) => !string.IsNullOrWhiteSpace(path) && Path.IsPathFullyQualified(path) && File.Exists(path);
 
     /// <summary>
@@ -61,6 +64,7 @@ public static class TourProjectFile
         var node = JsonSerializer.SerializeToNode(scene, Options)!;
         return Task.Run(() =>
         {
+            using var scope = FileLock.EnterScope();
             var root = ReadFile(projectFilePath);
             var scenes = root["Scenes"] as JsonArray ?? [];
             root["Scenes"] = scenes;
