@@ -348,7 +348,11 @@ public partial class MainWindow : Window
         if (!ConfirmUnsavedChanges()) return;
         var dialog = new OpenFileDialog { Filter = UiStrings.cL() };
         if (dialog.ShowDialog(this) != true) return;
-        _project = await Task.Run(() => ProjectStore.Load(dialog.FileName));
+        // A missing or damaged file leaves the open project as it is and shows why.
+        TourProject? project = null;
+        await TryAsync(async () => project = await Task.Run(() => ProjectStore.Load(dialog.FileName)));
+        if (project is null) return;
+        _project = project;
         _scene = _project.Scenes.FirstOrDefault();
         RememberProject(dialog.FileName);
         _scene = _project.Scenes.FirstOrDefault();

@@ -13,7 +13,7 @@ public static class TourProjectFile
 
     private static readonly JsonSerializerOptions Indented = new(Options) { WriteIndented = true };
 
-    // Settings edits fire writes without waiting for the last one; each reads and writes the whole file.
+    // Settings edits fire writes without waiting for the last one; a scene write reads and writes the whole file.
     private static readonly Lock FileLock = new();
 
     public static bool HasLocalAsset(string path) => !string.IsNullOrWhiteSpace(path) && Path.IsPathFullyQualified(path) && File.Exists(path);
@@ -95,6 +95,7 @@ public static class TourProjectFile
     /// </summary>
     internal static void WriteFile(JsonObject root, string path, Dictionary<string, string> packaged)
     {
+        using var scope = FileLock.EnterScope();
         var folder = Path.GetDirectoryName(Path.GetFullPath(path))!;
         var assets = Path.Combine(folder, TourProject.AssetsFolderName);
         string Relative(string file) => Path.GetRelativePath(folder, file).Replace('\\', '/');
