@@ -275,9 +275,9 @@ public partial class MainWindow
         RedoButton.Click += Redo_Click;
         SaveButton.Click += Save_Click;
         PackageProjectButton.Click += PackageProject_Click;
-        ExportButton.Click += Export_Click;
+        ExportButton.Click += ExportClick;
         ExportVideoButton.Click += ExportVideo_Click;
-        PlaybackPreviewButton.Click += Preview_Click;
+        PlaybackPreviewButton.Click += PlaybackPreview_Click;
         AppearanceButton.Click += Appearance_Click;
         HelpButton.Click += OpenWebsite_Click;
         // One handler for every module button. The sender is the only way it can tell which module

@@ -148,9 +148,6 @@ public partial class MainWindow
         await RefreshPreviewAsync(true);
     }
 
-    // Placeholders of issue 5.
-    private Task ExportAsync(TourProject project, string folder, string busyText, string doneText, bool openFolder, bool overwrite) => throw new NotImplementedException();
-
     // Placeholders of issue 6.
     private Task<PanoramaRender> Render() => throw new NotImplementedException();
 
@@ -192,14 +189,12 @@ public partial class MainWindow
         public string ScriptArgument;
     }
 
-    private sealed class ImportContext
+    private sealed partial class ImportContext
     {
         public MainWindow akr;
         public TourScene aku;
         public TourProject aks;
         public Stopwatch akt;
-
-        internal void A(PanoProgress progress) => throw new NotImplementedException();
 
         // While tiles are built the preview shows the imported panorama as it is.
         internal Task A() => akr.RefreshPreviewAsync(true);

@@ -1,3 +1,6 @@
+using System.IO.Compression;
+using System.Windows;
+using System.Windows.Media.Imaging;
 using PanotourStudio.Models;
 
 namespace PanotourStudio.Services;
@@ -5,15 +8,84 @@ namespace PanotourStudio.Services;
 /// <summary>Panorama tiles for the web, and the zipped tour export.</summary>
 public sealed class TourExporter : IDisposable
 {
-    public ExportPreviewState? SnapshotPreviewState() => throw new NotImplementedException();
+    private const int TileSize = 512;
 
-    public string ExportZip(TourProject project) => throw new NotImplementedException();
+    // The export writes its files directly and renders nothing, so there is no load to wait for.
+    public ExportPreviewState? SnapshotPreviewState() => new(true, null, null);
 
-    public List<SceneTile> CreateWebTiles(string panorama, string folder, string name, bool overwrite) => throw new NotImplementedException();
+    /// <summary>Exports the tour and zips it beside the project file; returns the zip's path.</summary>
+    public string ExportZip(TourProject project)
+    {
+        var staging = Path.Combine(Path.GetTempPath(), "PanotourStudio-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            // This path asks no licence, so the tour is marked as an unlicensed export is.
+            KrpanoExporter.Export(project, staging, Path.Combine(AppPaths.Directory, "Templates"), new KrpanoExportOptions(false, project.StartSceneId, project.Name, true, 0));
+            var zip = Path.ChangeExtension(project.FilePath, ".zip");
+            File.Delete(zip);
+            ZipFile.CreateFromDirectory(staging, zip);
+            return zip;
+        }
+        finally
+        {
+            if (Directory.Exists(staging)) Directory.Delete(staging, true);
+        }
+    }
 
-    public (int Width, int Height) SceneSize(string panorama) => throw new NotImplementedException();
+    /// <summary>Cuts the panorama into JPEG tiles under folder/name; tile paths are relative to folder.</summary>
+    public List<SceneTile> CreateWebTiles(string panorama, string folder, string name, bool overwrite)
+    {
+        using var stream = File.OpenRead(panorama);
+        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+        Directory.CreateDirectory(Path.Combine(folder, name));
+        var tiles = new List<SceneTile>();
+        for (var y = 0; y < frame.PixelHeight; y += TileSize)
+        {
+            for (var x = 0; x < frame.PixelWidth; x += TileSize)
+            {
+                var relative = Path.Combine(name, $"{y / TileSize}_{x / TileSize}.jpg");
+                var target = Path.Combine(folder, relative);
+                if (overwrite || !File.Exists(target))
+                {
+                    var tile = new CroppedBitmap(frame, new Int32Rect(x, y, Math.Min(TileSize, frame.PixelWidth - x), Math.Min(TileSize, frame.PixelHeight - y)));
+                    var encoder = new JpegBitmapEncoder { QualityLevel = 90 };
+                    encoder.Frames.Add(BitmapFrame.Create(tile));
+                    using var output = File.Create(target);
+                    encoder.Save(output);
+                }
+                tiles.Add(new SceneTile { Path = relative });
+            }
+        }
+        return tiles;
+    }
 
-    public bool SameFqCam(string first, string second) => throw new NotImplementedException();
+    public (int Width, int Height) SceneSize(string panorama)
+    {
+        using var stream = File.OpenRead(panorama);
+        // The size is in the header, so no pixels are decoded.
+        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
+        return (frame.PixelWidth, frame.PixelHeight);
+    }
+
+    /// <summary>True when both panoramas are the same image file content.</summary>
+    public bool SameFqCam(string first, string second)
+    {
+        if (string.Equals(Path.GetFullPath(first), Path.GetFullPath(second), StringComparison.OrdinalIgnoreCase)) return true;
+        var a = new FileInfo(first);
+        var b = new FileInfo(second);
+        if (!a.Exists || !b.Exists || a.Length != b.Length) return false;
+        using var left = a.OpenRead();
+        using var right = b.OpenRead();
+        var bufferA = new byte[81920];
+        var bufferB = new byte[81920];
+        int read;
+        while ((read = left.ReadAtLeast(bufferA, bufferA.Length, false)) > 0)
+        {
+            right.ReadAtLeast(bufferB, read, false);
+            if (!bufferA.AsSpan(0, read).SequenceEqual(bufferB.AsSpan(0, read))) return false;
+        }
+        return true;
+    }
 
     // Holds nothing to release yet; callers dispose it after each use.
     public void Dispose() { }

@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.Windows;
+using PanotourStudio.Dialogs;
+using PanotourStudio.Models;
+using PanotourStudio.Services;
+
+namespace PanotourStudio;
+
+public partial class MainWindow
+{
+    private static string ExportTemplateRoot => Path.Combine(AppPaths.Directory, "Templates");
+
+    /// <summary>
+    /// Exports the detached project into the folder; with overwrite the folder is emptied first, as the
+    /// confirmation told the user. A tour exported without a licence has its panoramas watermarked.
+    /// </summary>
+    private async Task ExportAsync(TourProject project, string folder, string busyText, string doneText, bool openFolder, bool overwrite)
+    {
+        var progress = new ProgressWindow(busyText) { Owner = this };
+        progress.Show();
+        try
+        {
+            var licence = await LicenseService.CheckEditingAsync();
+            var expiry = await LicenseService.GetEditingExpiryAsync();
+            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, !licence.Allowed, expiry?.ToUnixTimeMilliseconds() ?? 0);
+            await Task.Run(() =>
+            {
+                if (overwrite)
+                {
+                    foreach (var directory in Directory.EnumerateDirectories(folder)) Directory.Delete(directory, true);
+                    foreach (var file in Directory.EnumerateFiles(folder)) File.Delete(file);
+                }
+                KrpanoExporter.Export(project, folder, ExportTemplateRoot, options);
+            });
+        }
+        finally
+        {
+            progress.Close();
+        }
+        MessageBox.Show(this, doneText + Environment.NewLine + folder, "导出", MessageBoxButton.OK, MessageBoxImage.Information);
+        if (openFolder) Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+    }
+
+    /// <summary>Plays the tour as exported, from a temporary folder that the playback window deletes on close.</summary>
+    private async void PlaybackPreview_Click(object sender, RoutedEventArgs e)
+    {
+        if (_project.Scenes.Count == 0) return;
+        await TryAsync(async () =>
+        {
+            var project = ProjectStore.Restore(ProjectStore.Snapshot(_project));
+            var expiry = await LicenseService.GetEditingExpiryAsync();
+            var folder = Path.Combine(Path.GetTempPath(), "PanotourStudio-" + Guid.NewGuid().ToString("N"));
+            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, false, expiry?.ToUnixTimeMilliseconds() ?? 0);
+            await Task.Run(() => KrpanoExporter.Export(project, folder, ExportTemplateRoot, options));
+            new PlaybackWindow(folder) { Owner = this }.Show();
+        });
+    }
+
+    private sealed partial class ImportContext
+    {
+        internal void A(PanoProgress progress)
+        {
+            akr.ImportProgress.IsIndeterminate = false;
+            akr.ImportProgress.Value = progress.Percent;
+            akr.ImportStatusText.Text = $"{progress.Message}（{akt.Elapsed.TotalSeconds:0} 秒）";
+        }
+    }
+}
