@@ -390,45 +390,6 @@ public partial class MainWindow : Window
         try { ProjectStore.Save(_project, path); RememberProject(path); _savedProjectSnapshot = ProjectStore.Snapshot(_project); return true; }
         catch (Exception exception) { MessageBox.Show(this, UiStrings.cm() + exception.Message, UiStrings.cN(), MessageBoxButton.OK, MessageBoxImage.Error); return false; }
     }
-    private async void Export_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            // Export requires a successful save first. Cancelling the save dialog cancels the
-            // export.
-            if (!SaveProject()) return;
-            var project = _project;
-            var progress = new ProgressWindow(UiStrings.cV()) { Owner = this };
-            progress.Show();
-            string output = await Task.Run(() =>
-            {
-                var exporter = new TourExporter();
-                try
-                {
-                    // The exporter's preview state is polled every 150 ms for at most two minutes.
-                    // After the deadline, export goes ahead even if the scene never reported as
-                    // loaded.
-                    var deadline = DateTime.UtcNow.AddMinutes(2);
-                    while (true)
-                    {
-                        var state = exporter.SnapshotPreviewState();
-                        if (state is not null && state.SceneLoaded) break;
-                        if (state?.LoadError is not null or "" && state?.Diagnostics?.Count > 0)
-                            throw new InvalidOperationException(state.LoadError + Environment.NewLine + string.Join(Environment.NewLine, state.Diagnostics));
-                        if (state?.LoadError is not null or "") throw new InvalidOperationException(UiStrings.cW() + state.LoadError);
-                        if (DateTime.UtcNow > deadline) break;
-                        System.Threading.Thread.Sleep(150);
-                    }
-                    return exporter.ExportZip(project);
-                }
-                finally { exporter.Dispose(); }
-            });
-            progress.Close();
-            var summary = string.Join(Environment.NewLine, project.Scenes.Select(scene =>  scene.Name + "→" + scene.NextSceneId + " start" + scene.ViewStartAth.ToString("0", Inv) + "/" + scene.ViewStartAtv.ToString("0", Inv) + " end" + scene.ViewEndAth.ToString("0", Inv) + "/" + scene.ViewEndAtv.ToString("0", Inv) + " overlap" + scene.NextSceneOverlap.ToString("0.##", Inv) + " fov" + scene.NextSceneFov.ToString("0", Inv) + " [" + scene.Picture.Duration.ToString("0", Inv) + "s/" + scene.Picture.EasingType + "]"));
-            MessageBox.Show(this, UiStrings.cX(output) + UiStrings.cW() + summary, UiStrings.cY(), MessageBoxButton.OK, MessageBoxImage.Information);
-        }
-        catch (Exception exception) { MessageBox.Show(this, PublishErrorMessage(exception), UiStrings.cP(), MessageBoxButton.OK, MessageBoxImage.Error); }
-    }
     private async Task EnsureSceneTilesAsync()
     {
         try

@@ -21,8 +21,7 @@ public partial class MainWindow
         try
         {
             var licence = await LicenseService.CheckEditingAsync();
-            var expiry = await LicenseService.GetEditingExpiryAsync();
-            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, !licence.Allowed, expiry?.ToUnixTimeMilliseconds() ?? 0);
+            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, !licence.Allowed, 0);
             await Task.Run(() =>
             {
                 if (overwrite)
@@ -48,9 +47,8 @@ public partial class MainWindow
         await TryAsync(async () =>
         {
             var project = ProjectStore.Restore(ProjectStore.Snapshot(_project));
-            var expiry = await LicenseService.GetEditingExpiryAsync();
             var folder = Path.Combine(Path.GetTempPath(), "PanotourStudio-" + Guid.NewGuid().ToString("N"));
-            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, false, expiry?.ToUnixTimeMilliseconds() ?? 0);
+            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, false, 0);
             await Task.Run(() => KrpanoExporter.Export(project, folder, ExportTemplateRoot, options));
             new PlaybackWindow(folder) { Owner = this }.Show();
         });

@@ -1,36 +1,14 @@
-using System.IO.Compression;
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using PanotourStudio.Models;
 
 namespace PanotourStudio.Services;
 
-/// <summary>Panorama tiles for the web, and the zipped tour export.</summary>
+/// <summary>Panorama tiles for the web.</summary>
 public sealed class TourExporter : IDisposable
 {
     private const int TileSize = 512;
-
-    // The export writes its files directly and renders nothing, so there is no load to wait for.
-    public ExportPreviewState? SnapshotPreviewState() => new(true, null, null);
-
-    /// <summary>Exports the tour and zips it beside the project file; returns the zip's path.</summary>
-    public string ExportZip(TourProject project)
-    {
-        var staging = Path.Combine(Path.GetTempPath(), "PanotourStudio-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            // This path asks no licence, so the tour is marked as an unlicensed export is.
-            KrpanoExporter.Export(project, staging, Path.Combine(AppPaths.Directory, "Templates"), new KrpanoExportOptions(false, project.StartSceneId, project.Name, true, 0));
-            var zip = Path.ChangeExtension(project.FilePath, ".zip");
-            File.Delete(zip);
-            ZipFile.CreateFromDirectory(staging, zip);
-            return zip;
-        }
-        finally
-        {
-            if (Directory.Exists(staging)) Directory.Delete(staging, true);
-        }
-    }
 
     /// <summary>Cuts the panorama into JPEG tiles under folder/name; tile paths are relative to folder.</summary>
     public List<SceneTile> CreateWebTiles(string panorama, string folder, string name, bool overwrite)
@@ -49,7 +27,8 @@ public sealed class TourExporter : IDisposable
                 {
                     var tile = new CroppedBitmap(frame, new Int32Rect(x, y, Math.Min(TileSize, frame.PixelWidth - x), Math.Min(TileSize, frame.PixelHeight - y)));
                     var encoder = new JpegBitmapEncoder { QualityLevel = 90 };
-                    encoder.Frames.Add(BitmapFrame.Create(tile));
+                    // JPEG has no alpha; the tile is drawn without it.
+                    encoder.Frames.Add(BitmapFrame.Create(new FormatConvertedBitmap(tile, PixelFormats.Bgr24, null, 0)));
                     using var output = File.Create(target);
                     encoder.Save(output);
                 }
@@ -90,6 +69,3 @@ public sealed class TourExporter : IDisposable
     // Holds nothing to release yet; callers dispose it after each use.
     public void Dispose() { }
 }
-
-/// <summary>How far the exporter's preview got: loaded, or the load error with its diagnostics.</summary>
-public sealed record ExportPreviewState(bool SceneLoaded, string? LoadError, IReadOnlyList<string>? Diagnostics);
