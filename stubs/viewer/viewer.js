@@ -277,8 +277,9 @@
                 parseTour(text);
                 emit("ready", viewer);
                 var first = findScene(viewer.tour.start) || scenes[0];
-                if (first) viewer.loadScene(first.id);
+                // Set first, so the first sceneloaded handlers already see a ready viewer.
                 viewer.ready = true;
+                if (first) viewer.loadScene(first.id);
             });
         },
         getScenes: function () { return scenes; },

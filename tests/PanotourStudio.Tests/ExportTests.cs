@@ -112,4 +112,20 @@ public sealed class ExportTests : IDisposable
 
         Assert.Equal("false", KrpanoExporter.BuildSceneSwitchScript(project, project.Scenes[1], Output));
     }
+
+    [Fact]
+    public async Task TileRecoveryImportsAgainOnlyScenesWithoutTiles()
+    {
+        var project = Project();
+        var tiles = Directory.CreateDirectory(Path.Combine(_root, "tiles", "hall")).FullName;
+        File.WriteAllBytes(Path.Combine(tiles, "0_0.jpg"), Png);
+        project.Scenes[0].PanoramaTileFolder = tiles;
+        project.Scenes[1].PanoramaTileFolder = Path.Combine(_root, "tiles", "room");
+        project.Scenes.Add(new TourScene { Id = "model", World3D = new Scene3DSettings { SourcePath = Image("model.glb") } });
+        var imported = new List<string>();
+
+        await SceneTileRecovery.EnsureAsync(project, scene => { imported.Add(scene.Id); return Task.CompletedTask; });
+
+        Assert.Equal(["room"], imported);
+    }
 }
