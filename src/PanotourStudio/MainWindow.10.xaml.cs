@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         }
 
         var project = _project;
-        _importingPanorama = true;
+        // Each scene's import sets the import flag itself; set here, it would make them all return at once.
         ImportStatusBar.Visibility = Visibility.Visible;
         try
         {

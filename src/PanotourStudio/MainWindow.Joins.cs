@@ -146,6 +146,8 @@ public partial class MainWindow
         _pageItem = null;
         RefreshAll(true);
         await RefreshPreviewAsync(true);
+        // A package brings panoramas but not their tiles, which are built again here.
+        await ImportPanoramaAsync();
     }
 
     // Placeholders of issue 6.
