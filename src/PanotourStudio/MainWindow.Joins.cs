@@ -166,26 +166,6 @@ public partial class MainWindow
     // Placeholders of issue 8.
     private void License_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
 
-    // Placeholders of issue 9.
-    private void RefreshSandEditor() => throw new NotImplementedException();
-    private void HotspotFilter_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void HotspotGroup_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void HotspotOrder_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void HotspotGroupAssignment_Changed(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
-    private void HotspotTextStyle_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void IconList_PreviewLeftButtonDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
-    private void IconList_PreviewMouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void IconList_PreviewKeyUp(object sender, KeyEventArgs e) => throw new NotImplementedException();
-    private void SandEditor_MouseDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
-    private void SandEditor_MouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void SandSpots_SelectionChanged(object sender, SelectionChangedEventArgs e) => throw new NotImplementedException();
-    private void SceneList_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) => throw new NotImplementedException();
-    private void SceneList_PreviewMouseMove(object sender, MouseEventArgs e) => throw new NotImplementedException();
-    private void SceneList_DragOver(object sender, DragEventArgs e) => throw new NotImplementedException();
-    private void SceneList_Drop(object sender, DragEventArgs e) => throw new NotImplementedException();
-    private void OpenWebsite_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-    private void ExportVideo_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-
     private sealed partial class SceneViewChangeContext
     {
         public MainWindow Window;
@@ -341,6 +321,7 @@ public partial class MainWindow
                 SandSpotsList.ItemsSource = scene.SandTable.Spots;
                 SwitchSceneList.ItemsSource = _project.Scenes.Where(other => other != scene).ToList();
             }
+            DrawSandEditor();
             var item = _item;
             ElementTypeBox.SelectedItem = item?.Type;
             ItemNameBox.Text = item?.Name ?? "";

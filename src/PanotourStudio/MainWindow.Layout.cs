@@ -42,6 +42,10 @@ public partial class MainWindow
         Content = BuildLayout();
         ConnectLayoutEvents();
         ConnectWebPageEvents();
+        // ApplyAppearance swaps these for their light twins by name, and the layout reads their
+        // brushes as dynamic resources, so a swap recolours it.
+        foreach (var theme in new[] { "Dark", "ControlDark", "InputDark", "BlueDark", "Text", "TitlebarDark", "ActionDark", "ToolbarDark", "StatusDark" })
+            Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri($"pack://application:,,,/Themes/{theme}.xaml") });
         InitializeAppearance();
         InitializeEditorGestures();
         InitializeBatchSettings();
@@ -78,6 +82,12 @@ public partial class MainWindow
 
     private UIElement BuildLayout()
     {
+        SetResourceReference(BackgroundProperty, "Page");
+        SetResourceReference(ForegroundProperty, "Muted");
+        // Controls whose theme style fixes a dark text colour read the theme's text brush instead.
+        foreach (var type in new[] { typeof(CheckBox), typeof(RadioButton), typeof(TextBox) })
+            Resources[type] = new Style(type) { Setters = { new Setter(ForegroundProperty, new DynamicResourceExtension("Muted")) } };
+        ((Style)Resources[typeof(TextBox)]).Setters.Add(new Setter(BackgroundProperty, new DynamicResourceExtension("InputBack")));
         LayoutRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         LayoutRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         LayoutRoot.RowDefinitions.Add(new RowDefinition());
@@ -90,6 +100,8 @@ public partial class MainWindow
             Captioned(ExportVideoButton, "导出视频"), Captioned(PlaybackPreviewButton, "播放预览"), Captioned(LicenseButton, "授权"),
             Captioned(AppearanceButton, "外观"), Captioned(HelpButton, "帮助"), ProjectTitleText);
         ProjectTitleText.Margin = new Thickness(12, 6, 0, 0);
+        topBar.SetResourceReference(Panel.BackgroundProperty, "TitlebarBorder");
+        ModuleTools.SetResourceReference(Panel.BackgroundProperty, "ToolbarBorder");
         LayoutRoot.Children.Add(topBar);
 
         // Each module button carries its module's name, which ModuleButton_Click parses.
@@ -117,6 +129,7 @@ public partial class MainWindow
         DockPanel.SetDock(sceneButtons, Dock.Top);
         scenes.Children.Add(sceneButtons);
         scenes.Children.Add(SceneList);
+        scenes.SetResourceReference(Panel.BackgroundProperty, "ControlMid");
         main.Children.Add(scenes);
 
         CanvasHint.Child = new TextBlock { Text = "添加场景后在此预览全景", HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
@@ -128,8 +141,12 @@ public partial class MainWindow
         var side = With(new StackPanel { Margin = new Thickness(8) }, PanelTitleText, Captioned(PrimaryActionButton, ""),
             BuildGlobalPanel(), BuildViewPanel(), BuildHotspotPanel(), BuildPagePanel(), BuildAudioPanel(), BuildEffectsPanel(), BuildMaskPanel(), BuildSandTablePanel());
         PanelTitleText.FontSize = 16;
+        PrimaryActionButton.SetResourceReference(BackgroundProperty, "BlueAction");
+        PrimaryActionButton.SetResourceReference(BorderBrushProperty, "ActionBorder");
+        PrimaryActionButton.Foreground = System.Windows.Media.Brushes.White;
         var sideScroll = new ScrollViewer { Content = side, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Grid.SetColumn(sideScroll, 2);
+        sideScroll.SetResourceReference(BackgroundProperty, "ControlBack");
         main.Children.Add(sideScroll);
 
         ImportStatusBar.Visibility = Visibility.Collapsed;
@@ -137,6 +154,7 @@ public partial class MainWindow
         ImportStatusBar.Child = With(new StackPanel { Orientation = Orientation.Horizontal }, ImportStatusText, ImportProgress);
         var status = With(new DockPanel { Margin = new Thickness(6) }, ImportStatusBar, PreviewStatusText);
         Grid.SetRow(status, 3);
+        status.SetResourceReference(Panel.BackgroundProperty, "StatusBorder");
         LayoutRoot.Children.Add(status);
         return LayoutRoot;
     }
@@ -275,6 +293,7 @@ public partial class MainWindow
         SandEditor.Height = 200;
         SandEditor.Background = System.Windows.Media.Brushes.LightGray;
         SandSpotsList.Height = 100;
+        SandEditor.SizeChanged += (_, _) => DrawSandEditor();
         return With(SandTablePanel, Check(SandThumbnailBox, "缩略图模式"), SandThumbnailInSceneBox, Captioned(BrowseSandTableButton, "选择沙盘图片"), SandTablePathText,
             Captioned(RemoveSandTableButton, "移除沙盘"), Caption("目标场景"), SandTargetBox, SandEditor, SandSpotsList, Captioned(DeleteSandSpotButton, "删除点位"),
             Check(SandTableAutoOpenBox, "自动打开"), Caption("缩放"), Range(SandScaleSlider, 0.05, 2), Check(SandRadarBox, "雷达"), Caption("朝向"), Range(SandHeadingSlider, -180, 180),
