@@ -152,11 +152,11 @@ public partial class MainWindow : Window
 
     private async void UserIconList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (UserIconList.SelectedItem is not HotspotIcon icon || _item is null) return;
+        if (UserIconList.SelectedItem is not IconChoice icon || _item is null) return;
         try
         {
-            await HotspotLibrary.ApplyIconAsync(_project, icon.Id);
-            _item.MetadataIconId = icon.Id;
+            await HotspotLibrary.ApplyIconAsync(_project, icon.Name);
+            _item.MetadataIconId = icon.Name;
             RefreshAll();
             DebouncePreview();
         }

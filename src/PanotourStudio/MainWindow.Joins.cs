@@ -154,15 +154,6 @@ public partial class MainWindow
     // Placeholders of issue 6.
     private Task<PanoramaRender> Render() => throw new NotImplementedException();
 
-    // Placeholders of issue 7.
-    private bool ValidateCarouselFrame(string path) => throw new NotImplementedException();
-    private void SelectAssetReplacement() => throw new NotImplementedException();
-    private void RemoveAssetBinding() => throw new NotImplementedException();
-    private void SelectSceneFrames() => throw new NotImplementedException();
-    private Task StorePage() => throw new NotImplementedException();
-    private void ApplyStyle(PageElement page) => throw new NotImplementedException();
-    private Task<bool> RejectOpenPresentation(string action) => throw new NotImplementedException();
-
     // Placeholders of issue 8.
     private void License_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
 
