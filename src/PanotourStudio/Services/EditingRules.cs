@@ -29,8 +29,8 @@ public static class ContentViewport
 public static class ImageBackLibrary
 {
     /// <summary>
-    /// How much of the view one radian of field of view covers: a flat picture is shown at twice
-    /// the scale of a sphere for the same field of view, so icons on it are drawn at half the angle.
+    /// The projection's scale against a sphere's: a flat picture is seen at twice the scale for the
+    /// same field of view, so icons on it take half the angle.
     /// </summary>
     public static double ProjectionFactor(string projectionType) =>
         string.Equals(projectionType, "flat", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
