@@ -7,8 +7,6 @@ public static class PresentationAssets
 {
     private static readonly HashSet<string> Registered = new(StringComparer.OrdinalIgnoreCase);
 
-    public static IReadOnlyCollection<string> Files => Registered;
-
     public static void Add(string path)
     {
         if (!string.IsNullOrWhiteSpace(path)) Registered.Add(Path.GetFullPath(path));
