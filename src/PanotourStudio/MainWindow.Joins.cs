@@ -163,9 +163,6 @@ public partial class MainWindow
     private void ApplyStyle(PageElement page) => throw new NotImplementedException();
     private Task<bool> RejectOpenPresentation(string action) => throw new NotImplementedException();
 
-    // Placeholders of issue 8.
-    private void License_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-
     // Placeholders of issue 9.
     private void RefreshSandEditor() => throw new NotImplementedException();
     private void HotspotFilter_Changed(object sender, RoutedEventArgs e) => throw new NotImplementedException();

@@ -1,0 +1,105 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+using App.Support;
+using PanotourStudio.Models;
+using PanotourStudio.Services;
+using PanotourStudio.Stubs;
+
+namespace PanotourStudio.Tests;
+
+public class LicenseServiceTests
+{
+    private static readonly int Port = new Uri(AppSettings.Get("LicenseServer")).Port;
+    private static readonly RSA DeviceKey = RSA.Create(2048);
+
+    // The stored device key needs Windows DPAPI, so requests are signed with a key of the test's own.
+    public LicenseServiceTests() =>
+        LicenseService.IssueRequest = (first, second, third) => DeviceIdentity.IssueSignedRecord(DeviceKey, first, second, third, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+
+    [Fact]
+    public async Task StandIn_RefusesEditing_AndOnlyTheFirstSceneMayBeAdded()
+    {
+        using var server = LicenseServerStandIn.Start(Port);
+        var check = await LicenseService.CheckEditingAsync();
+        Assert.False(check.AllowEditing);
+        Assert.Equal(LicenseServerStandIn.Refusal, check.Message);
+
+        var project = new TourProject();
+        Assert.Null(WebProtectionService.WebProtectionError(project, new TourScene(), out var error));
+        Assert.Null(error);
+        project.Scenes.Add(new TourScene());
+        Assert.Equal(LicenseServerStandIn.Refusal, WebProtectionService.WebProtectionError(project, new TourScene(), out error));
+        Assert.Equal(LicenseServerStandIn.Refusal, error);
+    }
+
+    [Fact]
+    public async Task StandIn_RefusesExportAndGivesNoExpiry()
+    {
+        using var server = LicenseServerStandIn.Start(Port);
+        var (canExport, reason, sceneLimit) = await LicenseService.RequestExportAsync(new TourProject(), "out");
+        Assert.False(canExport);
+        Assert.Equal(LicenseServerStandIn.Refusal, reason);
+        Assert.Null(sceneLimit);
+        Assert.Null(await LicenseService.GetEditingExpiryAsync());
+        Assert.False(WebProtectionService.AllowsSceneExport());
+    }
+
+    [Fact]
+    public async Task AnswerSignedByAKeyTheProgramDoesNotTrust_IsRefused()
+    {
+        using var serverKey = RSA.Create(2048);
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://localhost:{Port}/");
+        listener.Start();
+        var answering = Task.Run(async () =>
+        {
+            // A well-formed, current, allowing answer for this device and challenge: only its key is wrong.
+            var context = await listener.GetContextAsync();
+            using var request = await JsonDocument.ParseAsync(context.Request.InputStream);
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var raw = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
+            {
+                ["product"] = LicenseProtocol.Product, ["machineFingerprint"] = request.RootElement.GetProperty("fingerprint").GetString(),
+                ["challenge"] = request.RootElement.GetProperty("second").GetString(), ["valid"] = true, ["issuedAt"] = now, ["expiresAt"] = now + 120
+            });
+            var signature = serverKey.SignData(raw, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { payload = Convert.ToBase64String(raw), signature = Convert.ToBase64String(signature) });
+            context.Response.Close();
+        });
+
+        var check = await LicenseService.CheckEditingAsync();
+        await answering;
+        Assert.False(check.Allowed);
+        Assert.Equal("授权服务器的答复未通过签名校验。", check.Reason);
+    }
+
+    [Theory]
+    [InlineData(null)] // no server configured
+    [InlineData("http://127.0.0.1:1/")] // nothing answers
+    public async Task NoServerOrNoAnswer_IsRefused(string server)
+    {
+        var configured = LicenseService.Server;
+        LicenseService.Server = server;
+        try
+        {
+            var check = await LicenseService.CheckEditingAsync();
+            Assert.False(check.Allowed);
+            Assert.NotEmpty(check.Reason);
+        }
+        finally { LicenseService.Server = configured; }
+    }
+
+    [Fact]
+    public async Task StartupCheck_FailsWithoutATrustedToken() => Assert.False(await StartupCheck.CheckAsync());
+
+    [Fact]
+    public void VerifyEmbeddedPackage_PassesWhenEveryLoadedResourceIsEmbedded()
+    {
+        var assembly = typeof(PackageVerifier).Assembly;
+        var missing = PackageVerifier.Resources.Where(name => assembly.GetManifestResourceStream(name) is null).ToList();
+        if (missing.Count == 0) PackageVerifier.VerifyEmbeddedPackage();
+        // Until the scripts are embedded the verifier must name the first missing one.
+        else Assert.Contains(missing[0], Assert.Throws<InvalidOperationException>(PackageVerifier.VerifyEmbeddedPackage).Message);
+    }
+}
