@@ -153,9 +153,6 @@ public partial class MainWindow
     // Placeholders of issue 6.
     private Task<PanoramaRender> Render() => throw new NotImplementedException();
 
-    // Placeholders of issue 8.
-    private void License_Click(object sender, RoutedEventArgs e) => throw new NotImplementedException();
-
     private sealed partial class SceneViewChangeContext
     {
         public MainWindow Window;
