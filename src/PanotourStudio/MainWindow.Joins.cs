@@ -151,9 +151,6 @@ public partial class MainWindow
     // Placeholders of issue 5.
     private Task ExportAsync(TourProject project, string folder, string busyText, string doneText, bool openFolder, bool overwrite) => throw new NotImplementedException();
 
-    // Placeholders of issue 6.
-    private Task<PanoramaRender> Render() => throw new NotImplementedException();
-
     // Placeholders of issue 7.
     private bool ValidateCarouselFrame(string path) => throw new NotImplementedException();
     private void SelectAssetReplacement() => throw new NotImplementedException();

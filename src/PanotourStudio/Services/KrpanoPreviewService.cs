@@ -9,7 +9,9 @@ public sealed class KrpanoPreviewService
     /// </summary>
     private readonly string root = Path.Combine(Path.GetTempPath(), "PanotourStudio", "Preview", Guid.NewGuid().ToString("N"));
     public string PreviewFolder => root;
-    public string PreviewUrl => throw new NotImplementedException();
+    // InitializePanoWebViewAsync maps this host to PreviewFolder; the page reads where to report its view
+    // from the query, and callers append a timestamp so every navigation is a new address.
+    public string PreviewUrl => $"https://panotour.preview/index.html?report={Uri.EscapeDataString(PreviewServer.ReportAddress)}&t=";
 
     public KrpanoPreviewService()
     {
@@ -27,7 +29,7 @@ public sealed class KrpanoPreviewService
         return Path.Combine(root, "tour.xml");
     }
 
-    public string Build(TourProject project) => throw new NotImplementedException();
+    public string Build(TourProject project) => BuildPreview(project, project.StartSceneId);
 
     private static TourProject StartFromRequestedScene(TourProject project, string firstSceneId)
     {
