@@ -150,9 +150,6 @@ public partial class MainWindow
         await ImportPanoramaAsync();
     }
 
-    // Placeholders of issue 6.
-    private Task<PanoramaRender> Render() => throw new NotImplementedException();
-
     private sealed partial class SceneViewChangeContext
     {
         public MainWindow Window;
