@@ -66,7 +66,7 @@ public sealed class EditingRulesTests : IDisposable
 
     [Theory]
     [MemberData(nameof(RefusedValues))]
-    public void ValidateRefusesBadValues(string name, Action validate) => Assert.Throws<ArgumentException>(validate);
+    public void ValidateRefusesBadValues(string _, Action validate) => Assert.Throws<ArgumentException>(validate);
 
     [Fact]
     public void ValidateAcceptsGoodValues()
