@@ -77,7 +77,7 @@ public partial class MainWindow : Window
         }
 
         var project = _project;
-        // Each scene's import sets the import flag itself; set here, it would make them all return at once.
+        // Each scene's import sets and clears the import flag itself.
         ImportStatusBar.Visibility = Visibility.Visible;
         try
         {

@@ -143,6 +143,7 @@ public partial class MainWindow : Window
                 // Throws if no element is selected, because the icon id is written without a null
                 // check.
                 _item!.MetadataIconId = Localization.UiStrings.db() + System.IO.Path.GetFileNameWithoutExtension(dialog.FileName);
+                _item.IconPath = System.IO.Path.GetFullPath(dialog.FileName);
                 RefreshAll();
                 DebouncePreview();
             }
@@ -155,7 +156,7 @@ public partial class MainWindow : Window
         if (UserIconList.SelectedItem is not IconChoice icon || _item is null) return;
         try
         {
-            await HotspotLibrary.ApplyIconAsync(_project, icon.Name);
+            _item.IconPath = await HotspotLibrary.ApplyIconAsync(_project, icon.Name);
             _item.MetadataIconId = icon.Name;
             RefreshAll();
             DebouncePreview();
@@ -165,11 +166,12 @@ public partial class MainWindow : Window
 
     private async void IconStyleList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (IconStyleList.SelectedItem is not HotspotIconStyle style || _item is null) return;
+        if (IconStyleList.SelectedItem is not IconChoice style || _item is null) return;
         try
         {
-            await HotspotLibrary.ApplyIconAsync(_project, style.Id);
-            _item.MetadataIconId = style.Id;
+            // The icon styles ship with the program, so only user icons are copied into the project.
+            _item.IconPath = style.RuntimePath;
+            _item.MetadataIconId = style.Name;
             RefreshAll();
             DebouncePreview();
         }
@@ -290,9 +292,10 @@ public partial class MainWindow : Window
         var maximum = _scene.InitialView.FovMax;
         // Rounded to two decimals, then wrapped into -180..180: yaw 190.456 becomes 190.46, then
         // -169.54. With C# remainder a yaw below -180 stays below -180.
-        _scene.InitialView.HlookAt = (Math.Round(orientation.Yaw.Value * 100) / 100 + 180) % 360 - 180;
+        // The preview reports its view relative to the initial view, as MoveSelectedToCurrentView_Click reads it.
+        _scene.InitialView.HlookAt = (Math.Round((_scene.InitialView.HlookAt + orientation.Yaw.Value) * 100) / 100 + 180) % 360 - 180;
         // Pitch is rounded the same way and clamped to -90..90.
-        _scene.InitialView.VlookAt = Math.Clamp(Math.Round(orientation.Pitch.Value * 100) / 100, -90, 90);
+        _scene.InitialView.VlookAt = Math.Clamp(Math.Round((_scene.InitialView.VlookAt + orientation.Pitch.Value) * 100) / 100, -90, 90);
         // Fov is not clamped to the restored limits here.
         _scene.InitialView.Fov = Math.Round(orientation.Fov.Value * 100) / 100;
         _scene.InitialView.FovMin = minimum;

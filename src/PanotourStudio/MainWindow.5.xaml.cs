@@ -294,7 +294,7 @@ public partial class MainWindow
         HotspotRichButton.Click += EditRichText_Click;
         HotspotLanguagesButton.Click += EditLanguages_Click;
         FinishHotspotButton.Click += FinishHotspot_Click;
-        DeleteHotspotButton.Click += DeleteElement_Click;
+        DeleteHotspotButton.Click += DeleteElement_OnClick;
 
         ProjectPresentationButton.Click += EditProjectPresentation_Click;
         ProjectNameBox.TextChanged += ProjectProperty_Changed;
@@ -367,7 +367,7 @@ public partial class MainWindow
         HotspotTypeFilter.SelectionChanged += HotspotFilter_Changed;
         HotspotGroupFilter.SelectionChanged += HotspotFilter_Changed;
         foreach (var groupButton in HotspotGroupButtons) groupButton.Click += HotspotGroup_Click;
-        ElementList.SelectionChanged += ElementList_SelectionChanged;
+        ElementList.SelectionChanged += ElementListSelectionChanged;
         foreach (var orderButton in HotspotOrderButtons) orderButton.Click += HotspotOrder_Click;
         HotspotGroupAssignment.SelectionChanged += HotspotGroupAssignment_Changed;
 
@@ -382,7 +382,7 @@ public partial class MainWindow
         PageLockAspectBox.Click += PageProperty_Changed;
         PageContentBox.TextChanged += PageProperty_Changed;
         PageSourceButton.Click += PageSource_Click;
-        PageInteractionBox.Click += PageInteraction_Click;
+        PageInteractionBox.Click += PageInteractionChanged;
         // An editable font box needs both events. SelectionChanged covers picking from the list,
         // and LostFocus covers a typed name that matches no item.
         PageFontBox.LostFocus += PageProperty_Changed;
@@ -506,7 +506,7 @@ public partial class MainWindow
 
         AddSceneButton.Click += AddScene_Click;
         DeleteSceneButton.Click += DeleteScene_OnClick;
-        SceneList.SelectionChanged += SceneList_SelectionChanged;
+        SceneList.SelectionChanged += SceneListSelectionChanged;
         // The preview events tunnel before the ListBox handles the press, so a drag can start
         // without first being swallowed by selection. DragOver and Drop are raised only when the
         // list's AllowDrop is true.

@@ -61,8 +61,9 @@ public partial class MainWindow
         RefreshPreview();
     }
 
-    // Page edits are written as they are made, like the other edits, to a project that has a file.
-    private Task StorePage() => SavePresentation();
+    // Page edits are written into the scene as they are made, like the other scene edits, to a project that
+    // has a file; a full save would take the keyboard focus from the box being typed in.
+    private Task StorePage() => TourProjectFile.UpdateSceneSettingsAsync(_project.FilePath, _scene!);
 
     /// <summary>Reads the font boxes into the page without storing it, so the preview follows the typing.</summary>
     private void ApplyStyle(PageElement page)

@@ -47,7 +47,7 @@ public partial class MainWindow
         await TryAsync(async () =>
         {
             var project = ProjectStore.Restore(ProjectStore.Snapshot(_project));
-            var folder = Path.Combine(Path.GetTempPath(), "PanotourStudio-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), "PanotourStudio-", Guid.NewGuid().ToString("N"));
             var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, false, 0);
             await Task.Run(() => KrpanoExporter.Export(project, folder, ExportTemplateRoot, options));
             new PlaybackWindow(folder) { Owner = this }.Show();

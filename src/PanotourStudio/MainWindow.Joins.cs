@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,8 +12,6 @@ namespace PanotourStudio;
 
 public partial class MainWindow
 {
-    private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-
     /// <summary>Raised when a page element is shown in the panel, so the preview selects it too.</summary>
     private event Action<PageElement> PageRendered;
 
@@ -49,8 +46,6 @@ public partial class MainWindow
     private void RefreshPropertyDescriptions() => SceneElementSummary.Text = _item is null ? "" : $"{_item.Name} · {_item.Type} · {Format(_item.Ath)}, {Format(_item.Atv)}";
 
     private void ShowPreviewMessage(string message) => PreviewStatusText.Text = message;
-
-    private static string PublishErrorMessage(Exception exception) => exception.InnerException is null ? exception.Message : exception.Message + Environment.NewLine + exception.InnerException.Message;
 
     private Task LoadScene(TourScene scene, bool refreshSceneList)
     {

@@ -42,6 +42,8 @@ public partial class MainWindow
         Content = BuildLayout();
         ConnectLayoutEvents();
         ConnectWebPageEvents();
+        // The page element the editor shows is the one the preview marks as selected.
+        PageRendered += page => { if (_previewReady) _ = PanoWebView.ExecuteScriptAsync(Runtime.PreviewUiScript.SelectPageScript(System.Text.Json.JsonSerializer.Serialize(page?.Id ?? string.Empty))); };
         // ApplyAppearance swaps these for their light twins by name, and the layout reads their
         // brushes as dynamic resources, so a swap recolours it.
         foreach (var theme in new[] { "Dark", "ControlDark", "InputDark", "BlueDark", "Text", "TitlebarDark", "ActionDark", "ToolbarDark", "StatusDark" })
@@ -254,6 +256,8 @@ public partial class MainWindow
     {
         var layoutButton = Captioned(new Button(), "调整布局");
         layoutButton.Click += UpdatePageTool;
+        // A window built in code has no name scope of its own, and FindName looks the button up there.
+        NameScope.SetNameScope(this, new NameScope());
         RegisterName(UiStrings.WebLayoutButtonName(), layoutButton);
         PageWebPanel.Children.Add(layoutButton);
         var browsePage = Captioned(new Button(), "选择网页文件");

@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         // A confirmation box is already open. Its message loop can deliver another Delete, which
         // must not open a second prompt.
         if (_deleteConfirmationOpen) return;
-        if (_activeModule == EditorModule.Hotspot) DeleteElement_Click(this, new RoutedEventArgs());
+        if (_activeModule == EditorModule.Hotspot) DeleteElement_OnClick(this, new RoutedEventArgs());
         else if (_activeModule == EditorModule.Page) PageDelete_Click(this, new RoutedEventArgs());
     }
 

@@ -3,7 +3,7 @@
  * The real viewer is not part of this repository; this plain script does what the studio's own
  * scripts need of it: it reads tour.xml, shows the current scene's equirectangular image as a
  * simple panning view on a 2D canvas, draws hotspots as markers (a switch hotspot loads its target
- * scene) and answers the calls described in the API notes (window.panoViewer).
+ * scene) and answers the calls the studio's own scripts make of it (window.panoViewer).
  */
 (function () {
     "use strict";
@@ -13,7 +13,6 @@
     var view = { ath: 0, atv: 0, fov: 90 };
     var image = null;
     var selectedId = null;
-    var editable = false;
     var container, canvas, layer, overlay;
 
     function num(value, fallback) {
@@ -173,7 +172,7 @@
                 label.style.opacity = spot.titleOpacity;
                 label.style.fontSize = spot.titleFontSize + "px";
             }
-            marker.addEventListener("pointerdown", function (e) { startHotspotDrag(e, spot); });
+            marker.addEventListener("pointerdown", function (e) { pressHotspot(e, spot); });
             layer.appendChild(marker);
         });
         placeHotspots();
@@ -191,23 +190,12 @@
         });
     }
 
-    function startHotspotDrag(e, spot) {
+    function pressHotspot(e, spot) {
         e.stopPropagation();
-        var moved = false, rect = container.getBoundingClientRect();
-        function move(ev) {
-            if (!editable) return;
-            moved = true;
-            var p = screenToSphere(ev.clientX - rect.left, ev.clientY - rect.top);
-            spot.ath = p.ath; spot.atv = p.atv;
-            placeHotspots();
-        }
         function up() {
-            window.removeEventListener("pointermove", move);
             window.removeEventListener("pointerup", up);
-            if (moved) { emit("hotspotmoved", spot); return; }
-            if (emit("hotspotclick", spot) && spot.target && !editable) viewer.loadScene(spot.target);
+            if (emit("hotspotclick", spot) && spot.target) viewer.loadScene(spot.target);
         }
-        window.addEventListener("pointermove", move);
         window.addEventListener("pointerup", up);
     }
 
@@ -282,7 +270,6 @@
                 if (first) viewer.loadScene(first.id);
             });
         },
-        getScenes: function () { return scenes; },
         getScene: function (id) { return findScene(id); },
         getSceneId: function () { return current ? current.id : null; },
         loadScene: function (id, sceneDef) {
@@ -314,8 +301,6 @@
             draw();
             emit("viewchange", viewer.getView());
         },
-        getHotspots: function () { return current ? current.hotspots : []; },
-        getHotspot: function (id) { return findHotspot(id); },
         setHotspot: function (h) {
             var scene = h.sceneId ? findScene(h.sceneId) : current;
             if (!scene) return false;
@@ -339,12 +324,9 @@
             renderHotspots();
             return true;
         },
-        getSelectedHotspotId: function () { return selectedId; },
-        setEditable: function (value) { editable = !!value; },
         sphereToScreen: function (ath, atv) { return sphereToScreen(ath, atv); },
         screenToSphere: function (x, y) { return screenToSphere(x, y); },
-        on: function (name, fn) { (listeners[name] = listeners[name] || []).push(fn); },
-        off: function (name, fn) { listeners[name] = (listeners[name] || []).filter(function (f) { return f !== fn; }); }
+        on: function (name, fn) { (listeners[name] = listeners[name] || []).push(fn); }
     };
 
     window.panoViewer = viewer;

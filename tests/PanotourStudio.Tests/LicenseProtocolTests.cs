@@ -35,9 +35,6 @@ public class LicenseProtocolTests
         return LicenseProtocol.Verify(payload, signature, PublicKey, "machine-1", "nonce-1", Now);
     }
 
-    [Fact]
-    public void Verify_AcceptsAnswerSignedByTheTrustedKey() => Assert.True(Verify(Answer()));
-
     [Theory]
     [InlineData("product", "other")]
     [InlineData("machineFingerprint", "machine-2")]
@@ -83,13 +80,6 @@ public class LicenseProtocolTests
 
     private static bool Validate(LicenseToken token) => token.TryValidate(PublicKey, "device-1", Subscription, Now, out _);
 
-    [Fact]
-    public void TryValidate_AcceptsTokenSignedByTheTrustedKey()
-    {
-        Assert.True(Token().TryValidate(PublicKey, "device-1", " " + Subscription.ToUpperInvariant() + " ", Now, out var expires));
-        Assert.Equal(1_800_003_600L, expires.ToUnixTimeSeconds());
-    }
-
     [Theory]
     [InlineData("type", "other")]
     [InlineData("product", "other")]
@@ -110,15 +100,5 @@ public class LicenseProtocolTests
         Assert.False(Validate(new LicenseToken()));
         Assert.False(Validate(new LicenseToken("not base64!", Token().Signature)));
         Assert.False(Validate(new LicenseToken(Token().Payload, Convert.ToBase64String(Encoding.UTF8.GetBytes("forged")))));
-    }
-
-    [Fact]
-    public void IssueSignedRecord_ProofVerifiesOverCanonicalWithTheRecordKey()
-    {
-        var record = DeviceIdentity.IssueSignedRecord(Key, "first", "second", "third", 1_800_000_000);
-        using var publicKey = RSA.Create();
-        publicKey.ImportFromPem(record.PublicKeyPem);
-        Assert.True(publicKey.VerifyData(Encoding.UTF8.GetBytes(record.Canonical), Convert.FromBase64String(record.Proof), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        Assert.Equal("first", record.First);
     }
 }

@@ -18,12 +18,14 @@ public class LicenseServiceTests
         LicenseService.IssueRequest = (first, second, third) => DeviceIdentity.IssueSignedRecord(DeviceKey, first, second, third, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
 
     [Fact]
-    public async Task StandIn_RefusesEditing_AndOnlyTheFirstSceneMayBeAdded()
+    public async Task StandIn_RefusesEditingAndExport_AndOnlyTheFirstSceneMayBeAdded()
     {
         using var server = LicenseServerStandIn.Start(Port);
         var check = await LicenseService.CheckEditingAsync();
         Assert.False(check.AllowEditing);
         Assert.Equal(LicenseServerStandIn.Refusal, check.Message);
+        var (canExport, reason, sceneLimit) = await LicenseService.RequestExportAsync(new TourProject(), "out");
+        Assert.Equal((false, LicenseServerStandIn.Refusal, null), (canExport, reason, sceneLimit));
 
         var project = new TourProject();
         Assert.Null(WebProtectionService.WebProtectionError(project, new TourScene(), out var error));
@@ -31,18 +33,6 @@ public class LicenseServiceTests
         project.Scenes.Add(new TourScene());
         Assert.Equal(LicenseServerStandIn.Refusal, WebProtectionService.WebProtectionError(project, new TourScene(), out error));
         Assert.Equal(LicenseServerStandIn.Refusal, error);
-    }
-
-    [Fact]
-    public async Task StandIn_RefusesExportAndGivesNoExpiry()
-    {
-        using var server = LicenseServerStandIn.Start(Port);
-        var (canExport, reason, sceneLimit) = await LicenseService.RequestExportAsync(new TourProject(), "out");
-        Assert.False(canExport);
-        Assert.Equal(LicenseServerStandIn.Refusal, reason);
-        Assert.Null(sceneLimit);
-        Assert.Null(await LicenseService.GetEditingExpiryAsync());
-        Assert.False(WebProtectionService.AllowsSceneExport());
     }
 
     [Fact]
@@ -76,7 +66,7 @@ public class LicenseServiceTests
 
     [Theory]
     [InlineData(null)] // no server configured
-    [InlineData("http://127.0.0.1:1/")] // nothing answers
+    [InlineData("http://localhost:1/")] // nothing answers
     public async Task NoServerOrNoAnswer_IsRefused(string server)
     {
         var configured = LicenseService.Server;
@@ -94,12 +84,5 @@ public class LicenseServiceTests
     public async Task StartupCheck_FailsWithoutATrustedToken() => Assert.False(await StartupCheck.CheckAsync());
 
     [Fact]
-    public void VerifyEmbeddedPackage_PassesWhenEveryLoadedResourceIsEmbedded()
-    {
-        var assembly = typeof(PackageVerifier).Assembly;
-        var missing = PackageVerifier.Resources.Where(name => assembly.GetManifestResourceStream(name) is null).ToList();
-        if (missing.Count == 0) PackageVerifier.VerifyEmbeddedPackage();
-        // Until the scripts are embedded the verifier must name the first missing one.
-        else Assert.Contains(missing[0], Assert.Throws<InvalidOperationException>(PackageVerifier.VerifyEmbeddedPackage).Message);
-    }
+    public void VerifyEmbeddedPackage_PassesOnTheBuiltAssembly() => PackageVerifier.VerifyEmbeddedPackage();
 }

@@ -49,12 +49,10 @@ public class PreviewTests
         Assert.Equal("1234", Regex.Match(url.Query, "t=([^&]*)$").Groups[1].Value);
     }
 
-    [Theory]
-    [InlineData("plain")]
-    [InlineData("a\"b');alert(1);//")]
-    [InlineData("</script>\n页面")]
-    public void PageScriptsCarryTheQuotedIdUnchanged(string id)
+    [Fact]
+    public void PageScriptsCarryTheQuotedIdUnchanged()
     {
+        const string id = "a\"b');alert(1);//</script>\n页面";
         var idJson = JsonSerializer.Serialize(id);
         foreach (var script in new[] { PreviewUiScript.SelectPageScript(idJson), PreviewUiScript.PlayPageScript(idJson) })
         {

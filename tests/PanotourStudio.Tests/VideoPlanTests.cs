@@ -51,7 +51,8 @@ public class VideoPlanTests
         var project = Project(scenes.Split(',', StringSplitOptions.RemoveEmptyEntries)
             .Select(entry => entry.Split('>')).Select(parts => Scene(parts[0], 1, 0, parts.ElementAtOrDefault(1) ?? "")).ToArray());
 
-        Assert.Equal(expected, string.Join(",", VideoFramePlan.SceneOrder(project).Select(scene => scene.Id)));
-        Assert.Equal(Math.Max(0, project.Scenes.Count * 2 - 1), VideoFramePlan.Create(project, "out.mp4").Segments.Count);
+        var segments = VideoFramePlan.Create(project, "out.mp4").Segments;
+        Assert.Equal(expected, string.Join(",", segments.Where(segment => segment.Kind == "scene").Select(segment => segment.SceneId)));
+        Assert.Equal(Math.Max(0, project.Scenes.Count * 2 - 1), segments.Count);
     }
 }

@@ -3,7 +3,7 @@ namespace App.Support;
 internal static class PackageVerifier
 {
     /// <summary>The resources the program loads by name: the preview's viewer script and its selection script.</summary>
-    internal static readonly string[] Resources = ["pano.js", "PanotourStudio.Resources.PreviewSelection.js"];
+    private static readonly string[] Resources = ["pano.js", "PanotourStudio.Resources.PreviewSelection.js"];
 
     /// <summary>Throws InvalidOperationException when a resource the program embeds is missing or damaged.</summary>
     public static void VerifyEmbeddedPackage()

@@ -14,18 +14,6 @@ public sealed record ViewInfo(double Ath, double Atv, double Fov)
 /// <summary>An icon offered in the icon lists: its name and the file the preview loads.</summary>
 public sealed record IconChoice(string Name, string RuntimePath);
 
-/// <summary>A user icon of the hotspot library.</summary>
-public sealed record HotspotIcon(string Id, string Name, string Path)
-{
-    public override string ToString() => Name;
-}
-
-/// <summary>An icon style of the hotspot library.</summary>
-public sealed record HotspotIconStyle(string Id, string Name, string PreviewPath)
-{
-    public override string ToString() => Name;
-}
-
 /// <summary>One entry of the recent-projects list; an empty path is the heading.</summary>
 public sealed record RecentProjectEntry(string Path, string Name)
 {

@@ -91,9 +91,6 @@
             post({ kind: "hotspotclick", sceneId: spot.sceneId, id: spot.id });
             return false;
         });
-        v.on("hotspotmoved", function (spot) {
-            post({ kind: "hotspotmoved", sceneId: spot.sceneId, id: spot.id, ath: spot.ath, atv: spot.atv });
-        });
     });
 
     window.queryView = function () {

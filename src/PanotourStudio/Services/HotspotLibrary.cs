@@ -189,13 +189,13 @@ public static class HotspotLibrary
         if (!project.UserHotspotIcons.Contains(full, StringComparer.OrdinalIgnoreCase)) project.UserHotspotIcons.Add(full);
     }
 
-    /// <summary>Copies the user icon of that id (its name) into the project's own files, so the tour carries it.</summary>
-    public static async Task ApplyIconAsync(TourProject project, string iconId)
+    /// <summary>Copies the user icon of that id (its name) into the project's own files, so the tour carries it, and returns the path stored.</summary>
+    public static async Task<string> ApplyIconAsync(TourProject project, string iconId)
     {
         var path = project.UserHotspotIcons.FirstOrDefault(icon => Path.GetFileNameWithoutExtension(icon) == iconId)
             ?? throw new ArgumentException("找不到图标：" + iconId, nameof(iconId));
         if (!File.Exists(path)) throw new FileNotFoundException("图标文件不存在：" + path, path);
-        await PackageFileAsync(project, path);
+        return await PackageFileAsync(project, path);
     }
 
     /// <summary>Gives every hotspot asset without an id a new one, so references to it stay stable.</summary>

@@ -158,7 +158,7 @@ public static class PreviewServer
           function draw() {
             var width = pano.clientWidth * 360 / view.fov, height = width / 2;
             pano.style.backgroundSize = width + 'px ' + height + 'px';
-            pano.style.backgroundPosition = (pano.clientWidth / 2 - (view.ath + 180) / 360 * width) + 'px ' + (pano.clientHeight / 2 - (90 - view.atv) / 180 * height) + 'px';
+            pano.style.backgroundPosition = (pano.clientWidth / 2 - (view.ath + 180) / 360 * width) + 'px ' + (pano.clientHeight / 2 - (view.atv + 90) / 180 * height) + 'px';
           }
           function report() {
             var yaw = ((view.ath - s.hlookat) % 360 + 540) % 360 - 180;
@@ -170,7 +170,7 @@ public static class PreviewServer
             if (!drag) return;
             var width = pano.clientWidth * 360 / view.fov;
             view.ath -= (e.clientX - drag.x) * 360 / width;
-            view.atv = Math.max(-90, Math.min(90, view.atv + (e.clientY - drag.y) * 360 / width));
+            view.atv = Math.max(-90, Math.min(90, view.atv - (e.clientY - drag.y) * 360 / width));
             drag = { x: e.clientX, y: e.clientY };
             draw();
           });

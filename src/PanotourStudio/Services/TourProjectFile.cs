@@ -100,7 +100,9 @@ public static class TourProjectFile
         var assets = Path.Combine(folder, TourProject.AssetsFolderName);
         string Relative(string file) => Path.GetRelativePath(folder, file).Replace('\\', '/');
         root.Remove("PackagedFiles");
-        Rewrite(root, text => HasLocalAsset(text) ? Relative(CopyIn(text, assets, packaged)) : text);
+        // A file gone from where it was picked is still found through the copy made of it.
+        Rewrite(root, text => HasLocalAsset(text) ? Relative(CopyIn(text, assets, packaged))
+            : packaged.TryGetValue(text, out var known) && IsUnder(assets, known) && File.Exists(known) ? Relative(known) : text);
         root["PackagedFiles"] = new JsonObject(packaged.Select(pair => KeyValuePair.Create(pair.Key, (JsonNode?)(IsUnder(assets, pair.Value) ? Relative(pair.Value) : pair.Value))));
         File.WriteAllText(path, root.ToJsonString(Indented));
     }

@@ -14,10 +14,9 @@ public sealed record VideoSegment(string Kind, string SceneId, string NextSceneI
 /// <summary>What the video renderer takes: the output file, the frame format and the segments in playing order.</summary>
 public sealed record VideoFramePlan(string OutputPath, int FrameRate, int Width, int Height, int FrameCount, IReadOnlyList<VideoSegment> Segments)
 {
-    public const int DefaultFrameRate = 30;
-
-    public static VideoFramePlan Create(TourProject project, string outputPath, int frameRate = DefaultFrameRate)
+    public static VideoFramePlan Create(TourProject project, string outputPath)
     {
+        const int frameRate = 30;
         var order = SceneOrder(project);
         var segments = new List<VideoSegment>();
         var time = 0.0;
@@ -45,7 +44,7 @@ public sealed record VideoFramePlan(string OutputPath, int FrameRate, int Width,
     /// The tour from the start scene (the first), each scene once: a scene's next scene is the one
     /// its NextSceneId names, or, when that names none left to show, the first scene not yet shown.
     /// </summary>
-    public static List<TourScene> SceneOrder(TourProject project)
+    private static List<TourScene> SceneOrder(TourProject project)
     {
         var order = new List<TourScene>();
         for (var scene = project.Scenes.FirstOrDefault(); scene != null;)
