@@ -140,10 +140,12 @@ public partial class MainWindow : Window
             try
             {
                 HotspotLibrary.SetUserIcon(_project, dialog.FileName);
-                // Throws if no element is selected, because the icon id is written without a null
-                // check.
-                _item!.MetadataIconId = Localization.UiStrings.db() + System.IO.Path.GetFileNameWithoutExtension(dialog.FileName);
-                _item.IconPath = System.IO.Path.GetFullPath(dialog.FileName);
+                // With no element selected the icon only joins the user icons.
+                if (_item is not null)
+                {
+                    _item.MetadataIconId = Localization.UiStrings.db() + System.IO.Path.GetFileNameWithoutExtension(dialog.FileName);
+                    _item.IconPath = System.IO.Path.GetFullPath(dialog.FileName);
+                }
                 RefreshAll();
                 DebouncePreview();
             }

@@ -430,7 +430,7 @@ public partial class MainWindow
         PageSoftnessSlider.ValueChanged += PageProperty_Changed;
         PageCenterButton.Click += PageCenter_Click;
         PageResetButton.Click += PageReset_Click;
-        PageDeleteButton.Click += PageDelete_Click;
+        PageDeleteButton.Click += DeletePage;
 
         BrowseMusicButton.Click += BrowseBackgroundMusic_Click;
         // Music and voice settings all feed AudioSettings_Changed. Volume sliders raise it

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Localization;
 using PanotourStudio.Models;
@@ -12,7 +13,8 @@ public partial class MainWindow
     // Controls the code reads that MainWindow.5 does not declare.
     internal Grid LayoutRoot = new();
     internal TextBlock PreviewStatusText = new();
-    internal CheckBox SandThumbnailInSceneBox = new() { Content = "在场景中显示缩略图" };
+    // The thumbnail mode box, under the name the sand handlers read it by.
+    internal CheckBox SandThumbnailInSceneBox => SandThumbnailBox;
     internal TextBox PageXBox = new() { Text = "0" };
     internal TextBox PageYBox = new() { Text = "20" };
     internal TextBox PageWidthBox = new() { Text = "90" };
@@ -40,8 +42,30 @@ public partial class MainWindow
         _webRoot = new TextBlock { TextWrapping = TextWrapping.Wrap };
         _project = new TourProject();
         Content = BuildLayout();
+        TemplateStatusText.Text = BuildTemplateStatus();
+        // A layout built in code has no bindings, so PageEditor_Changed copies the page panel into the page.
+        // Added before ConnectLayoutEvents, it runs before PageProperty_Changed stores the page.
+        foreach (var box in new[] { PageNameBox, PageContentBox, PageFontSizeBox, PageCaptionWidthBox, PageCaptionHeightBox, PageLetterSpacingBox, PageLineHeightBox, PageKeyColorBox })
+            box.TextChanged += PageEditor_Changed;
+        foreach (var box in new ToggleButton[] { PageExpandBox, PageLockAspectBox, PageBoldBox, PageItalicBox, PageUnderlineBox, PageAutoPlayBox, PageLoopBox, PagePlaySoundBox, PageChromaBox })
+            box.Click += PageEditor_Changed;
+        foreach (var box in new[] { PageFontBox, PageCaptionPositionBox, PageCaptionWritingBox, PageTextAlignBox, PageColorBox })
+            box.SelectionChanged += PageEditor_Changed;
+        foreach (var slider in new[] { PageBackgroundTransparency, PageToleranceSlider, PageSoftnessSlider })
+            slider.ValueChanged += PageEditor_Changed;
+        PageFontBox.LostFocus += PageEditor_Changed;
         ConnectLayoutEvents();
         ConnectWebPageEvents();
+        // The remove buttons tell Upload_Click by their tag which of the scene's files to drop.
+        foreach (var (button, kind) in new[] { (RemoveMusicButton, UiStrings.mV()), (RemoveVoiceOverButton, UiStrings.mv()), (RemoveSkyMaskButton, UiStrings.mW()),
+            (RemoveGroundMaskButton, UiStrings.mw()), (RemoveParticleButton, UiStrings.mX()), (RemoveSandTableButton, UiStrings.mx()) })
+        {
+            button.Tag = kind;
+            button.Click += Upload_Click;
+        }
+        BrowseSandTableButton.Click += PickSandImage_OnClick;
+        SandThumbnailBox.Checked += SandThumbnailBox_Changed;
+        SandThumbnailBox.Unchecked += SandThumbnailBox_Changed;
         // The page element the editor shows is the one the preview marks as selected.
         PageRendered += page => { if (_previewReady) _ = PanoWebView.ExecuteScriptAsync(Runtime.PreviewUiScript.SelectPageScript(System.Text.Json.JsonSerializer.Serialize(page?.Id ?? string.Empty))); };
         // ApplyAppearance swaps these for their light twins by name, and the layout reads their
@@ -96,9 +120,11 @@ public partial class MainWindow
         LayoutRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         RecentProjectsBox.MinWidth = 160;
+        var importPackage = Captioned(new Button(), "导入项目包");
+        importPackage.Click += Import;
         var topBar = With(new WrapPanel { Margin = new Thickness(6) },
             Captioned(NewProjectButton, "新建"), Captioned(OpenButton, "打开"), RecentProjectsBox, Captioned(SaveButton, "保存"),
-            Captioned(RedoButton, "重做"), Captioned(PackageProjectButton, "打包项目"), Captioned(ExportButton, "导出"),
+            Captioned(RedoButton, "重做"), Captioned(PackageProjectButton, "打包项目"), importPackage, Captioned(ExportButton, "导出"),
             Captioned(ExportVideoButton, "导出视频"), Captioned(PlaybackPreviewButton, "播放预览"), Captioned(LicenseButton, "授权"),
             Captioned(AppearanceButton, "外观"), Captioned(HelpButton, "帮助"), ProjectTitleText);
         ProjectTitleText.Margin = new Thickness(12, 6, 0, 0);
@@ -229,7 +255,9 @@ public partial class MainWindow
             Caption("桌面宽 / 高"), _webDesktopWidth, _webDesktopHeight, _webDesktopUnit, Caption("手机宽 / 高"), _webMobileWidth, _webMobileHeight, _webMobileUnit);
         With(PageTextStylePanel, Caption("字体"), PageFontBox, Caption("字号"), PageFontSizeBox, PageTextSwatches, Captioned(PageTextColorButton, "文字颜色"),
             PageBackgroundSwatches, Captioned(PageBackgroundColorButton, "背景颜色"), Caption("背景透明度"), Range(PageBackgroundTransparency, 0, 100));
-        With(PageImageTypographyPanel, Caption("标题位置"), PageCaptionPositionBox, PageCaptionWritingBox, Caption("标题宽 / 高"), PageCaptionWidthBox, PageCaptionHeightBox,
+        var editPicture = Captioned(new Button(), "编辑图片");
+        editPicture.Click += EditPicture_Click;
+        With(PageImageTypographyPanel, editPicture, Caption("标题位置"), PageCaptionPositionBox, PageCaptionWritingBox, Caption("标题宽 / 高"), PageCaptionWidthBox, PageCaptionHeightBox,
             PageTextAlignBox, Check(PageBoldBox, "粗体"), Check(PageItalicBox, "斜体"), Check(PageUnderlineBox, "下划线"),
             Caption("字间距"), PageLetterSpacingBox, Caption("行高"), PageLineHeightBox);
         With(PagePlaybackPanel, Captioned(PageSubtitlesButton, "字幕"), PageAutoPlayBox, PageStartPausedBox);
@@ -298,7 +326,7 @@ public partial class MainWindow
         SandEditor.Background = System.Windows.Media.Brushes.LightGray;
         SandSpotsList.Height = 100;
         SandEditor.SizeChanged += (_, _) => DrawSandEditor();
-        return With(SandTablePanel, Check(SandThumbnailBox, "缩略图模式"), SandThumbnailInSceneBox, Captioned(BrowseSandTableButton, "选择沙盘图片"), SandTablePathText,
+        return With(SandTablePanel, Check(SandThumbnailBox, "缩略图模式"), Captioned(BrowseSandTableButton, "选择沙盘图片"), SandTablePathText,
             Captioned(RemoveSandTableButton, "移除沙盘"), Caption("目标场景"), SandTargetBox, SandEditor, SandSpotsList, Captioned(DeleteSandSpotButton, "删除点位"),
             Check(SandTableAutoOpenBox, "自动打开"), Caption("缩放"), Range(SandScaleSlider, 0.05, 2), Check(SandRadarBox, "雷达"), Caption("朝向"), Range(SandHeadingSlider, -180, 180),
             Caption("左 / 上"), SandLeftBox, SandTopBox, Captioned(ResetSandTableButton, "重置沙盘"));

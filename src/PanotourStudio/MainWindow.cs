@@ -186,7 +186,7 @@ public partial class MainWindow
                 Button clearPoster = new Button { Content = UiStrings.Bl() };
                 // Clearing updates both the model and the label directly because the panel is not
                 // rebuilt after this click.
-                clearPoster.Click += (_, _) => { element.VideoPoster = ""; posterText.Text = ""; };
+                clearPoster.Click += new VideoOptionsContext { FileNameLabel = posterText, Owner = details }.OnClearPosterClick;
                 playback.Children.Add(choosePoster);
                 playback.Children.Add(posterText);
                 playback.Children.Add(clearPoster);

@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         // must not open a second prompt.
         if (_deleteConfirmationOpen) return;
         if (_activeModule == EditorModule.Hotspot) DeleteElement_OnClick(this, new RoutedEventArgs());
-        else if (_activeModule == EditorModule.Page) PageDelete_Click(this, new RoutedEventArgs());
+        else if (_activeModule == EditorModule.Page) DeletePage(this, new RoutedEventArgs());
     }
 
     private bool ConfirmElementDeletion(string name)
