@@ -172,7 +172,6 @@ internal static class UiStrings
     public static string aX() => Hidden();
     public static string aY() => Hidden();
     public static string aZ() => Hidden();
-    public static string ad() => Hidden();
     public static string ah() => Hidden();
     public static string ak() => Hidden();
     public static string al() => Hidden();
@@ -257,7 +256,6 @@ internal static class UiStrings
     public static string cU() => Hidden();
     public static string cV() => Hidden();
     public static string cW() => Hidden();
-    public static string cY() => Hidden();
     public static string cZ() => Hidden();
     public static string ca() => Hidden();
     public static string cb() => Hidden();
@@ -288,9 +286,6 @@ internal static class UiStrings
     public static string dD() => Hidden();
     public static string dE() => Hidden();
     public static string dF() => Hidden();
-    public static string dG() => Hidden();
-    public static string dH() => Hidden();
-    public static string dI() => Hidden();
     public static string dJ() => Hidden();
     public static string dK() => Hidden();
     public static string dL() => Hidden();
@@ -303,7 +298,6 @@ internal static class UiStrings
     public static string dc() => Hidden();
     public static string dd() => Hidden();
     public static string de() => Hidden();
-    public static string df() => Hidden();
     public static string dp() => Hidden();
     public static string du() => Hidden();
     public static string dv() => Hidden();
