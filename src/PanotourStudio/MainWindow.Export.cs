@@ -8,11 +8,13 @@ namespace PanotourStudio;
 
 public partial class MainWindow
 {
-    private static string ExportTemplateRoot => Path.Combine(AppPaths.Directory, "Templates");
+    /// <summary>A published tour, the exported one and the one played back alike, is watermarked without a licence.</summary>
+    private static async Task<KrpanoExportOptions> PublishOptionsAsync(TourProject project) =>
+        new(false, project.StartSceneId, project.Name, !(await LicenseService.CheckEditingAsync()).Allowed, 0);
 
     /// <summary>
     /// Exports the detached project into the folder; with overwrite the folder is emptied first, as the
-    /// confirmation told the user. A tour exported without a licence has its panoramas watermarked.
+    /// confirmation told the user.
     /// </summary>
     private async Task ExportAsync(TourProject project, string folder, string busyText, string doneText, bool openFolder, bool overwrite)
     {
@@ -20,8 +22,7 @@ public partial class MainWindow
         progress.Show();
         try
         {
-            var licence = await LicenseService.CheckEditingAsync();
-            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, !licence.Allowed, 0);
+            var options = await PublishOptionsAsync(project);
             await Task.Run(() =>
             {
                 if (overwrite)
@@ -29,7 +30,7 @@ public partial class MainWindow
                     foreach (var directory in Directory.EnumerateDirectories(folder)) Directory.Delete(directory, true);
                     foreach (var file in Directory.EnumerateFiles(folder)) File.Delete(file);
                 }
-                KrpanoExporter.Export(project, folder, ExportTemplateRoot, options);
+                KrpanoExporter.Export(project, folder, KrpanoPreviewService.FindTemplateRoot(), options);
             });
         }
         finally
@@ -48,19 +49,9 @@ public partial class MainWindow
         {
             var project = ProjectStore.Restore(ProjectStore.Snapshot(_project));
             var folder = Path.Combine(Path.GetTempPath(), "PanotourStudio-", Guid.NewGuid().ToString("N"));
-            var options = new KrpanoExportOptions(false, project.StartSceneId, project.Name, false, 0);
-            await Task.Run(() => KrpanoExporter.Export(project, folder, ExportTemplateRoot, options));
+            var options = await PublishOptionsAsync(project);
+            await Task.Run(() => KrpanoExporter.Export(project, folder, KrpanoPreviewService.FindTemplateRoot(), options));
             new PlaybackWindow(folder) { Owner = this }.Show();
         });
-    }
-
-    private sealed partial class ImportContext
-    {
-        internal void A(PanoProgress progress)
-        {
-            akr.ImportProgress.IsIndeterminate = false;
-            akr.ImportProgress.Value = progress.Percent;
-            akr.ImportStatusText.Text = $"{progress.Message}（{akt.Elapsed.TotalSeconds:0} 秒）";
-        }
     }
 }

@@ -98,7 +98,6 @@ public partial class MainWindow
     /// </summary>
     private void RefreshHotspotLibrary()
     {
-        _hotspotLibraryScene = _scene?.Id;
         var groupFilter = HotspotGroupFilter.SelectedIndex > 0 ? HotspotGroupFilter.SelectedItem as string : null;
         var typeFilter = HotspotTypeFilter.SelectedItem as SceneElementType?;
         var search = HotspotSearchBox.Text.Trim();
@@ -108,6 +107,9 @@ public partial class MainWindow
         ElementList.ItemsSource = _scene?.Elements.Where(element => (search.Length == 0 || element.Name.Contains(search, StringComparison.OrdinalIgnoreCase))
             && (typeFilter is null || element.Type == typeFilter) && (groupFilter is null || element.Group == groupFilter)).ToList();
         UserIconList.ItemsSource = _project.UserHotspotIcons.Select(path => new IconChoice(Path.GetFileNameWithoutExtension(path), path)).ToList();
+        // New lists lose their selection; the callers' flags keep these assignments from being handled as choices.
+        ElementList.SelectedItem = _item;
+        HotspotGroupAssignment.SelectedItem = string.IsNullOrEmpty(_item?.Group) ? UiStrings.BU() : _item.Group;
     }
 
     private void RefreshWebPagePanel()
@@ -151,12 +153,19 @@ public partial class MainWindow
         public string ScriptArgument;
     }
 
-    private sealed partial class ImportContext
+    private sealed class ImportContext
     {
         public MainWindow akr;
         public TourScene aku;
         public TourProject aks;
         public Stopwatch akt;
+
+        internal void A(PanoProgress progress)
+        {
+            akr.ImportProgress.IsIndeterminate = false;
+            akr.ImportProgress.Value = progress.Percent;
+            akr.ImportStatusText.Text = $"{progress.Message}（{akt.Elapsed.TotalSeconds:0} 秒）";
+        }
 
         // While tiles are built the preview shows the imported panorama as it is.
         internal Task A() => akr.RefreshPreviewAsync(true);
@@ -293,12 +302,11 @@ public partial class MainWindow
                 SandHeadingSlider.Value = scene.SandTable.Heading;
                 SandLeftBox.Text = Format(scene.SandTable.Left);
                 SandTopBox.Text = Format(scene.SandTable.Top);
+                SandThumbnailBox.IsChecked = scene.SandTable.UseSceneThumbnail;
                 SandTargetBox.ItemsSource = _project.Scenes;
-                SandSpotsList.ItemsSource = null;
-                SandSpotsList.ItemsSource = scene.SandTable.Spots;
                 SwitchSceneList.ItemsSource = _project.Scenes.Where(other => other != scene).ToList();
             }
-            DrawSandEditor();
+            RefreshSandEditor();
             var item = _item;
             ElementTypeBox.SelectedItem = item?.Type;
             ItemNameBox.Text = item?.Name ?? "";
@@ -312,18 +320,16 @@ public partial class MainWindow
             LinkWindowHeightBox.Text = Format(item?.LinkWindowHeight);
             SwitchEffectBox.SelectedItem = item?.SwitchType;
             SourcePathText.Text = ShortPath(item?.IconPath);
-            HotspotSourceText.Text = ShortPath(item?.SourcePath);
             AthBox.Text = Format(item?.Ath);
             AtvBox.Text = Format(item?.Atv);
             HotspotFontBox.SelectedItem = item is null ? null : FontNames.Display(item.TitleFontFamily);
             HotspotFontSizeSlider.Value = item?.TitleFontSize ?? HotspotFontSizeSlider.Minimum;
             HotspotOpacitySlider.Value = item?.TitleOpacity ?? 1;
             HotspotDetailsPanel.IsEnabled = item != null;
-            AlbumAssetsList.ItemsSource = item?.Assets;
             RefreshPropertyDescriptions();
             ApplyModulePanel();
             ApplyHotspotTypePanel();
-            RefreshHotspotDetails();
+            RefreshHotspotMediaPanel();
             RefreshPagePanel();
         }
         finally { _updating = wasUpdating; }

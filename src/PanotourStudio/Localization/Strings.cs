@@ -36,7 +36,6 @@ internal static class Strings
         ["Error"] = "错误",
         ["Missing"] = "缺失",
         ["Ready"] = "就绪",
-        ["SandTableLoading"] = "正在加载沙盘…",
         ["SelectFile"] = "选择文件",
         ["TemplatePano"] = "全景模板",
         ["TemplateRuntime"] = "运行时",

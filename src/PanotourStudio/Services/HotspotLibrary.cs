@@ -121,15 +121,15 @@ public static class HotspotLibrary
     }
 
     /// <summary>The open-file filter for the source of an element of the given type.</summary>
-    public static string AssetFilter(SceneElementType type) => type switch
+    public static string AssetFilter(SceneElementType type) => (type switch
     {
-        SceneElementType.Video => "视频文件|*.mp4;*.webm;*.mov;*.m4v|全部文件|*.*",
-        SceneElementType.Audio => "音频文件|*.mp3;*.wav;*.ogg;*.m4a;*.aac;*.flac|全部文件|*.*",
-        SceneElementType.Model3D => "GLB 模型|*.glb|全部文件|*.*",
-        SceneElementType.Link => "网页文件|*.html;*.htm|全部文件|*.*",
-        SceneElementType.Mix => "图片或视频|*.jpg;*.jpeg;*.png;*.webp;*.bmp;*.gif;*.mp4;*.webm;*.mov;*.m4v|全部文件|*.*",
-        _ => "图片文件|*.jpg;*.jpeg;*.png;*.webp;*.bmp;*.gif|全部文件|*.*"
-    };
+        SceneElementType.Video => Strings.Get("VideoFiles"),
+        SceneElementType.Audio => Strings.Get("AudioFiles"),
+        SceneElementType.Model3D => Strings.Get("ModelFiles"),
+        SceneElementType.Link => Localization.UiStrings.WebPageFileFilter(),
+        SceneElementType.Mix => Strings.Get("ImageFiles") + "|" + Strings.Get("VideoFiles"),
+        _ => Strings.Get("ImageFiles")
+    }) + "|" + Strings.Get("AllFiles");
 
     public static bool IsImage(string path) => !string.IsNullOrWhiteSpace(path) && ImageExtensions.Contains(Path.GetExtension(path).ToLowerInvariant());
 

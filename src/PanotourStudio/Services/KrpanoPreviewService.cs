@@ -57,7 +57,7 @@ public sealed class KrpanoPreviewService
         };
     }
 
-    private static string? FindTemplateRoot()
+    internal static string? FindTemplateRoot()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {

@@ -26,8 +26,8 @@ public static class PresentationAssetPackageService
     {
         if (string.IsNullOrWhiteSpace(project.FilePath)) return false;
         var target = Target(project, path, name);
-        return File.Exists(target) && !string.Equals(Path.GetFullPath(path), target, StringComparison.OrdinalIgnoreCase)
-            && !File.ReadAllBytes(target).AsSpan().SequenceEqual(File.ReadAllBytes(path));
+        using var exporter = new TourExporter();
+        return File.Exists(target) && !exporter.SameFqCam(path, target);
     }
 
     /// <summary>

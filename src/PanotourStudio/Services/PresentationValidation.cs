@@ -111,9 +111,10 @@ public static class PresentationValidation
     public static double DisplayAspect(SceneElement element)
     {
         if (element.ContentWidth > 0 && element.ContentHeight > 0) return element.ContentWidth / element.ContentHeight;
-        var lines = element.RichText?.Paragraphs.Select(paragraph => paragraph.Text).ToList() ?? (element.Text ?? "").Split('\n').ToList();
+        // The text as ApplyText gives it: one paragraph per line.
+        var lines = element.RichText?.Paragraphs.Select(paragraph => paragraph.Text ?? "").ToList() ?? [];
         var size = element.TitleFontSize > 0 ? element.TitleFontSize : 16;
-        var width = Math.Max(1, lines.Select(line => line.TrimEnd('\r').Length).DefaultIfEmpty(0).Max()) * (size + Math.Max(0, element.LetterSpacing));
+        var width = Math.Max(1, lines.Select(line => line.Length).DefaultIfEmpty(0).Max()) * (size + Math.Max(0, element.LetterSpacing));
         var height = Math.Max(1, lines.Count) * (element.LineHeight > 0 ? element.LineHeight : size * 1.2);
         return width / height;
     }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using System.Windows.Media.Imaging;
 using PanotourStudio.Models;
 
 namespace PanotourStudio.Services;
@@ -50,9 +49,8 @@ public static class TourProjectFile
     public static Task UpdateVisualAssetDimensionsAsync(string projectFilePath, SceneMask mask) => Task.Run(() =>
     {
         if (!HasLocalAsset(mask.Source)) { mask.Width = mask.Height = 0; return; }
-        using var stream = File.OpenRead(mask.Source);
-        var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Frames[0];
-        (mask.Width, mask.Height) = (frame.PixelWidth, frame.PixelHeight);
+        using var exporter = new TourExporter();
+        (mask.Width, mask.Height) = exporter.SceneSize(mask.Source);
     });
 
     public static Task UpdateSandEditingAsync(string projectFilePath, TourScene scene) => WriteSceneAsync(projectFilePath, scene);
