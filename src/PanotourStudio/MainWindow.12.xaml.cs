@@ -25,7 +25,7 @@ public partial class MainWindow
 {
     /// <summary>
     /// Handles edits from every page-editor control and copies the whole panel into the selected
-    /// page, then refreshes the preview.
+    /// page; PageProperty_Changed, which follows it on each control, refreshes the preview.
     /// </summary>
     async void PageEditor_Changed(object sender, EventArgs e)
     {
@@ -109,7 +109,6 @@ public partial class MainWindow
         _pageItem.BackgroundOpacity = 1 - PageBackgroundTransparency.Value / 100;
         _pageItem.ChromaTolerance = PageToleranceSlider.Value;
         _pageItem.ChromaSoftness = PageSoftnessSlider.Value;
-        await UpdatePagePreviewAsync(true);
     }
     /// <summary>
     /// Frames pages append the picked frames, 3D pages replace their model, and the media kinds

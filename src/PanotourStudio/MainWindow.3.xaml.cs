@@ -293,9 +293,9 @@ public partial class MainWindow : Window
         var minimum = _scene.InitialView.FovMin;
         var maximum = _scene.InitialView.FovMax;
         // Rounded to two decimals, then wrapped into -180..180: yaw 190.456 becomes 190.46, then
-        // -169.54. With C# remainder a yaw below -180 stays below -180.
-        // The preview reports its view relative to the initial view, as MoveSelectedToCurrentView_Click reads it.
-        _scene.InitialView.HlookAt = (Math.Round((_scene.InitialView.HlookAt + orientation.Yaw.Value) * 100) / 100 + 180) % 360 - 180;
+        // -169.54. The preview reports its view relative to the initial view, as
+        // MoveSelectedToCurrentView_Click reads it.
+        _scene.InitialView.HlookAt = NormalizeDegrees(Math.Round((_scene.InitialView.HlookAt + orientation.Yaw.Value) * 100) / 100);
         // Pitch is rounded the same way and clamped to -90..90.
         _scene.InitialView.VlookAt = Math.Clamp(Math.Round((_scene.InitialView.VlookAt + orientation.Pitch.Value) * 100) / 100, -90, 90);
         // Fov is not clamped to the restored limits here.

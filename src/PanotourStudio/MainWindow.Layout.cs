@@ -44,16 +44,21 @@ public partial class MainWindow
         Content = BuildLayout();
         TemplateStatusText.Text = BuildTemplateStatus();
         // A layout built in code has no bindings, so PageEditor_Changed copies the page panel into the page.
-        // Added before ConnectLayoutEvents, it runs before PageProperty_Changed stores the page.
+        // Added before ConnectLayoutEvents, it runs before PageProperty_Changed stores the page and refreshes the preview.
         foreach (var box in new[] { PageNameBox, PageContentBox, PageFontSizeBox, PageCaptionWidthBox, PageCaptionHeightBox, PageLetterSpacingBox, PageLineHeightBox, PageKeyColorBox })
             box.TextChanged += PageEditor_Changed;
-        foreach (var box in new ToggleButton[] { PageExpandBox, PageLockAspectBox, PageBoldBox, PageItalicBox, PageUnderlineBox, PageAutoPlayBox, PageLoopBox, PagePlaySoundBox, PageChromaBox })
+        foreach (var box in new ToggleButton[] { PageExpandBox, PageLockAspectBox, PageBoldBox, PageItalicBox, PageUnderlineBox, PageAutoPlayBox, PageStartPausedBox, PageLoopBox, PagePlayOnceBox, PagePlaySoundBox })
             box.Click += PageEditor_Changed;
+        PageChromaBox.Checked += PageEditor_Changed;
+        PageChromaBox.Unchecked += PageEditor_Changed;
         foreach (var box in new[] { PageFontBox, PageCaptionPositionBox, PageCaptionWritingBox, PageTextAlignBox, PageColorBox })
             box.SelectionChanged += PageEditor_Changed;
         foreach (var slider in new[] { PageBackgroundTransparency, PageToleranceSlider, PageSoftnessSlider })
             slider.ValueChanged += PageEditor_Changed;
         PageFontBox.LostFocus += PageEditor_Changed;
+        // Likewise the thumbnail mode is stored before SandThumbnail_Changed writes the sand table.
+        SandThumbnailBox.Checked += SandThumbnailBox_Changed;
+        SandThumbnailBox.Unchecked += SandThumbnailBox_Changed;
         ConnectLayoutEvents();
         ConnectWebPageEvents();
         // The remove buttons tell Upload_Click by their tag which of the scene's files to drop.
@@ -63,9 +68,6 @@ public partial class MainWindow
             button.Tag = kind;
             button.Click += Upload_Click;
         }
-        BrowseSandTableButton.Click += PickSandImage_OnClick;
-        SandThumbnailBox.Checked += SandThumbnailBox_Changed;
-        SandThumbnailBox.Unchecked += SandThumbnailBox_Changed;
         // The page element the editor shows is the one the preview marks as selected.
         PageRendered += page => { if (_previewReady) _ = PanoWebView.ExecuteScriptAsync(Runtime.PreviewUiScript.SelectPageScript(System.Text.Json.JsonSerializer.Serialize(page?.Id ?? string.Empty))); };
         // ApplyAppearance swaps these for their light twins by name, and the layout reads their
@@ -326,7 +328,9 @@ public partial class MainWindow
         SandEditor.Background = System.Windows.Media.Brushes.LightGray;
         SandSpotsList.Height = 100;
         SandEditor.SizeChanged += (_, _) => DrawSandEditor();
-        return With(SandTablePanel, Check(SandThumbnailBox, "缩略图模式"), Captioned(BrowseSandTableButton, "选择沙盘图片"), SandTablePathText,
+        var sandImage = Captioned(new Button(), "选择沙盘图片");
+        sandImage.Click += PickSandImage_OnClick;
+        return With(SandTablePanel, Check(SandThumbnailBox, "缩略图模式"), Captioned(BrowseSandTableButton, "关联其他场景"), sandImage, SandTablePathText,
             Captioned(RemoveSandTableButton, "移除沙盘"), Caption("目标场景"), SandTargetBox, SandEditor, SandSpotsList, Captioned(DeleteSandSpotButton, "删除点位"),
             Check(SandTableAutoOpenBox, "自动打开"), Caption("缩放"), Range(SandScaleSlider, 0.05, 2), Check(SandRadarBox, "雷达"), Caption("朝向"), Range(SandHeadingSlider, -180, 180),
             Caption("左 / 上"), SandLeftBox, SandTopBox, Captioned(ResetSandTableButton, "重置沙盘"));
