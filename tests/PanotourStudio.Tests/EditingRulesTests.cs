@@ -6,9 +6,9 @@ namespace PanotourStudio.Tests;
 
 public sealed class EditingRulesTests : IDisposable
 {
-    private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pts-editing-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly TempFolder _temp = new();
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public void Dispose() => _temp.Dispose();
 
     [Fact]
     public void TypeResetGivesTheNewTypesDefaultsAndKeepsPosition()
@@ -110,12 +110,9 @@ public sealed class EditingRulesTests : IDisposable
     [Fact]
     public void WebPageOutsideItsRootIsRefused()
     {
-        var root = Directory.CreateDirectory(Path.Combine(_root, "site")).FullName;
-        var inside = Path.Combine(root, "index.html");
-        var outside = Path.Combine(_root, "site2", "index.html");
-        Directory.CreateDirectory(Path.GetDirectoryName(outside)!);
-        File.WriteAllText(inside, "<html></html>");
-        File.WriteAllText(outside, "<html></html>");
+        var inside = _temp.MakeFile("site/index.html", "<html></html>");
+        var outside = _temp.MakeFile("site2/index.html", "<html></html>");
+        var root = Path.GetDirectoryName(inside);
 
         WebPageAssets.Validate(new PageElement { Source = inside, WebRootPath = root });
         Assert.Throws<ArgumentException>(() => WebPageAssets.Validate(new PageElement { Source = outside, WebRootPath = root }));
@@ -128,7 +125,7 @@ public sealed class EditingRulesTests : IDisposable
     [InlineData(0x46546C67u, 4, false)]
     public void GlbHeaderIsChecked(uint magic, int extraBytes, bool valid)
     {
-        var path = Path.Combine(_root, "model.glb");
+        var path = Path.Combine(_temp.Root, "model.glb");
         var bytes = new byte[20 + extraBytes];
         BitConverter.GetBytes(magic).CopyTo(bytes, 0);
         BitConverter.GetBytes(2u).CopyTo(bytes, 4);
@@ -144,7 +141,7 @@ public sealed class EditingRulesTests : IDisposable
     [InlineData("photo.jpg.1290-48117.png", 1290, 48117, "photo.jpg.backup.png")]
     public void EditedPictureNamesCarryTheirRange(string name, int start, int end, string backup)
     {
-        var source = Path.Combine(_root, name);
-        Assert.Equal((start, end, Path.Combine(_root, backup)), (ImageEditing.SourceStart(source), ImageEditing.SourceEnd(source), ImageEditing.BackupPath(source)));
+        var source = Path.Combine(_temp.Root, name);
+        Assert.Equal((start, end, Path.Combine(_temp.Root, backup)), (ImageEditing.SourceStart(source), ImageEditing.SourceEnd(source), ImageEditing.BackupPath(source)));
     }
 }

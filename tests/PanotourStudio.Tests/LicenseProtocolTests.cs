@@ -12,13 +12,13 @@ public class LicenseProtocolTests
     private static readonly string PublicKey = Key.ExportSubjectPublicKeyInfoPem();
     private static readonly DateTimeOffset Now = DateTimeOffset.FromUnixTimeSeconds(1_800_000_000);
 
-    private static (string Payload, string Signature) Sign(object claims, RSA key = null)
+    internal static (string Payload, string Signature) Sign(object claims, RSA key = null)
     {
         var raw = JsonSerializer.SerializeToUtf8Bytes(claims);
         return (Convert.ToBase64String(raw), Convert.ToBase64String((key ?? Key).SignData(raw, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
     }
 
-    private static Dictionary<string, object> Answer(Action<Dictionary<string, object>> change = null)
+    internal static Dictionary<string, object> Answer(Action<Dictionary<string, object>> change = null)
     {
         var claims = new Dictionary<string, object>
         {

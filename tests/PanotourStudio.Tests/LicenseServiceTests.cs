@@ -48,13 +48,13 @@ public class LicenseServiceTests
             var context = await listener.GetContextAsync();
             using var request = await JsonDocument.ParseAsync(context.Request.InputStream);
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var raw = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
+            var (payload, signature) = LicenseProtocolTests.Sign(LicenseProtocolTests.Answer(c =>
             {
-                ["product"] = LicenseProtocol.Product, ["machineFingerprint"] = request.RootElement.GetProperty("fingerprint").GetString(),
-                ["challenge"] = request.RootElement.GetProperty("second").GetString(), ["valid"] = true, ["issuedAt"] = now, ["expiresAt"] = now + 120
-            });
-            var signature = serverKey.SignData(raw, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { payload = Convert.ToBase64String(raw), signature = Convert.ToBase64String(signature) });
+                c["machineFingerprint"] = request.RootElement.GetProperty("fingerprint").GetString();
+                c["challenge"] = request.RootElement.GetProperty("second").GetString();
+                (c["issuedAt"], c["expiresAt"]) = (now, now + 120);
+            }), serverKey);
+            await JsonSerializer.SerializeAsync(context.Response.OutputStream, new { payload, signature });
             context.Response.Close();
         });
 

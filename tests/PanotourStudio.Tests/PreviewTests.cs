@@ -8,17 +8,17 @@ using PanotourStudio.Services;
 
 namespace PanotourStudio.Tests;
 
-public class PreviewTests
+public sealed class PreviewTests : IDisposable
 {
-    private static TourProject Project(params string[] names)
+    private readonly TempFolder _temp = new();
+
+    public void Dispose() => _temp.Dispose();
+
+    private TourProject Project(params string[] names)
     {
         var project = new TourProject { Name = "预览" };
         foreach (var name in names)
-        {
-            var image = Path.Combine(Path.GetTempPath(), $"preview-{Guid.NewGuid():N}.jpg");
-            File.WriteAllBytes(image, [0xFF, 0xD8, 0xFF, 0xD9]);
-            project.Scenes.Add(new TourScene { Name = name, PanoramaPath = image });
-        }
+            project.Scenes.Add(new TourScene { Name = name, PanoramaPath = _temp.MakeFile(name + ".jpg") });
         return project;
     }
 

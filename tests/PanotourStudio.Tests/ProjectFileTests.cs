@@ -7,27 +7,19 @@ namespace PanotourStudio.Tests;
 
 public sealed class ProjectFileTests : IDisposable
 {
-    private readonly string _root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pts-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly TempFolder _temp = new();
 
-    public void Dispose() => Directory.Delete(_root, true);
-
-    private string MakeFile(string relative, string content = "data")
-    {
-        var path = Path.Combine(_root, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, content);
-        return path;
-    }
+    public void Dispose() => _temp.Dispose();
 
     // Every path points at a picked file outside the project's folder.
     private TourProject MakeProject()
     {
-        var scene = new TourScene { Name = "大堂", PanoramaPath = MakeFile("picked/lobby.jpg", "pano") };
+        var scene = new TourScene { Name = "大堂", PanoramaPath = _temp.MakeFile("picked/lobby.jpg", "pano") };
         scene.InitialView.HlookAt = 42;
-        scene.BackgroundMusic.SourcePath = MakeFile("picked/music.mp3", "music");
+        scene.BackgroundMusic.SourcePath = _temp.MakeFile("picked/music.mp3", "music");
         scene.BackgroundMusic.Volume = 0.4;
-        scene.Elements.Add(new SceneElement { Name = "门", IconPath = MakeFile("picked/icon.png", "icon"), Ath = 10 });
-        scene.PageElements.Add(new PageElement { Name = "标题", Source = MakeFile("other/icon.png", "another icon") });
+        scene.Elements.Add(new SceneElement { Name = "门", IconPath = _temp.MakeFile("picked/icon.png", "icon"), Ath = 10 });
+        scene.PageElements.Add(new PageElement { Name = "标题", Source = _temp.MakeFile("other/icon.png", "another icon") });
         return new TourProject { Name = "湖边", Scenes = [scene] };
     }
 
@@ -35,16 +27,16 @@ public sealed class ProjectFileTests : IDisposable
     public void SaveThenLoadKeepsTheProjectWithItsFilesBesideIt()
     {
         var project = MakeProject();
-        var file = Path.Combine(_root, "tour", "lake.pts");
+        var file = Path.Combine(_temp.Root, "tour", "lake.pts");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         ProjectStore.Save(project, file);
         Assert.Equal(file, project.FilePath);
         Assert.Contains("\"assets/lobby.jpg\"", File.ReadAllText(file));
 
         // The folder moves as one: paths follow it.
-        Directory.Move(Path.Combine(_root, "tour"), Path.Combine(_root, "moved"));
-        var loaded = ProjectStore.Load(Path.Combine(_root, "moved", "lake.pts"));
-        var assets = Path.Combine(_root, "moved", "assets");
+        Directory.Move(Path.Combine(_temp.Root, "tour"), Path.Combine(_temp.Root, "moved"));
+        var loaded = ProjectStore.Load(Path.Combine(_temp.Root, "moved", "lake.pts"));
+        var assets = Path.Combine(_temp.Root, "moved", "assets");
         var scene = Assert.Single(loaded.Scenes);
         Assert.Equal(("湖边", "大堂", 42d, 0.4), (loaded.Name, scene.Name, scene.InitialView.HlookAt, scene.BackgroundMusic.Volume));
         Assert.Equal(("门", 10d), (scene.Elements[0].Name, scene.Elements[0].Ath));
@@ -54,14 +46,14 @@ public sealed class ProjectFileTests : IDisposable
         Assert.Equal("another icon", File.ReadAllText(scene.PageElements[0].Source));
         Assert.Equal("pano", File.ReadAllText(scene.PanoramaPath));
         Assert.Equal(Path.Combine(assets, "music.mp3"), scene.BackgroundMusic.SourcePath);
-        Assert.Equal(Path.Combine(assets, "lobby.jpg"), loaded.PackageFilePath(Path.Combine(_root, "picked", "lobby.jpg")));
+        Assert.Equal(Path.Combine(assets, "lobby.jpg"), loaded.PackageFilePath(Path.Combine(_temp.Root, "picked", "lobby.jpg")));
     }
 
     [Fact]
     public void RestoredSnapshotIsAnEqualIndependentCopy()
     {
         var project = MakeProject();
-        project.FilePath = Path.Combine(_root, "lake.pts");
+        project.FilePath = Path.Combine(_temp.Root, "lake.pts");
         var copy = ProjectStore.Restore(ProjectStore.Snapshot(project));
         Assert.Equal(ProjectStore.Snapshot(project), ProjectStore.Snapshot(copy));
         Assert.Equal("", copy.FilePath);
@@ -78,13 +70,13 @@ public sealed class ProjectFileTests : IDisposable
     {
         var project = MakeProject();
         var reports = new List<string>();
-        Directory.CreateDirectory(Path.Combine(_root, "out"));
-        var package = ProjectPackage.Export(ProjectStore.Restore(ProjectStore.Snapshot(project)), Path.Combine(_root, "out", "湖边_1"), new SyncProgress(reports.Add));
-        Assert.Equal(Path.Combine(_root, "out", "湖边_1.ptspkg"), package);
+        Directory.CreateDirectory(Path.Combine(_temp.Root, "out"));
+        var package = ProjectPackage.Export(ProjectStore.Restore(ProjectStore.Snapshot(project)), Path.Combine(_temp.Root, "out", "湖边_1"), new SyncProgress(reports.Add));
+        Assert.Equal(Path.Combine(_temp.Root, "out", "湖边_1.ptspkg"), package);
         Assert.NotEmpty(reports);
 
         var imported = ProjectPackage.Import(package);
-        var folder = Path.Combine(_root, "out", "湖边_1");
+        var folder = Path.Combine(_temp.Root, "out", "湖边_1");
         Assert.Equal(Path.Combine(folder, PtsConstants.PackageProjectFile), imported.FilePath);
         var scene = imported.Scenes[0];
         Assert.Equal(("湖边", "大堂", "门", 42d), (imported.Name, scene.Name, scene.Elements[0].Name, scene.InitialView.HlookAt));
@@ -92,30 +84,30 @@ public sealed class ProjectFileTests : IDisposable
             Assert.True(File.Exists(path) && path.StartsWith(folder + Path.DirectorySeparatorChar), path);
 
         // A second import of the same package gets a folder of its own.
-        Assert.StartsWith(Path.Combine(_root, "out", "湖边_1 (2)"), ProjectPackage.Import(package).FilePath);
+        Assert.StartsWith(Path.Combine(_temp.Root, "out", "湖边_1 (2)"), ProjectPackage.Import(package).FilePath);
     }
 
     [Fact]
     public async Task SceneEditWritesOnlyThatSceneToTheFile()
     {
         var project = MakeProject();
-        var file = Path.Combine(_root, "lake.pts");
+        var file = Path.Combine(_temp.Root, "lake.pts");
         ProjectStore.Save(project, file);
         project.Name = "未保存的名字";
         var scene = project.Scenes[0];
-        await TourProjectFile.ReplacePanoramaAsync(file, scene, MakeFile("picked/garden.jpg", "garden"), true);
+        await TourProjectFile.ReplacePanoramaAsync(file, scene, _temp.MakeFile("picked/garden.jpg", "garden"), true);
 
         var loaded = ProjectStore.Load(file);
         Assert.Equal("湖边", loaded.Name);
         Assert.Empty(loaded.Scenes[0].Elements);
-        Assert.Equal(Path.Combine(_root, "assets", "garden.jpg"), loaded.Scenes[0].PanoramaPath);
+        Assert.Equal(Path.Combine(_temp.Root, "assets", "garden.jpg"), loaded.Scenes[0].PanoramaPath);
         Assert.Equal("garden", File.ReadAllText(loaded.Scenes[0].PanoramaPath));
     }
 
     [Fact]
     public void SceneImportCopiesThePanoramaUntilARejectionClearsIt()
     {
-        var picked = MakeFile("picked/lobby.jpg", "pano");
+        var picked = _temp.MakeFile("picked/lobby.jpg", "pano");
         var report = new PackageImportReport();
         var scene = ProjectStore.ImportScene(picked, 3, " ", report);
         Assert.Equal(("场景 3", "场景 3"), (scene.Name, report.ReplacedSceneName));
@@ -125,7 +117,7 @@ public sealed class ProjectFileTests : IDisposable
         ProjectStore.ClearSceneFiles(picked);
         Assert.False(File.Exists(scene.PanoramaPath));
         Assert.True(File.Exists(picked));
-        Assert.Null(ProjectStore.ImportScene(MakeFile("empty.jpg", ""), 1, "空", report));
+        Assert.Null(ProjectStore.ImportScene(_temp.MakeFile("empty.jpg", ""), 1, "空", report));
     }
 
     [Theory]
@@ -133,7 +125,7 @@ public sealed class ProjectFileTests : IDisposable
     [InlineData("damaged", typeof(InvalidDataException))]
     public void BrokenProjectFilesThrowWithAMessage(string kind, Type expected)
     {
-        var path = kind == "missing" ? Path.Combine(_root, "none.pts") : MakeFile("bad.pts", "{\"Name\": \"半");
+        var path = kind == "missing" ? Path.Combine(_temp.Root, "none.pts") : _temp.MakeFile("bad.pts", "{\"Name\": \"半");
         var error = Assert.Throws(expected, () => ProjectStore.Load(path));
         Assert.Contains(path, error.Message);
     }
@@ -144,7 +136,7 @@ public sealed class ProjectFileTests : IDisposable
     [InlineData("no project", typeof(InvalidDataException))]
     public void BrokenPackagesThrowAndLeaveNoFolder(string kind, Type expected)
     {
-        var package = Path.Combine(_root, "p.ptspkg");
+        var package = Path.Combine(_temp.Root, "p.ptspkg");
         if (kind == "damaged") File.WriteAllText(package, "not a zip");
         if (kind == "no project")
         {
@@ -152,7 +144,7 @@ public sealed class ProjectFileTests : IDisposable
             zip.CreateEntry("assets/lobby.jpg");
         }
         Assert.Contains(package, Assert.Throws(expected, () => ProjectPackage.Import(package)).Message);
-        Assert.False(Directory.Exists(Path.Combine(_root, "p")));
+        Assert.False(Directory.Exists(Path.Combine(_temp.Root, "p")));
     }
 
     // Progress<T> posts to a synchronization context; the test reads the reports right away.
