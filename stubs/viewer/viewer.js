@@ -29,7 +29,6 @@
         (listeners[name] || []).slice().forEach(function (fn) {
             if (fn(detail) === false) result = false;
         });
-        window.dispatchEvent(new CustomEvent("panoviewer:" + name, { detail: detail }));
         return result;
     }
 
@@ -38,29 +37,18 @@
             id: node.getAttribute("id") || "",
             sceneId: sceneId,
             name: node.getAttribute("name") || "",
-            type: node.getAttribute("type") || "",
             ath: num(node.getAttribute("ath"), 0),
             atv: num(node.getAttribute("atv"), 0),
             icon: node.getAttribute("icon") || "",
             width: num(node.getAttribute("width"), 0),
             height: num(node.getAttribute("height"), 0),
-            title: node.getAttribute("title") || "",
             showTitle: node.getAttribute("showtitle") === "true",
-            text: node.getAttribute("text") || "",
-            url: node.getAttribute("url") || "",
             target: node.getAttribute("target") || "",
             titleColor: node.getAttribute("titlecolor") || "",
             titleBackground: node.getAttribute("titlebackground") || "",
             titleOpacity: num(node.getAttribute("titleopacity"), 1),
             titleFontSize: num(node.getAttribute("titlefontsize"), 14)
         };
-    }
-
-    function readAttributes(node) {
-        var result = {};
-        if (!node) return null;
-        for (var i = 0; i < node.attributes.length; i++) result[node.attributes[i].name] = node.attributes[i].value;
-        return result;
     }
 
     function readScene(node) {
@@ -75,19 +63,17 @@
                 hlookat: get("hlookat", 0), vlookat: get("vlookat", 0), fov: get("fov", 90),
                 fovmin: get("fovmin", 1), fovmax: get("fovmax", 179), vlookatmin: get("vlookatmin", -90), vlookatmax: get("vlookatmax", 90)
             },
-            hotspots: Array.prototype.map.call(node.getElementsByTagName("hotspot"), function (h) { return readHotspot(h, id); }),
-            pages: Array.prototype.map.call(node.getElementsByTagName("page"), readAttributes),
-            music: readAttributes(node.getElementsByTagName("music")[0]),
-            voice: readAttributes(node.getElementsByTagName("voice")[0])
+            hotspots: Array.prototype.map.call(node.getElementsByTagName("hotspot"), function (h) { return readHotspot(h, id); })
         };
     }
 
+    // Reads the scenes and gives the start scene's id.
     function parseTour(text) {
         var doc = new DOMParser().parseFromString(text, "application/xml");
         var root = doc.documentElement;
         scenes = Array.prototype.map.call(root.getElementsByTagName("scene"), readScene);
-        viewer.tour = { title: root.getAttribute("title") || "", start: root.getAttribute("start") || "", scenes: scenes };
-        if (viewer.tour.title) document.title = viewer.tour.title;
+        if (root.getAttribute("title")) document.title = root.getAttribute("title");
+        return root.getAttribute("start") || "";
     }
 
     function findScene(id) {
@@ -163,10 +149,10 @@
             } else {
                 marker.appendChild(document.createElement("span")).className = "pv-dot";
             }
-            if (spot.showTitle && (spot.title || spot.name)) {
+            if (spot.showTitle && spot.name) {
                 var label = marker.appendChild(document.createElement("div"));
                 label.className = "pv-title";
-                label.textContent = spot.title || spot.name;
+                label.textContent = spot.name;
                 if (spot.titleColor) label.style.color = spot.titleColor;
                 if (spot.titleBackground) label.style.background = spot.titleBackground;
                 label.style.opacity = spot.titleOpacity;
@@ -178,15 +164,18 @@
         placeHotspots();
     }
 
+    function place(node, ath, atv) {
+        var p = sphereToScreen(ath, atv);
+        node.style.display = p.visible ? "" : "none";
+        node.style.left = p.x + "px";
+        node.style.top = p.y + "px";
+    }
+
     function placeHotspots() {
         if (!layer) return;
         Array.prototype.forEach.call(layer.children, function (marker) {
             var spot = findHotspot(marker.getAttribute("data-id"));
-            if (!spot) return;
-            var p = sphereToScreen(spot.ath, spot.atv);
-            marker.style.display = p.visible ? "" : "none";
-            marker.style.left = p.x + "px";
-            marker.style.top = p.y + "px";
+            if (spot) place(marker, spot.ath, spot.atv);
         });
     }
 
@@ -200,19 +189,14 @@
     }
 
     function startPan(e) {
-        var startX = e.clientX, startY = e.clientY, from = { ath: view.ath, atv: view.atv }, moved = false;
+        var startX = e.clientX, startY = e.clientY, from = { ath: view.ath, atv: view.atv };
         function move(ev) {
             var dx = ev.clientX - startX, dy = ev.clientY - startY;
-            if (Math.abs(dx) + Math.abs(dy) > 3) moved = true;
             viewer.setView({ ath: from.ath - dx / canvas.width * view.fov, atv: from.atv - dy / canvas.height * verticalFov() });
         }
-        function up(ev) {
+        function up() {
             window.removeEventListener("pointermove", move);
             window.removeEventListener("pointerup", up);
-            if (!moved) {
-                var rect = container.getBoundingClientRect(), x = ev.clientX - rect.left, y = ev.clientY - rect.top, p = screenToSphere(x, y);
-                emit("click", { x: x, y: y, ath: p.ath, atv: p.atv });
-            }
         }
         window.addEventListener("pointermove", move);
         window.addEventListener("pointerup", up);
@@ -236,8 +220,6 @@
         layer.style.cssText = "position:absolute;inset:0;pointer-events:none";
         overlay = container.appendChild(document.createElement("div"));
         overlay.className = "pv-overlay";
-        viewer.container = container;
-        viewer.canvas = canvas;
         viewer.overlay = overlay;
         canvas.addEventListener("pointerdown", startPan);
         canvas.addEventListener("wheel", function (e) { e.preventDefault(); viewer.setView({ fov: view.fov * (e.deltaY > 0 ? 1.1 : 0.9) }); }, { passive: false });
@@ -258,13 +240,10 @@
 
     var viewer = {
         ready: false,
-        tour: null,
         start: function (xmlUrl, containerId) {
             build(document.getElementById(containerId) || document.body);
             return loadText(xmlUrl).then(function (text) {
-                parseTour(text);
-                emit("ready", viewer);
-                var first = findScene(viewer.tour.start) || scenes[0];
+                var first = findScene(parseTour(text)) || scenes[0];
                 // Set first, so the first sceneloaded handlers already see a ready viewer.
                 viewer.ready = true;
                 if (first) viewer.loadScene(first.id);
@@ -275,7 +254,7 @@
         loadScene: function (id, sceneDef) {
             var scene = findScene(id);
             if (sceneDef) {
-                if (!scene) { scene = { id: id, name: "", image: "", view: {}, hotspots: [], pages: [], music: null, voice: null }; scenes.push(scene); }
+                if (!scene) { scene = { id: id, name: "", image: "", view: {}, hotspots: [] }; scenes.push(scene); }
                 for (var key in sceneDef) if (key === "view") Object.assign(scene.view, sceneDef.view); else scene[key] = sceneDef[key];
                 scene.hotspots.forEach(function (h) { h.sceneId = id; });
             }
@@ -326,6 +305,8 @@
         },
         sphereToScreen: function (ath, atv) { return sphereToScreen(ath, atv); },
         screenToSphere: function (x, y) { return screenToSphere(x, y); },
+        place: place,
+        wrap: wrap,
         on: function (name, fn) { (listeners[name] = listeners[name] || []).push(fn); }
     };
 

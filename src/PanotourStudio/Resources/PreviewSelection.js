@@ -20,10 +20,6 @@
         return v && v.ready ? v : null;
     }
 
-    function wrap(angle) {
-        return ((angle + 180) % 360 + 360) % 360 - 180;
-    }
-
     // Objects arrive as the window serialises them: PascalCase, or camelCase through the project options.
     function pick(source, name) {
         if (!source) return undefined;
@@ -47,7 +43,7 @@
             var v = viewer();
             if (!v) return;
             var view = v.getView(), scene = currentScene(v), initial = scene ? scene.view : { hlookat: 0, vlookat: 0 };
-            var body = JSON.stringify({ yaw: wrap(view.ath - initial.hlookat), pitch: view.atv - initial.vlookat, fov: view.fov });
+            var body = JSON.stringify({ yaw: v.wrap(view.ath - initial.hlookat), pitch: view.atv - initial.vlookat, fov: view.fov });
             fetch(reportAddress, { method: "POST", mode: "no-cors", body: body }).catch(function () { });
         }, 250);
     }
@@ -60,13 +56,6 @@
             node.style.cssText = "position:absolute;inset:0;pointer-events:none";
         }
         return node;
-    }
-
-    function place(node, ath, atv) {
-        var p = viewer().sphereToScreen(ath, atv);
-        node.style.display = p.visible ? "" : "none";
-        node.style.left = p.x + "px";
-        node.style.top = p.y + "px";
     }
 
     function redraw() {
@@ -112,7 +101,7 @@
         if (!scene) return false;
         Object.assign(scene.view, {
             hlookat: view.hLookAt, vlookat: view.vLookAt, fov: view.fov,
-            fovmin: view.fovMin, fovmax: Math.min(view.fovMax, window.__previewMaxFov || 179.9),
+            fovmin: view.fovMin, fovmax: Math.min(view.fovMax, window.__previewMaxFov),
             vlookatmin: view.vAovMin, vlookatmax: view.vAovMax
         });
         v.setView({ ath: view.hLookAt, atv: view.vLookAt, fov: view.fov });
@@ -172,7 +161,7 @@
         if (pick(effects, "SunEnabled")) {
             var sun = root.appendChild(document.createElement("div"));
             sun.style.cssText = "position:absolute;width:160px;height:160px;transform:translate(-50%,-50%);border-radius:50%;background:radial-gradient(circle,rgba(255,250,220,.95),rgba(255,220,120,.35) 35%,transparent 70%)";
-            place(sun, pick(effects, "SunAth"), pick(effects, "SunAtv"));
+            viewer().place(sun, pick(effects, "SunAth"), pick(effects, "SunAtv"));
         }
         // Rain and snow: a falling pattern whose density follows the strength (0 is off).
         [["Rain", "linear-gradient(transparent 80%,rgba(200,220,255,.6))", "2px 24px"], ["Snow", "radial-gradient(circle,#fff 1.5px,transparent 2px)", "28px 28px"]].forEach(function (kind) {
@@ -182,10 +171,10 @@
             fall.style.cssText = "position:absolute;inset:0;opacity:" + Math.min(1, .3 * strength) + ";background-image:" + kind[1] + ";background-size:" + kind[2];
             fall.animate([{ backgroundPosition: "0 0" }, { backgroundPosition: "0 240px" }], { duration: kind[0] === "Rain" ? 600 : 6000, iterations: Infinity });
         });
-        [settings.skyMask, settings.groundMask].forEach(function (mask) {
+        [settings.skyMask, settings.groundMask].forEach(function (mask, index) {
             var image = pick(mask, "ImagePath");
             if (!image) return;
-            var ground = pick(mask, "Kind") === 1 || pick(mask, "Kind") === "Ground";
+            var ground = index === 1;
             var node = root.appendChild(document.createElement("img"));
             node.src = image;
             node.style.cssText = "position:absolute;transform:translate(-50%," + (ground ? "-100%" : "0") + ");width:" + 40 * (pick(mask, "Scale") || 1) + "%";
@@ -193,7 +182,7 @@
                 node.style.left = "50%";
                 node.style.top = ground ? "100%" : "0";
             } else {
-                place(node, viewer().getView().ath, ground ? 90 : -90);
+                viewer().place(node, viewer().getView().ath, ground ? 90 : -90);
             }
         });
     }
@@ -203,9 +192,7 @@
         if (!v || v.getSceneId() !== sceneId) return false;
         settings = { sceneId: sceneId, effects: effects, skyMask: skyMask, groundMask: groundMask };
         drawSettings();
-        sand = { sceneId: sceneId, table: sandTable, editing: sand && sand.sceneId === sceneId && sand.editing, scenes: sand && sand.scenes };
-        drawSand();
-        return true;
+        return window.PANOTOUR_RESET_SAND(sandTable);
     };
 
     // The sand table: a map box at its fractions of the view, its spots, and the radar heading.
@@ -301,7 +288,7 @@
             entry.node.style.left = "50%";
             entry.node.style.top = "50%";
         } else {
-            place(entry.node, pick(entry.page, "Ath"), pick(entry.page, "Atv"));
+            viewer().place(entry.node, pick(entry.page, "Ath"), pick(entry.page, "Atv"));
         }
     }
 
@@ -324,7 +311,6 @@
         var v = viewer();
         if (!v || !page) return false;
         var id = pick(page, "Id");
-        if (pages[id]) pages[id].node.remove();
         pages[id] = { page: page, node: v.overlay.appendChild(pageNode(page)) };
         placePage(pages[id]);
         applyPageState();

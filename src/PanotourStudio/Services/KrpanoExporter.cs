@@ -21,11 +21,12 @@ public static class KrpanoExporter
         Directory.CreateDirectory(folder);
         var files = new FileMap(folder);
         var template = templateRoot is null ? null : Path.Combine(templateRoot, "krpano", "tour.template.xml");
-        var document = template is not null && File.Exists(template) ? XDocument.Load(template) : new XDocument(new XElement("tour"));
+        var document = File.Exists(template) ? XDocument.Load(template) : new XDocument(new XElement("tour"));
         var root = document.Root!;
         // The viewer loads the first scene, so the start scene goes first and the rest keep their order.
         var scenes = project.Scenes.OrderByDescending(scene => scene.Id == options.StartSceneId).ToList();
-        root.SetAttributeValue("title", options.Title ?? project.Name);
+        var title = options.Title ?? project.Name;
+        root.SetAttributeValue("title", title);
         root.SetAttributeValue("start", scenes.FirstOrDefault()?.Id ?? "");
         root.SetAttributeValue("preview", options.IsPreview ? "true" : null);
         root.SetAttributeValue("editingexpiry", options.EditingExpiry > 0 ? options.EditingExpiry : null);
@@ -33,13 +34,12 @@ public static class KrpanoExporter
         document.Save(Path.Combine(folder, "tour.xml"));
 
         var viewer = Path.Combine(AppPaths.Directory, "viewer");
-        foreach (var file in Directory.EnumerateFiles(viewer, "*", SearchOption.AllDirectories))
-            files.Copy(file, "viewer/" + Path.GetRelativePath(viewer, file).Replace('\\', '/'));
-        File.WriteAllText(Path.Combine(folder, "index.html"), IndexHtml(options.Title ?? project.Name, root.ToString()));
+        foreach (var (file, relative) in FilesUnder(viewer)) files.Copy(file, "viewer/" + relative);
+        File.WriteAllText(Path.Combine(folder, "index.html"), IndexHtml(title, root.ToString()));
 
-        foreach (var own in OwnFolders.Select(name => Path.Combine(folder, name)).Where(Directory.Exists))
-            foreach (var file in Directory.EnumerateFiles(own, "*", SearchOption.AllDirectories).ToList())
-                if (!files.Written.Contains(Path.GetRelativePath(folder, file).Replace('\\', '/'))) File.Delete(file);
+        foreach (var own in OwnFolders.Where(name => Directory.Exists(Path.Combine(folder, name))))
+            foreach (var (file, relative) in FilesUnder(Path.Combine(folder, own)))
+                if (!files.Written.Contains(own + "/" + relative)) File.Delete(file);
         if (options.Watermark) WatermarkPanoramas(folder);
     }
 
@@ -55,7 +55,7 @@ public static class KrpanoExporter
             ["name"] = scene.Name,
             ["image"] = image,
             ["view"] = ViewData(scene),
-            ["hotspots"] = scene.Elements.Select(element => HotspotData(element, scene.Id, files)).ToList()
+            ["hotspots"] = scene.Elements.Select(element => HotspotData(element, files)).ToList()
         };
         return "(function(){var v=window.panoViewer;return !!(v&&v.ready&&v.loadScene(" + JsonSerializer.Serialize(scene.Id) + "," + JsonSerializer.Serialize(definition) + "));})()";
     }
@@ -63,7 +63,7 @@ public static class KrpanoExporter
     /// <summary>Page script that redraws one hotspot in a loaded tour.</summary>
     public static string BuildHotspotUpdateScript(TourProject project, TourScene scene, SceneElement element, string previewFolder) =>
         "(function(){var v=window.panoViewer;return !!(v&&v.ready&&v.getSceneId()===" + JsonSerializer.Serialize(scene.Id) +
-        "&&v.setHotspot(" + JsonSerializer.Serialize(HotspotData(element, scene.Id, new FileMap(previewFolder))) + "));})()";
+        "&&v.setHotspot(" + JsonSerializer.Serialize(HotspotData(element, new FileMap(previewFolder))) + "));})()";
 
     private static XElement SceneXml(TourScene scene, FileMap files)
     {
@@ -73,8 +73,7 @@ public static class KrpanoExporter
         if (Directory.Exists(scene.PanoramaTileFolder))
         {
             tiles = "panos/" + scene.Id + "/";
-            foreach (var tile in Directory.EnumerateFiles(scene.PanoramaTileFolder, "*", SearchOption.AllDirectories))
-                files.Copy(tile, tiles + Path.GetRelativePath(scene.PanoramaTileFolder, tile).Replace('\\', '/'));
+            foreach (var (tile, relative) in FilesUnder(scene.PanoramaTileFolder)) files.Copy(tile, tiles + relative);
         }
         var view = ViewData(scene);
         return new XElement("scene",
@@ -87,7 +86,7 @@ public static class KrpanoExporter
             scene.NextSceneId.Length > 0 ? new XAttribute("next", scene.NextSceneId) : null,
             new XElement("view", view.Select(pair => new XAttribute(pair.Key, pair.Value))),
             scene.Elements.Select(element => new XElement("hotspot",
-                HotspotData(element, scene.Id, files).Where(pair => pair.Key != "sceneId" && pair.Value is not (null or ""))
+                HotspotData(element, files).Where(pair => pair.Value is not (null or ""))
                     .Select(pair => new XAttribute(pair.Key.ToLowerInvariant(), pair.Value!)),
                 element.Assets.Select(asset => new XElement("asset", new XAttribute("url", files.Map(asset.SourcePath)))))),
             scene.PageElements.Select(page => new XElement("page",
@@ -119,10 +118,9 @@ public static class KrpanoExporter
     };
 
     // The viewer's hotspot object; the tour file carries the same fields as lower-case attributes.
-    private static Dictionary<string, object?> HotspotData(SceneElement element, string sceneId, FileMap files) => new()
+    private static Dictionary<string, object?> HotspotData(SceneElement element, FileMap files) => new()
     {
         ["id"] = element.Id,
-        ["sceneId"] = sceneId,
         ["name"] = element.Name,
         ["type"] = element.Type.ToString(),
         ["ath"] = element.Ath,
@@ -130,7 +128,6 @@ public static class KrpanoExporter
         ["icon"] = files.Map(element.IconPath),
         ["width"] = element.IconWidth,
         ["height"] = element.IconHeight,
-        ["title"] = element.Name,
         ["showTitle"] = element.ShowTitle,
         ["text"] = element.Text,
         ["url"] = element.Type == SceneElementType.Link ? element.Url : files.Map(element.SourcePath.Length > 0 ? element.SourcePath : element.Url),
@@ -140,6 +137,10 @@ public static class KrpanoExporter
         ["titleOpacity"] = element.TitleOpacity,
         ["titleFontSize"] = element.TitleFontSize
     };
+
+    // Every file under a folder with its path there, '/'-separated like the tour's addresses.
+    private static List<(string File, string Relative)> FilesUnder(string root) =>
+        Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories).Select(file => (file, Path.GetRelativePath(root, file).Replace('\\', '/'))).ToList();
 
     private static string PanoramaName(TourScene scene) =>
         File.Exists(scene.PanoramaPath) ? "panos/" + scene.Id + Path.GetExtension(scene.PanoramaPath).ToLowerInvariant() : "";
@@ -193,7 +194,7 @@ public static class KrpanoExporter
         /// <summary>A local file becomes a copy under files/; anything else (a web address, nothing) stays as it is.</summary>
         public string Map(string path)
         {
-            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return path ?? "";
+            if (!TourProjectFile.HasLocalAsset(path)) return path ?? "";
             // Named by a hash of the full path, so the same file keeps its name from one export to the next.
             var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(path))))[..8].ToLowerInvariant();
             return Copy(path, "files/" + hash + "-" + Path.GetFileName(path));
@@ -213,11 +214,6 @@ public static class KrpanoExporter
             return relative;
         }
 
-        public static bool NeedsCopy(string source, string target)
-        {
-            var from = new FileInfo(source);
-            var to = new FileInfo(target);
-            return !to.Exists || to.Length != from.Length || to.LastWriteTimeUtc != from.LastWriteTimeUtc;
-        }
+        public static bool NeedsCopy(string source, string target) => !File.Exists(target) || !TourProjectFile.SameFile(source, target);
     }
 }

@@ -45,8 +45,7 @@ public static class PreviewServer
         return DocumentTemplate.Replace("__SETTINGS__", settings);
     }
 
-    public static Task<PreviewOrientation?> PollOrientationAsync(CancellationToken cancellation) =>
-        cancellation.IsCancellationRequested ? Task.FromCanceled<PreviewOrientation?>(cancellation) : Task.FromResult(_orientation);
+    public static Task<PreviewOrientation?> PollOrientationAsync(CancellationToken cancellation) => Task.FromResult(_orientation);
 
     public static Task<ThumbnailColors?> AnalyzeThumbnailImageAsync(string path) => Task.Run(() =>
     {
@@ -153,7 +152,7 @@ public static class PreviewServer
           document.title = s.title;
           var pano = document.getElementById('pano');
           var view = { ath: s.hlookat, atv: s.vlookat, fov: s.fov };
-          var maxFov = window.__previewMaxFov || 179.9;
+          var maxFov = window.__previewMaxFov;
           pano.style.backgroundImage = 'url("' + s.image + '")';
           function draw() {
             var width = pano.clientWidth * 360 / view.fov, height = width / 2;

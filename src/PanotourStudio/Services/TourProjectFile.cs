@@ -125,7 +125,7 @@ public static class TourProjectFile
         return target;
     }
 
-    private static bool SameFile(string left, string right)
+    internal static bool SameFile(string left, string right)
     {
         FileInfo a = new(left), b = new(right);
         return a.Length == b.Length && a.LastWriteTimeUtc == b.LastWriteTimeUtc;
