@@ -54,20 +54,18 @@ namespace PanotourStudio
         private async void Upload_Click(object sender, RoutedEventArgs e)
         {
             if (_scene == null) return;
-            string? kind = (sender as Button)?.Tag as string;
-
-            if (kind == Localization.UiStrings.mV())
+            if (sender == RemoveMusicButton)
             {
                 _scene.BackgroundMusic.SourcePath = Localization.UiStrings.aJ();
                 // The script runs only once the preview is ready; calling it earlier would act on
                 // a page that is not loaded.
                 if (_previewReady) await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.MS());
             }
-            else if (kind == Localization.UiStrings.mv()) _scene.VoiceOver.SourcePath = Localization.UiStrings.aJ();
-            else if (kind == Localization.UiStrings.mW()) _scene.SkyMask.ImagePath = Localization.UiStrings.aJ();
-            else if (kind == Localization.UiStrings.mw()) _scene.GroundMask.ImagePath = Localization.UiStrings.aJ();
-            else if (kind == Localization.UiStrings.mX()) _scene.Effects.CustomParticlePath = Localization.UiStrings.aJ();
-            else if (kind == Localization.UiStrings.mx()) { _scene.SandTable.ImagePath = Localization.UiStrings.aJ(); _scene.SandTable.UseSceneThumbnail = false; _scene.SandTable.Spots.Clear(); }
+            else if (sender == RemoveVoiceOverButton) _scene.VoiceOver.SourcePath = Localization.UiStrings.aJ();
+            else if (sender == RemoveSkyMaskButton) _scene.SkyMask.ImagePath = Localization.UiStrings.aJ();
+            else if (sender == RemoveGroundMaskButton) _scene.GroundMask.ImagePath = Localization.UiStrings.aJ();
+            else if (sender == RemoveParticleButton) _scene.Effects.CustomParticlePath = Localization.UiStrings.aJ();
+            else if (sender == RemoveSandTableButton) { _scene.SandTable.ImagePath = Localization.UiStrings.aJ(); _scene.SandTable.UseSceneThumbnail = false; _scene.SandTable.Spots.Clear(); }
 
             RefreshProperties();
             await RefreshPreviewAsync(false);

@@ -331,7 +331,7 @@ public partial class MainWindow : Window
         _previewRevision++;
         _previewDebounceTimer.Stop();
         PanoWebView.Visibility = Visibility.Collapsed;
-        PanoWebView.CoreWebView2?.Navigate(UiStrings.cj());
+        if (UiStrings.cj().Length > 0) PanoWebView.CoreWebView2?.Navigate(UiStrings.cj());
         _project = new TourProject();
         _scene = null;
         _item = null;

@@ -131,7 +131,7 @@ public partial class MainWindow : Window
     private async void PickSandImage_OnClick(object sender, RoutedEventArgs e)
     {
         if (_scene == null) return;
-        var path = PickFile(UiStrings.DK());
+        var path = PickFile(HotspotLibrary.AssetFilter(SceneElementType.Image));
         if (path == null) return;
         _scene.SandTable.ImagePath = path;
         // A chosen map image replaces the thumbnail, so the thumbnail flag is cleared to make the

@@ -167,19 +167,19 @@ namespace PanotourStudio
             state.Grid.Columns.Add(new DataGridTextColumn
             {
                 Header = Localization.UiStrings.mD(),
-                Binding = new Binding(Localization.UiStrings.jD()),
+                Binding = new Binding(nameof(SubtitleCue.Start)),
                 Width = 110
             });
             state.Grid.Columns.Add(new DataGridTextColumn
             {
                 Header = Localization.UiStrings.md(),
-                Binding = new Binding(Localization.UiStrings.jf()),
+                Binding = new Binding(nameof(SubtitleCue.End)),
                 Width = 110
             });
             state.Grid.Columns.Add(new DataGridTextColumn
             {
                 Header = Localization.UiStrings.mE(),
-                Binding = new Binding(Localization.UiStrings.me()),
+                Binding = new Binding(nameof(SubtitleCue.Text)),
                 Width = new DataGridLength(1, DataGridLengthUnitType.Star)
             });
             layout.Children.Add(state.Grid);

@@ -61,13 +61,9 @@ public partial class MainWindow
         SandThumbnailBox.Unchecked += SandThumbnailBox_Changed;
         ConnectLayoutEvents();
         ConnectWebPageEvents();
-        // The remove buttons tell Upload_Click by their tag which of the scene's files to drop.
-        foreach (var (button, kind) in new[] { (RemoveMusicButton, UiStrings.mV()), (RemoveVoiceOverButton, UiStrings.mv()), (RemoveSkyMaskButton, UiStrings.mW()),
-            (RemoveGroundMaskButton, UiStrings.mw()), (RemoveParticleButton, UiStrings.mX()), (RemoveSandTableButton, UiStrings.mx()) })
-        {
-            button.Tag = kind;
+        // Upload_Click tells the remove buttons apart by the sender and drops that one of the scene's files.
+        foreach (var button in new[] { RemoveMusicButton, RemoveVoiceOverButton, RemoveSkyMaskButton, RemoveGroundMaskButton, RemoveParticleButton, RemoveSandTableButton })
             button.Click += Upload_Click;
-        }
         // The page element the editor shows is the one the preview marks as selected.
         PageRendered += page => { if (_previewReady) _ = PanoWebView.ExecuteScriptAsync(Runtime.PreviewUiScript.SelectPageScript(System.Text.Json.JsonSerializer.Serialize(page?.Id ?? string.Empty))); };
         // ApplyAppearance swaps these for their light twins by name, and the layout reads their
@@ -221,7 +217,7 @@ public partial class MainWindow
         With(SwitchConfigPanel, Check(ShowSceneNameBox, "显示场景名称"), SwitchSceneList, TargetSceneLabel, TargetSceneBox, Caption("切换效果"), SwitchEffectBox);
         TargetSceneLabel.Text = "目标场景";
         With(AlbumPanel, AlbumAssetsList, With(new StackPanel { Orientation = Orientation.Horizontal },
-            Captioned(AlbumAssetButtons[0], "添加"), Captioned(AlbumAssetButtons[1], "上移"), Captioned(AlbumAssetButtons[2], "删除")));
+            Captioned(AlbumAssetButtons[0], "删除"), Captioned(AlbumAssetButtons[1], "上移"), Captioned(AlbumAssetButtons[2], "下移")));
         With(HotspotTextStylePanel, Caption("字体"), HotspotFontBox, Caption("字号"), Range(HotspotFontSizeSlider, 10, 96),
             Captioned(HotspotTextColorButton, "文字颜色"), Captioned(HotspotBackgroundButton, "背景颜色"), Caption("不透明度"), Range(HotspotOpacitySlider, 0, 1));
         return With(HotspotPanel, CurrentItemTitle,

@@ -419,10 +419,11 @@ public partial class MainWindow
 
     /// <summary>
     /// Invalid colours fall back to the default background colour instead of making the brush
-    /// converter throw.
+    /// converter throw; with no valid fallback either, there is no brush.
     /// </summary>
-    private static Brush PageColorBrush(string color) => (Brush)new BrushConverter()
-        .ConvertFromString(ValidHexColor(color) ? color : Localization.UiStrings.bi())!;
+    private static Brush? PageColorBrush(string color) =>
+        ValidHexColor(color) || ValidHexColor(color = Localization.UiStrings.bi())
+            ? (Brush)new BrushConverter().ConvertFromString(color)! : null;
 
     private void InitializePageSwatches()
     {

@@ -152,8 +152,7 @@ public partial class MainWindow
         // index to work on.
         if (_item.Assets.Count == 0) _item.Assets.Add(asset);
         var index = _item.Assets.IndexOf(asset);
-        var action = (sender as Button)?.Tag as string;
-        if (action == L.S("BV"))
+        if (sender == AlbumAssetButtons[0])
         {
             _item.Assets.Remove(asset);
         }
@@ -161,7 +160,7 @@ public partial class MainWindow
         {
             // Moving up swaps with the previous entry, otherwise with the next; a move past either
             // end is ignored.
-            var target = index + (action == L.S("Mr") ? -1 : 1);
+            var target = index + (sender == AlbumAssetButtons[1] ? -1 : 1);
             if (target < 0 || target >= _item.Assets.Count) return;
             (_item.Assets[index], _item.Assets[target]) = (_item.Assets[target], _item.Assets[index]);
         }
