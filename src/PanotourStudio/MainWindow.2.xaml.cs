@@ -362,6 +362,7 @@ public partial class MainWindow : Window
         RefreshAll(true);
         _savedProjectSnapshot = ProjectStore.Snapshot(_project);
         ResetUndoHistory();
+        await RefreshPreviewAsync(true);
     }
     private void Save_Click(object sender, RoutedEventArgs e) => SaveProject();
     /// <summary>При наличии несохраненных изменений спрашивает пользователя перед заменой проекта.</summary>

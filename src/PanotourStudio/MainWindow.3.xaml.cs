@@ -443,7 +443,7 @@ public partial class MainWindow : Window
         // Settings are saved to the project file before the preview update, so a reload shows the
         // same state.
         await TourProjectFile.UpdateSceneSettingsAsync(_project.ProjectFilePath, _scene);
-        await PanoWebView.ExecuteScriptAsync($"window.PANOTOUR_APPLY_SCENE_SETTINGS && window.PANOTOUR_APPLY_SCENE_SETTINGS({JsonSerializer.Serialize(_scene.Id)},{JsonSerializer.Serialize(_scene.Effects)},{JsonSerializer.Serialize(_scene.SkyMask)},{JsonSerializer.Serialize(_scene.GroundMask)},{JsonSerializer.Serialize(_scene.SandTable)})");
+        await PanoWebView.ExecuteScriptAsync($"window.PANOTOUR_APPLY_SCENE_SETTINGS && window.PANOTOUR_APPLY_SCENE_SETTINGS({JsonSerializer.Serialize(_scene.Id)},{JsonSerializer.Serialize(_scene.Effects)},{_previewService.PreviewData(_scene.SkyMask).ToJsonString()},{_previewService.PreviewData(_scene.GroundMask).ToJsonString()},{_previewService.PreviewData(_scene.SandTable).ToJsonString()})");
     }
 
     private async void RemoveMedia_Click(object sender, RoutedEventArgs e)
@@ -591,7 +591,7 @@ public partial class MainWindow : Window
     {
         if (_scene is null || !_previewReady) return;
         await TourProjectFile.UpdateSandEditingAsync(_project.ProjectFilePath, _scene);
-        await PanoWebView.ExecuteScriptAsync($"window.PANOTOUR_APPLY_SCENE_SETTINGS && window.PANOTOUR_APPLY_SCENE_SETTINGS({JsonSerializer.Serialize(_scene.Id)},{JsonSerializer.Serialize(_scene.Effects)},{JsonSerializer.Serialize(_scene.SkyMask)},{JsonSerializer.Serialize(_scene.GroundMask)},{JsonSerializer.Serialize(_scene.SandTable)})");
+        await PanoWebView.ExecuteScriptAsync($"window.PANOTOUR_APPLY_SCENE_SETTINGS && window.PANOTOUR_APPLY_SCENE_SETTINGS({JsonSerializer.Serialize(_scene.Id)},{JsonSerializer.Serialize(_scene.Effects)},{_previewService.PreviewData(_scene.SkyMask).ToJsonString()},{_previewService.PreviewData(_scene.GroundMask).ToJsonString()},{_previewService.PreviewData(_scene.SandTable).ToJsonString()})");
     }
 
     private void BrowseSandTable_Click(object sender, RoutedEventArgs e)

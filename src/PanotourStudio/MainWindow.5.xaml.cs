@@ -284,7 +284,7 @@ public partial class MainWindow
         // was chosen.
         foreach (var moduleButton in ModuleButtons) moduleButton.Click += ModuleButton_Click;
 
-        PrimaryActionButton.Click += PrimaryAction_Click;
+        PrimaryActionButton.Click += AddElement_Click;
         // The subtitle, interaction, rich-text, language and presentation handlers are also wired
         // to the page panel further down. Each one has to work out from the sender, or from the
         // current selection, whether a hotspot or a page is being edited.
@@ -371,7 +371,7 @@ public partial class MainWindow
         foreach (var orderButton in HotspotOrderButtons) orderButton.Click += HotspotOrder_Click;
         HotspotGroupAssignment.SelectionChanged += HotspotGroupAssignment_Changed;
 
-        PageKindBox.SelectionChanged += PageKind_Changed;
+        PageKindBox.SelectionChanged += PageKindChanged;
         AddPageButton.Click += AddPage_Click;
         PageList.SelectionChanged += PageList_SelectionChanged;
         PageNameBox.TextChanged += PageProperty_Changed;
@@ -417,7 +417,7 @@ public partial class MainWindow
         PagePlayOnceBox.Click += PageProperty_Changed;
         PageLoopBox.Click += PageProperty_Changed;
         PagePlaySoundBox.Click += PageProperty_Changed;
-        PageAudioSourceButton.Click += PageAudioSource_Click;
+        PageAudioSourceButton.Click += PickAudio;
         PageClearAudioButton.Click += PageClearAudio_Click;
         // Chroma toggling fires from code as well as from the user, unlike the other page check
         // boxes.
@@ -479,9 +479,8 @@ public partial class MainWindow
         RemoveGroundMaskButton.Click += RemoveMedia_Click;
 
         // The thumbnail toggle has its own handler, separate from the other sand-table settings
-        // below.
-        SandThumbnailBox.Checked += SandThumbnail_Changed;
-        SandThumbnailBox.Unchecked += SandThumbnail_Changed;
+        // below; on Click, like the other boxes, so filling the panel doesn't open its file dialog.
+        SandThumbnailBox.Click += SandThumbnail_Changed;
         BrowseSandTableButton.Click += BrowseSandTable_Click;
         RemoveSandTableButton.Click += RemoveMedia_Click;
         SandTargetBox.SelectionChanged += SandTarget_SelectionChanged;

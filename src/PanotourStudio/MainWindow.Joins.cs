@@ -23,7 +23,7 @@ public partial class MainWindow
 
     private static PagePoint CloneCorner(PagePoint point) => new() { Ath = point.Ath, Atv = point.Atv };
 
-    private static object PageItem(PageElement page) => page;
+    private object PageItem(PageElement page) => _previewService.PageData(page);
 
     // A focused text box holds its edit until it loses focus, so handlers commit it first.
     private static void Restore() => Keyboard.ClearFocus();

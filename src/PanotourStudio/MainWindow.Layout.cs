@@ -220,6 +220,7 @@ public partial class MainWindow
             Captioned(AlbumAssetButtons[0], "删除"), Captioned(AlbumAssetButtons[1], "上移"), Captioned(AlbumAssetButtons[2], "下移")));
         With(HotspotTextStylePanel, Caption("字体"), HotspotFontBox, Caption("字号"), Range(HotspotFontSizeSlider, 10, 96),
             Captioned(HotspotTextColorButton, "文字颜色"), Captioned(HotspotBackgroundButton, "背景颜色"), Caption("不透明度"), Range(HotspotOpacitySlider, 0, 1));
+        HotspotBackgroundButton.Tag = "background"; // the tag HotspotColor_Click reads the background button by
         return With(HotspotPanel, CurrentItemTitle,
             Caption("搜索"), HotspotSearchBox, HotspotTypeFilter, HotspotGroupFilter, ElementList,
             With(new StackPanel { Orientation = Orientation.Horizontal }, Captioned(HotspotOrderButtons[0], "上移"), Captioned(HotspotOrderButtons[1], "下移")),

@@ -413,8 +413,11 @@ public partial class MainWindow
         PanoramaRender frame = await Render();
         _pageItem.Ath = frame.Ath;
         _pageItem.Atv = frame.Atv;
+        // The page is drawn at the centre of its corners, so they move with it, as UpdatePageTool moves them.
+        _pageItem.Corners = PageCorners(frame.Ath, frame.Atv);
         await StorePage();
         RefreshPagePanel();
+        await UpdatePagePreviewAsync(false);
     }
 
     /// <summary>
@@ -526,6 +529,7 @@ public partial class MainWindow
         _pageItem.LineHeight = 0;
         await StorePage();
         RefreshPagePanel();
+        await UpdatePagePreviewAsync(false);
     }
 
     private async void PageDelete_Click(object sender, RoutedEventArgs e)
@@ -546,14 +550,14 @@ public partial class MainWindow
     private async Task UpdatePagePreviewAsync(bool selectPage = true)
     {
         // Nothing is sent to the web view until a panorama is loaded.
-        if (_pageItem is null || !HasLoadedPanorama) return;
+        if (!HasLoadedPanorama) return;
 
-        if (selectPage) PageRendered?.Invoke(_pageItem);
+        if (selectPage && _pageItem is not null) PageRendered?.Invoke(_pageItem);
 
         // The old overlay is cleared before the element is loaded, so the preview never shows two
-        // copies.
+        // copies; with no element (one just deleted), it stays empty.
         await PanoWebView.ExecuteScriptAsync("clearPageOverlay();");
-        await PanoWebView.ExecuteScriptAsync("loadPage(" + JsonSerializer.Serialize(PageItem(_pageItem)) + ");");
+        if (_pageItem is not null) await PanoWebView.ExecuteScriptAsync("loadPage(" + JsonSerializer.Serialize(PageItem(_pageItem)) + ");");
     }
 
     private string[] PickFrameFiles()

@@ -16,7 +16,9 @@ public sealed class ExportTests : IDisposable
         var hall = new TourScene { Id = "hall", Name = "大厅", PanoramaPath = _temp.MakeFile("hall.png") };
         var room = new TourScene { Id = "room", Name = "客房", PanoramaPath = _temp.MakeFile("room.png") };
         hall.Elements.Add(new SceneElement { Id = "door", Name = "进门", Type = SceneElementType.Switch, TargetSceneId = "room", Ath = 30, Atv = -5, IconPath = _temp.MakeFile("icon.png") });
-        room.Elements.Add(new SceneElement { Id = "back", Name = "返回", Type = SceneElementType.Switch, TargetSceneId = "hall" });
+        room.Elements.Add(new SceneElement { Id = "back", Name = "返回", Type = SceneElementType.Hotspot, TargetSceneId = "hall" });
+        // Placed by its corners, as the editor places pages; its own Ath/Atv stay at zero.
+        hall.PageElements.Add(new PageElement { Id = "sign", Corners = [new() { Ath = 28, Atv = 3 }, new() { Ath = 52, Atv = 3 }, new() { Ath = 52, Atv = 17 }, new() { Ath = 28, Atv = 17 }] });
         room.BackgroundMusic.SourcePath = _temp.MakeFile("music.mp3");
         return new TourProject { Name = "样板间", Scenes = [hall, room] };
     }
@@ -28,7 +30,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public void ExportWritesEveryScene_Hotspot_Target_AndTheFilesTheyUse()
+    public void ExportWritesEveryScene_Hotspot_Target_Page_AndTheFilesTheyUse()
     {
         var tour = Export(Project());
 
@@ -38,6 +40,8 @@ public sealed class ExportTests : IDisposable
         var door = scenes[0].Element("hotspot");
         Assert.Equal(("door", "room", "30"), ((string)door.Attribute("id"), (string)door.Attribute("target"), (string)door.Attribute("ath")));
         Assert.Equal("hall", (string)scenes[1].Element("hotspot").Attribute("target"));
+        var page = scenes[0].Element("page");
+        Assert.Equal(("40", "10"), ((string)page.Attribute("ath"), (string)page.Attribute("atv")));
         foreach (var url in new[] { (string)scenes[0].Attribute("image"), (string)scenes[1].Attribute("image"), (string)door.Attribute("icon"), (string)scenes[1].Element("music").Attribute("url") })
             Assert.True(File.Exists(Path.Combine(Output, url)), url);
         Assert.True(File.Exists(Path.Combine(Output, "viewer", "viewer.js")));

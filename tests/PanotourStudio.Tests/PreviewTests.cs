@@ -50,6 +50,28 @@ public sealed class PreviewTests : IDisposable
     }
 
     [Fact]
+    public void PageDataPlacesThePageAtItsCornersAndHandsItsLocalFilesToThePreview()
+    {
+        var service = new KrpanoPreviewService();
+        var page = new PageElement
+        {
+            Source = _temp.MakeFile("poster.png"), Frames = [_temp.MakeFile("frame.png")], AudioSource = "https://example.invalid/voice.mp3",
+            Corners = [new() { Ath = 28, Atv = 3 }, new() { Ath = 52, Atv = 3 }, new() { Ath = 52, Atv = 17 }, new() { Ath = 28, Atv = 17 }]
+        };
+
+        var data = service.PageData(page);
+
+        Assert.Equal((40d, 10d), ((double)data["Ath"]!, (double)data["Atv"]!));
+        foreach (var address in new[] { (string)data["Source"]!, (string)data["Frames"]![0]! })
+        {
+            Assert.False(Path.IsPathRooted(address));
+            Assert.True(File.Exists(Path.Combine(service.PreviewFolder, address)), address);
+        }
+        Assert.Equal(page.AudioSource, (string)data["AudioSource"]!);
+        Assert.True(Path.IsPathRooted(page.Source));
+    }
+
+    [Fact]
     public void PageScriptsCarryTheQuotedIdUnchanged()
     {
         const string id = "a\"b');alert(1);//</script>\n页面";

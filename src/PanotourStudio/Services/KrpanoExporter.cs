@@ -91,13 +91,20 @@ public static class KrpanoExporter
                 element.Assets.Select(asset => new XElement("asset", new XAttribute("url", files.Map(asset.SourcePath)))))),
             scene.PageElements.Select(page => new XElement("page",
                 new XAttribute("id", page.Id), new XAttribute("name", page.Name), new XAttribute("kind", page.Kind),
-                new XAttribute("ath", page.Ath), new XAttribute("atv", page.Atv), new XAttribute("width", page.Width), new XAttribute("height", page.Height),
+                new XAttribute("ath", PagePosition(page).Ath), new XAttribute("atv", PagePosition(page).Atv), new XAttribute("width", page.Width), new XAttribute("height", page.Height),
                 Optional("src", files.Map(page.Source)), Optional("audio", files.Map(page.AudioSource)), Optional("text", page.Text),
                 page.Frames.Select(frame => new XElement("frame", new XAttribute("url", files.Map(frame)))),
                 page.GalleryItems.Select(item => new XElement("item", new XAttribute("url", files.Map(item.SourcePath)))))),
             AudioXml("music", scene.BackgroundMusic, files),
             AudioXml("voice", scene.VoiceOver, files));
     }
+
+    /// <summary>Where a page element sits: the centre of the corners the editor places it by, or its Ath/Atv without them.</summary>
+    public static (double Ath, double Atv) PagePosition(PageElement page) => page.Corners.Count == 4
+        ? (page.Corners.Average(corner => corner.Ath), page.Corners.Average(corner => corner.Atv)) : (page.Ath, page.Atv);
+
+    /// <summary>Copies a local file into an export or preview folder and gives its address there.</summary>
+    public static string FileAddress(string folder, string path) => new FileMap(folder).Map(path);
 
     private static XElement? AudioXml(string name, SceneAudio audio, FileMap files) =>
         audio.SourcePath.Length == 0 ? null : new XElement(name,
@@ -131,7 +138,7 @@ public static class KrpanoExporter
         ["showTitle"] = element.ShowTitle,
         ["text"] = element.Text,
         ["url"] = element.Type == SceneElementType.Link ? element.Url : files.Map(element.SourcePath.Length > 0 ? element.SourcePath : element.Url),
-        ["target"] = element.Type == SceneElementType.Switch ? element.TargetSceneId : "",
+        ["target"] = element.Type is SceneElementType.Hotspot or SceneElementType.Switch ? element.TargetSceneId : "",
         ["titleColor"] = element.TitleFontColor,
         ["titleBackground"] = element.TitleBackgroundColor,
         ["titleOpacity"] = element.TitleOpacity,

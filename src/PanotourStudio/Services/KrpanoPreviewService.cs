@@ -1,3 +1,5 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using PanotourStudio.Models;
 
 namespace PanotourStudio.Services;
@@ -30,6 +32,34 @@ public sealed class KrpanoPreviewService
     }
 
     public string Build(TourProject project) => BuildPreview(project, project.StartSceneId);
+
+    /// <summary>
+    /// A model object as the preview page reads it. The page can't load local paths, so each local
+    /// file it names is copied into the preview folder, as the build copies panoramas and icons,
+    /// and named by its address there.
+    /// </summary>
+    public JsonNode PreviewData(object value)
+    {
+        var data = JsonSerializer.SerializeToNode(value)!;
+        HandOverFiles(data);
+        return data;
+    }
+
+    /// <summary>A page element as the preview page draws it: <see cref="PreviewData"/> at the element's position.</summary>
+    public JsonNode PageData(PageElement page)
+    {
+        var data = PreviewData(page);
+        (data["Ath"], data["Atv"]) = KrpanoExporter.PagePosition(page);
+        return data;
+    }
+
+    private void HandOverFiles(JsonNode? node)
+    {
+        if (node is JsonValue value && value.TryGetValue(out string? path) && TourProjectFile.HasLocalAsset(path))
+            node.ReplaceWith(KrpanoExporter.FileAddress(root, path));
+        IEnumerable<JsonNode?> children = node switch { JsonObject data => data.Select(pair => pair.Value), JsonArray list => list, _ => [] };
+        foreach (var child in children.ToList()) HandOverFiles(child);
+    }
 
     private static TourProject StartFromRequestedScene(TourProject project, string firstSceneId)
     {
