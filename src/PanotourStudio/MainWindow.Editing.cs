@@ -82,7 +82,7 @@ public partial class MainWindow
         if (!_previewReady) return false;
         var open = await PanoWebView.ExecuteScriptAsync("!!(window.PANOTOUR_PRESENTATION_OPEN && window.PANOTOUR_PRESENTATION_OPEN())");
         if (open != "true") return false;
-        MessageBox.Show(this, action + "请先关闭预览中的展示设置，再进行此操作。", Title, MessageBoxButton.OK, MessageBoxImage.Information);
+        MessageBox.Show(this, action, Title, MessageBoxButton.OK, MessageBoxImage.Information);
         return true;
     }
 }

@@ -49,6 +49,9 @@ public partial class MainWindow
         {
             var project = ProjectStore.Restore(ProjectStore.Snapshot(_project));
             var folder = Path.Combine(Path.GetTempPath(), "PanotourStudio-", Guid.NewGuid().ToString("N"));
+            // Playback exports the whole tour, so it passes the export's scene gate first.
+            var (allowed, reason, _) = await LicenseService.RequestExportAsync(project, folder);
+            if (!CheckSceneExportLimit(project, allowed, reason)) return;
             var options = await PublishOptionsAsync(project);
             await Task.Run(() => KrpanoExporter.Export(project, folder, KrpanoPreviewService.FindTemplateRoot(), options));
             new PlaybackWindow(folder) { Owner = this }.Show();

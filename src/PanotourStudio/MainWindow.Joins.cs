@@ -73,7 +73,7 @@ public partial class MainWindow
         Task.FromResult((askForPath || !string.IsNullOrWhiteSpace(_project.FilePath)) && SaveProject());
 
     private void PanoWebView_NavigationCompleted(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e) =>
-        PreviewStatusText.Text = e.IsSuccess ? "" : "预览加载失败：" + e.WebErrorStatus;
+        PreviewStatusText.Text = e.IsSuccess ? "" : UiStrings.da() + e.WebErrorStatus;
 
     private void RefreshHotspotMediaPanel()
     {
@@ -164,7 +164,7 @@ public partial class MainWindow
         {
             akr.ImportProgress.IsIndeterminate = false;
             akr.ImportProgress.Value = progress.Percent;
-            akr.ImportStatusText.Text = $"{progress.Message}（{akt.Elapsed.TotalSeconds:0} 秒）";
+            akr.ImportStatusText.Text = $"{progress.Message} {akt.Elapsed.TotalSeconds:0}";
         }
 
         // While tiles are built the preview shows the imported panorama as it is.

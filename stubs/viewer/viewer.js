@@ -2,8 +2,8 @@
  * Stand-in for the third-party tour viewer that exported and previewed tours load.
  * The real viewer is not part of this repository; this plain script does what the studio's own
  * scripts need of it: it reads tour.xml, shows the current scene's equirectangular image as a
- * simple panning view on a 2D canvas, draws hotspots as markers (a switch hotspot loads its target
- * scene) and answers the calls the studio's own scripts make of it (window.panoViewer).
+ * simple panning view on a 2D canvas, draws hotspots as markers (a hotspot with a target scene
+ * loads it) and answers the calls the studio's own scripts make of it (window.panoViewer).
  */
 (function () {
     "use strict";
@@ -303,7 +303,6 @@
             renderHotspots();
             return true;
         },
-        sphereToScreen: function (ath, atv) { return sphereToScreen(ath, atv); },
         screenToSphere: function (x, y) { return screenToSphere(x, y); },
         place: place,
         wrap: wrap,

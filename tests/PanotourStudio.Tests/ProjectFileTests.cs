@@ -109,8 +109,8 @@ public sealed class ProjectFileTests : IDisposable
     {
         var picked = _temp.MakeFile("picked/lobby.jpg", "pano");
         var report = new PackageImportReport();
-        var scene = ProjectStore.ImportScene(picked, 3, " ", report);
-        Assert.Equal(("场景 3", "场景 3"), (scene.Name, report.ReplacedSceneName));
+        var scene = ProjectStore.ImportScene(picked, 3, " 大堂 ", report);
+        Assert.Equal(("大堂", ""), (scene.Name, report.ReplacedSceneName));
         Assert.NotEqual(picked, scene.PanoramaPath);
         Assert.Equal("pano", File.ReadAllText(scene.PanoramaPath));
 

@@ -19,7 +19,7 @@ internal static class StartupCheck
         {
             if (!File.Exists(TokenPath)) return false;
             var stored = JsonSerializer.Deserialize<StoredToken>(await File.ReadAllTextAsync(TokenPath), JsonSerializerOptions.Web);
-            return stored?.Token is not null && stored.Token.TryValidate(AppSettings.Get("LicensePublicKey") ?? string.Empty,
+            return stored?.Token is not null && stored.Token.TryValidate(LicenseProtocol.TrustedPublicKey,
                 DeviceIdentity.Identity, stored.Subscription ?? string.Empty, DateTimeOffset.UtcNow, out _);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or CryptographicException or PlatformNotSupportedException)

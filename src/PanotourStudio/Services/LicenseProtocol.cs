@@ -11,6 +11,11 @@ public static class LicenseProtocol
 {
     public const string Product = "panotour-studio";
 
+    // The product's public key that licence answers and tokens must be signed with. It belongs to
+    // the program, not to its settings; the product's key is not part of this repository, so it is
+    // empty here and no answer verifies.
+    public const string TrustedPublicKey = "";
+
     public static bool Verify(string payload, string signature, string publicKey, string machine, string nonce, DateTimeOffset now)
     {
         try

@@ -63,7 +63,7 @@ public static class LicenseService
         }
         if (answer?.Payload is null || answer.Signature is null)
             return (false, string.IsNullOrWhiteSpace(answer?.Reason) ? "授权服务器拒绝了本机。" : answer.Reason, default);
-        if (!LicenseProtocol.Verify(answer.Payload, answer.Signature, AppSettings.Get("LicensePublicKey") ?? string.Empty, request.Fingerprint, challenge, DateTimeOffset.UtcNow))
+        if (!LicenseProtocol.Verify(answer.Payload, answer.Signature, LicenseProtocol.TrustedPublicKey, request.Fingerprint, challenge, DateTimeOffset.UtcNow))
             return (false, "授权服务器的答复未通过签名校验。", default);
         using var claims = JsonDocument.Parse(Convert.FromBase64String(answer.Payload));
         return (true, string.Empty, claims.RootElement.Clone());

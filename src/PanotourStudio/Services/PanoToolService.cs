@@ -1,3 +1,4 @@
+// Stand-in for the outside panorama tile tool, which is not part of this repository: the program cuts the tiles itself (TourExporter).
 using PanotourStudio.Models;
 
 namespace PanotourStudio.Services;

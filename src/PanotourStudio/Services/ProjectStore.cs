@@ -55,7 +55,7 @@ public static class ProjectStore
         var panorama = Path.Combine(folder, Path.GetFileName(source));
         File.Copy(source, panorama);
         ImportedScenes[source] = folder;
-        if (string.IsNullOrWhiteSpace(name)) report.ReplacedSceneName = name = "场景 " + number;
+        if (string.IsNullOrWhiteSpace(name)) report.ReplacedSceneName = name = Localization.UiStrings.MR() + number;
         return new TourScene { Name = name.Trim(), PanoramaPath = panorama };
     }
 
