@@ -464,9 +464,9 @@ public partial class MainWindow : Window
         }
     }
     /// <summary>
-    /// The diagnostics log sits under the local application data folder.
+    /// The diagnostics log sits under the local application data folder, in the program's own log.
     /// </summary>
-    private static string PanelDiagnosticPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), UiStrings.N(), UiStrings.cr(), UiStrings.cS());
+    private static string PanelDiagnosticPath => DiagnosticLog.FilePath;
     private static void PanelDiagnostic(string message)
     {
         try

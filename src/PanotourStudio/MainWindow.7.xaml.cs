@@ -69,13 +69,10 @@ namespace PanotourStudio
             public ElementDetailsContext Owner;
             internal void OnBrowseClick(object sender, RoutedEventArgs e)
             {
-                var dialog = new OpenFileDialog { Filter = UiStrings.MI() };
-                if (!dialog.ShowDialog(Owner.Window).GetValueOrDefault()) return;
-                // Any exception from the media check is shown to the user and the poster keeps its
-                // previous value.
-                try { MediaInput.File(dialog.FileName, UiStrings.bw()); }
-                catch (Exception ex) { MessageBox.Show(Owner.Window, ex.Message, UiStrings.Mi()); return; }
-                Owner.Element.VideoPoster = dialog.FileName;
+                // PickFile shows why a file is refused, and the poster then keeps its previous value.
+                var poster = PickFile(HotspotLibrary.AssetFilter(SceneElementType.Image));
+                if (poster is null) return;
+                Owner.Element.VideoPoster = poster;
                 FileNameLabel.Text = Path.GetFileName(Owner.Element.VideoPoster);
                 Owner.RefreshPreviews();
             }
@@ -140,7 +137,7 @@ namespace PanotourStudio
                 try { dialog.Color = System.Drawing.ColorTranslator.FromHtml(ColorSource()); }
                 catch (ArgumentException) { }
                 if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-                ColorApplied(UiStrings.ho() + dialog.Color.R.ToString(UiStrings.MK()) + dialog.Color.G.ToString(UiStrings.MK()) + dialog.Color.B.ToString(UiStrings.MK()));
+                ColorApplied($"#{dialog.Color.R:X2}{dialog.Color.G:X2}{dialog.Color.B:X2}");
                 // The button reads the colour back through ColorSource, so it shows what the
                 // element actually stored.
                 ColorButton.Background = PageColorBrush(ColorSource());

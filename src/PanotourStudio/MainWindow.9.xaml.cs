@@ -150,8 +150,9 @@ namespace PanotourStudio
                 Width = 760,
                 Height = 520,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Background = (Brush)Application.Current.Resources[Localization.UiStrings.Q()],
-                Foreground = (Brush)Application.Current.Resources[Localization.UiStrings.U()]
+                // The window's own theme brushes: the application's resources hold none.
+                Background = this.Background,
+                Foreground = this.Foreground
             };
             var layout = new DockPanel { Margin = new Thickness(18) };
             state.Buttons = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };

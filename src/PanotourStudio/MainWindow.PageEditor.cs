@@ -316,7 +316,7 @@ public partial class MainWindow
             if (file.ShowDialog(this) != true) return;
             // The chosen file is checked before anything changes; a failure shows its message and
             // leaves the element untouched.
-            try { MediaInput.File(file.FileName, Localization.UiStrings.bf()); }
+            try { MediaInput.Picked(file.FileName, file.Filter); }
             catch (Exception ex) { MessageBox.Show(this, ex.Message); return; }
             files = [file.FileName];
         }
@@ -346,13 +346,14 @@ public partial class MainWindow
         RefreshPagePanel();
     }
 
-    private static string PageMediaFilter(PageElementKind kind) => kind switch
+    // The hotspots' asset filters, whose first pattern list MediaInput.Picked checks: movable
+    // elements and models are checked as models (ValidatePageModel), the presenter as a video.
+    private static string PageMediaFilter(PageElementKind kind) => HotspotLibrary.AssetFilter(kind switch
     {
-        PageElementKind.Image => Localization.UiStrings.bl(),
-        PageElementKind.DigitalHuman => Localization.UiStrings.bM(),
-        PageElementKind.Movable => Localization.UiStrings.bL(),
-        _ => Localization.UiStrings.bm()
-    };
+        PageElementKind.Image => SceneElementType.Image,
+        PageElementKind.Video or PageElementKind.DigitalHuman => SceneElementType.Video,
+        _ => SceneElementType.Model3D
+    });
 
     private async void PageAudioSource_Click(object sender, RoutedEventArgs e)
     {
@@ -564,14 +565,14 @@ public partial class MainWindow
     {
         var dialog = new OpenFileDialog
         {
-            Filter = Localization.UiStrings.bW(),
+            Filter = HotspotLibrary.AssetFilter(SceneElementType.Image),
             Multiselect = true
         };
         if (dialog.ShowDialog(this) != true) return [];
         try
         {
             Array.ForEach(dialog.FileNames, file =>
-                MediaInput.File(file, Localization.UiStrings.bw()));
+                MediaInput.Picked(file, dialog.Filter));
             // Frames come back in natural order, so a file numbered 10 follows 9 rather than 1.
             return HotspotLibrary.NaturalOrder(dialog.FileNames).ToArray();
         }

@@ -27,7 +27,7 @@ public partial class MainWindow
         {
             _previewDebounceTimer.Stop();
             // When the loaded preview can switch scenes in place, a full rebuild is avoided.
-            if (_previewReady && await PanoWebView.ExecuteScriptAsync(KrpanoExporter.BuildSceneSwitchScript(_project, _scene, _previewService.PreviewFolder)) == Localization.UiStrings.GA())
+            if (_previewReady && await PanoWebView.ExecuteScriptAsync(KrpanoExporter.BuildSceneSwitchScript(_project, _scene, _previewService.PreviewFolder)) == bool.TrueString.ToLowerInvariant())
                 return;
             await RefreshPreviewAsync(false);
         }

@@ -59,7 +59,7 @@ internal sealed class BrowserWindow : Window
     internal static bool IsWebScheme(string url)
     {
         return Uri.TryCreate(url, UriKind.Absolute, out var uri) &&
-               (uri.Scheme == Localization.UiStrings.Ev() || uri.Scheme == Localization.UiStrings.bC());
+               (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
     }
 
     /// <summary>

@@ -7,10 +7,11 @@ internal static class DeviceIdentity
 {
     static readonly object SyncRoot = new();
 
+    // Beside the program's other per-user files (DiagnosticLog's folder), named by this class.
     private static string DevicePath =>
         System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            Localization.UiStrings.N(), Localization.UiStrings.iD());
+            "PanotourStudio", nameof(DeviceIdentity));
 
     public static string Identity
     {

@@ -14,7 +14,7 @@ public static class FrameworkConstants
 public static class DiagnosticLog
 {
     // Beside the window's other per-user files (appearance, recent projects).
-    private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PanotourStudio", "diagnostic.log");
+    internal static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PanotourStudio", "diagnostic.log");
 
     public static void Write(Exception exception)
     {
