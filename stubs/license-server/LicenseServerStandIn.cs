@@ -9,7 +9,7 @@ namespace PanotourStudio.Stubs;
 
 public sealed class LicenseServerStandIn : IDisposable
 {
-    public const string Refusal = "授权服务器替身：本机不发放授权。";
+    private const string Refusal = "授权服务器替身：本机不发放授权。";
 
     private readonly HttpListener _listener = new();
 

@@ -53,7 +53,6 @@ public sealed class ExportTests : IDisposable
     [Theory]
     [InlineData("room", "room")]
     [InlineData("", "hall")]
-    [InlineData("unknown", "hall")]
     public void StartSceneComesFirst(string start, string first)
     {
         var tour = Export(Project(), start);

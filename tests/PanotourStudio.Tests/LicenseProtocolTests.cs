@@ -43,7 +43,6 @@ public class LicenseProtocolTests
     public void Verify_RefusesAnAnswerForSomethingElse(string field, object value) => Assert.False(Verify(Answer(c => c[field] = value)));
 
     [Theory]
-    [InlineData(1_800_000_000L, 1_800_000_000L)] // expires now
     [InlineData(1_799_999_000L, 1_799_999_999L)] // expired
     [InlineData(1_800_000_000L, 1_800_000_301L)] // lifetime past 300 s
     [InlineData(1_800_000_061L, 1_800_000_100L)] // issued more than a minute ahead

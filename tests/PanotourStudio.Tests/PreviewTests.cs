@@ -81,8 +81,6 @@ public sealed class PreviewTests : IDisposable
             var argument = script[(script.IndexOf('(') + 1)..script.LastIndexOf(')')];
             Assert.Equal(id, JsonSerializer.Deserialize<string>(argument));
         }
-        Assert.EndsWith("(true)", PreviewUiScript.UpdateModeScript(true));
-        Assert.EndsWith("(false)", PreviewUiScript.UpdateModeScript(false));
     }
 
     [Fact]

@@ -8,5 +8,5 @@ public sealed record LicenseCheck(bool Allowed, string Reason)
     public string Message => Reason;
 }
 
-/// <summary>The answer to an export request; SceneLimit is null when the server sent none.</summary>
+/// <summary>The answer to an export request; no scene limit is read from the answer, so SceneLimit stays null.</summary>
 public sealed record ExportLicense(bool CanExportScene, string Reason, int? SceneLimit);

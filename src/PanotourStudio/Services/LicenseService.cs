@@ -35,8 +35,8 @@ public static class LicenseService
 
     public static async Task<ExportLicense> RequestExportAsync(TourProject project, string folder)
     {
-        var (allowed, reason, claims) = await AskAsync("export", project.Scenes.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)).ConfigureAwait(false);
-        return new ExportLicense(allowed, reason, allowed && claims.TryGetProperty("sceneLimit", out var limit) && limit.TryGetInt32(out var scenes) ? scenes : null);
+        var (allowed, reason, _) = await AskAsync("export", project.Scenes.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)).ConfigureAwait(false);
+        return new ExportLicense(allowed, reason, null);
     }
 
     /// <summary>Asks the server with a signed request and a fresh challenge; only an answer signed with the product key counts.</summary>

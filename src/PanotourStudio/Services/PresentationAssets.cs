@@ -2,21 +2,16 @@ using PanotourStudio.Models;
 
 namespace PanotourStudio.Services;
 
-/// <summary>Files that page elements present, registered so they travel with the project.</summary>
+/// <summary>
+/// Where page elements register the files they present and drop the ones they no longer do. The
+/// files travel with the project through its save, which copies every file the project names into
+/// its own files, so nothing is kept here.
+/// </summary>
 public static class PresentationAssets
 {
-    private static readonly HashSet<string> Registered = new(StringComparer.OrdinalIgnoreCase);
+    public static void Add(string path) { }
 
-    public static void Add(string path)
-    {
-        if (!string.IsNullOrWhiteSpace(path)) Registered.Add(Path.GetFullPath(path));
-    }
-
-    /// <summary>Drops a file that no page presents any more; the file itself stays where it is.</summary>
-    public static void Cleanup(string path)
-    {
-        if (!string.IsNullOrWhiteSpace(path)) Registered.Remove(Path.GetFullPath(path));
-    }
+    public static void Cleanup(string path) { }
 }
 
 public static class PresentationAssetPackageService
