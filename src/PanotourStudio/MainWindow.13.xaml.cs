@@ -68,6 +68,7 @@ namespace PanotourStudio
             else if (sender == RemoveSandTableButton) { _scene.SandTable.ImagePath = Localization.UiStrings.aJ(); _scene.SandTable.UseSceneThumbnail = false; _scene.SandTable.Spots.Clear(); }
 
             RefreshProperties();
+            await UpdateSceneSettingsPreviewAsync();
             await RefreshPreviewAsync(false);
         }
 

@@ -616,6 +616,8 @@ public partial class MainWindow : Window
                 _activeModule = EditorModule.Global;
                 RefreshProperties();
             }
+            if (!await AddHotspotToPreviewAsync(element))
+                await RefreshPreviewAsync(false);
         }
         catch (Exception exception) { _scene.Elements.Remove(element); MessageBox.Show(this, UiStrings.dN() + exception.Message, UiStrings.cU(), MessageBoxButton.OK, MessageBoxImage.Error); }
     }

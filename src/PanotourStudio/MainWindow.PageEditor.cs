@@ -238,7 +238,7 @@ public partial class MainWindow
         await StorePage();
         _pageItem = PageList.SelectedItem as PageElement;
         RefreshPagePanel();
-        PageRendered?.Invoke(_pageItem);
+        await UpdatePagePreviewAsync();
     }
 
     private async void PageKind_Changed(object sender, SelectionChangedEventArgs e)

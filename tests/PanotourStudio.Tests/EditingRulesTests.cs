@@ -129,7 +129,7 @@ public sealed class EditingRulesTests : IDisposable
         File.WriteAllBytes(path, bytes);
         var error = Record.Exception(() => Scene3DAssets.Validate(path));
         if (valid) Assert.Null(error);
-        else Assert.IsType<InvalidDataException>(error);
+        else Assert.IsType<IOException>(error);
     }
 
     [Theory]

@@ -13,11 +13,11 @@ public static class HotspotLibrary
         using var stream = File.OpenRead(path);
         var header = new byte[12];
         if (stream.ReadAtLeast(header, 12, false) < 12 || BitConverter.ToUInt32(header, 0) != 0x46546C67)
-            throw new InvalidDataException("不是有效的 GLB 文件：" + path);
+            throw new IOException("不是有效的 GLB 文件：" + path);
         if (BitConverter.ToUInt32(header, 4) != 2)
-            throw new InvalidDataException("仅支持 glTF 2.0 的 GLB 文件：" + path);
+            throw new IOException("仅支持 glTF 2.0 的 GLB 文件：" + path);
         if (BitConverter.ToUInt32(header, 8) != stream.Length)
-            throw new InvalidDataException("GLB 文件长度与文件头不符：" + path);
+            throw new IOException("GLB 文件长度与文件头不符：" + path);
     }
 
     private static readonly string[] ImageExtensions = [".jpg", ".jpeg", ".png", ".webp", ".bmp", ".gif"];
