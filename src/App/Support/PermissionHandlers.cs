@@ -21,9 +21,9 @@ internal static class PermissionHandlers
 
             try
             {
-                // Only microphone requests are handled here; every other kind keeps WebView2's
+                // Only clipboard read requests are handled here; every other kind keeps WebView2's
                 // default handling.
-                if (request.PermissionKind != CoreWebView2PermissionKind.Microphone)
+                if (request.PermissionKind != CoreWebView2PermissionKind.ClipboardRead)
                 {
                     return;
                 }
