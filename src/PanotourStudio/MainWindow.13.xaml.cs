@@ -134,7 +134,8 @@ namespace PanotourStudio
         {
             if (_updating || _scene == null) return;
             _scene.SandTable.UseSceneThumbnail = SandThumbnailBox.IsChecked == true;
-            await TryAsync(async () => { await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.MT()); }, showError: true);
+            if (_previewReady)
+                await TryAsync(async () => { await PanoWebView.ExecuteScriptAsync(Localization.UiStrings.MT()); }, showError: true);
         }
 
         private async void SceneAutoRoam_Click(object sender, RoutedEventArgs e)

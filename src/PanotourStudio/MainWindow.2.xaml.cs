@@ -587,10 +587,10 @@ public partial class MainWindow : Window
                 // The vertical half-extent is capped at 45° for cube panoramas and 90° otherwise.
                 double half = Math.Min(_scene.Panorama.Format == "Cube" ? 45 : 90, angularHeight);
                 alt = Math.Clamp(alt, -_scene.Panorama.MaximumViewAtv, _scene.Panorama.MaximumViewAtv);
-                // Only when no drag is in progress and the format is not Cube, the icon is lowered
+                // Only when the icon was not dropped and the format is not Cube, the icon is lowered
                 // in proportion to its distance from the pole. At alt 0 with a 90° vertical FOV,
                 // the drop is 45°.
-                double drop = _dragIconScene == null && _scene.Panorama.Format != "Cube" ? (90 - Math.Abs(alt)) * _scene.Panorama.VerticalViewFov / 180 : 0;
+                double drop = dropPosition is null && _scene.Panorama.Format != "Cube" ? (90 - Math.Abs(alt)) * _scene.Panorama.VerticalViewFov / 180 : 0;
                 // Tiled meshes stay within ±45° and 0.25° inside the view limits. Elsewhere, a
                 // point beyond the half-extent snaps toward the pole, capped at 82.6°.
                 if (_scene.Panorama.Format == "Tiled Mesh") alt = Math.Clamp(alt - drop, Math.Max(-Math.Min(45, angularHeight), _scene.Panorama.MinimumViewAtv + .25), Math.Min(Math.Min(45, angularHeight), _scene.Panorama.MaximumViewAtv - .25)); else if (Math.Abs(alt) > half) alt = Math.Min(pole, angularHeight) * Math.Sign(alt); else alt = Math.Clamp(alt - drop, Math.Max(-half, _scene.Panorama.MinimumViewAtv + .25), Math.Min(half, _scene.Panorama.MaximumViewAtv - .25));

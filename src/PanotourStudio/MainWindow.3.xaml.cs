@@ -213,6 +213,7 @@ public partial class MainWindow : Window
 
     private void ElementList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        if (_updating) return;
         _item = ElementList.SelectedItem as SceneElement;
         RefreshProperties();
     }
@@ -569,6 +570,7 @@ public partial class MainWindow : Window
             if (image == null) return;
             // Old sector links are cleared because they belonged to the previous thumbnail image.
             _scene.SandTable.HotspotSectorIndexes.Clear();
+            _scene.SandTable.HotspotSectorStates.Clear();
             _scene.SandTable.SkyRegionColor = image.SkyColor;
             _scene.SandTable.GroundRegionColor = image.GroundColor;
             foreach (var view in _scene.SandTable.ThumbnailViews) view.Panorama = dialog.FileName;

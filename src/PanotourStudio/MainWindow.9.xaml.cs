@@ -134,7 +134,7 @@ namespace PanotourStudio
             // In the page module only the page item is edited; otherwise the scene element is
             // used, so exactly one of the two is non-null past the check below.
             var pageItem = _activeModule == EditorModule.Page ? _pageItem : null;
-            var item = pageItem == null ? _item : null;
+            var item = _activeModule == EditorModule.Page ? null : _item;
             if (pageItem == null && item == null)
             {
                 return;

@@ -289,7 +289,7 @@ public partial class MainWindow
         }
         // Font, size and content text boxes only restyle the preview here; every other sender,
         // including every non-text-box control, is stored first.
-        bool previewProperty = sender is not TextBox text || (text.Name is
+        bool previewProperty = sender is TextBox text && (text.Name is
             nameof(PageFontBox) or nameof(PageFontSizeBox) or nameof(PageContentBox));
         if (!previewProperty) await StorePage();
         else ApplyStyle(_pageItem);
@@ -643,6 +643,7 @@ public partial class MainWindow
     {
         Restore();
         if(_pageItem?.Kind!=PageElementKind.Image)return;
+        if(await RejectOpenPresentation(Localization.UiStrings.B3()))return;
         // The source ranges are recorded before editing so a change in them can be detected after
         // the editor closes.
         int originalStart=ImageEditing.SourceStart(_pageItem.Source),originalEnd=ImageEditing.SourceEnd(_pageItem.Source);
@@ -652,7 +653,6 @@ public partial class MainWindow
         if(originalStart!=ImageEditing.SourceStart(_pageItem.Source)||originalEnd!=ImageEditing.SourceEnd(_pageItem.Source))
         {PresentationAssets.Cleanup(_pageItem.Image);PresentationAssets.Add(_pageItem.Source);
             PresentationAssets.Add(ImageEditing.BackupPath(_pageItem.Source));}
-        if(await RejectOpenPresentation(Localization.UiStrings.B3()))return;
         await StorePage();await UpdatePagePreviewAsync();
     }
 

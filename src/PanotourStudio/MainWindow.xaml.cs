@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         var dark = _darkAppearance;
         void Replace(string darkSource, string lightSource, string brush)
         {
-            // This decides which way to swap. Only dictionaries whose Source contains the file for
+            // This decides which way to swap. Only dictionaries whose Source ends with the file for
             // the theme being left are touched, so running it again in the same theme changes
             // nothing.
             var from = dark ? lightSource : darkSource;
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             for (var i = 0; i < Resources.MergedDictionaries.Count; i++)
             {
                 if (Resources.MergedDictionaries[i].Source?.OriginalString is not ({ } source) ||
-                    !source.Contains(from, StringComparison.Ordinal)) continue;
+                    !source.EndsWith("/" + from, StringComparison.Ordinal)) continue;
                 // A new ResourceDictionary is assigned rather than changing Source in place.
                 // Replacing the slot in MergedDictionaries is what makes dynamic resources
                 // re-resolve.
@@ -331,6 +331,8 @@ public partial class MainWindow : Window
     private async void RecentProject_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (_refreshingRecent || RecentProjectsBox.SelectedItem is not RecentProjectEntry recent || recent.Path.Length == 0) return;
+        // As with Open, unsaved changes are saved or dropped by the user's choice; a cancel keeps the project.
+        if (!ConfirmUnsavedChanges()) { RefreshRecentProjects(); return; }
         await TryAsync(new ProjectOpenContext { Request = recent, Window = this }.OpenProjectAsync);
     }
 }
