@@ -287,9 +287,9 @@ public partial class MainWindow
             PageFontBox.Text = FontNames.Resolve(PageFontBox.Text)
                 ?? PageFontBox.Text;
         }
-        // Font, size and content text boxes only restyle the preview here; every other sender,
-        // including every non-text-box control, is stored first.
-        bool previewProperty = sender is TextBox text && (text.Name is
+        // The font box and the size and content text boxes only restyle the preview here; every
+        // other sender, checkboxes and the other combos included, is stored first.
+        bool previewProperty = sender is Control text && (text.Name is
             nameof(PageFontBox) or nameof(PageFontSizeBox) or nameof(PageContentBox));
         if (!previewProperty) await StorePage();
         else ApplyStyle(_pageItem);
