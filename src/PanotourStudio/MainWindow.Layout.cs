@@ -10,7 +10,7 @@ namespace PanotourStudio;
 
 public partial class MainWindow
 {
-    // Controls the code reads that MainWindow.5 does not declare.
+    // Controls the code reads that MainWindow.Controls.cs does not declare.
     internal Grid LayoutRoot = new();
     internal TextBlock PreviewStatusText = new();
     // The thumbnail mode box, under the name the sand handlers read it by.
