@@ -7,7 +7,7 @@ namespace PanotourStudio
 {
     public partial class App : Application
     {
-        #region Экземпляр и single-instance
+        #region Single instance
 
         private Mutex? _instanceMutex;
         private EventWaitHandle? _activateEvent;
@@ -25,10 +25,10 @@ namespace PanotourStudio
             }
 
             // Owning this named mutex marks the first copy; the field keeps it alive until exit.
-            _instanceMutex = new Mutex(true, Localization.UiStrings.InstanceMutexName(), out bool создан);
+            _instanceMutex = new Mutex(true, Localization.UiStrings.InstanceMutexName(), out bool createdNew);
             _activateEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Localization.UiStrings.ActivationEventName());
 
-            if (!создан)
+            if (!createdNew)
             {
                 // A later copy only signals the running one and quits.
                 _activateEvent.Set();

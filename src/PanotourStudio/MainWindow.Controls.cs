@@ -78,7 +78,7 @@ public partial class MainWindow
     internal TextBlock CurrentItemTitle = new();
     internal ListBox IconStyleList = new();
     internal Button BrowseIconButton = new();
-    internal TextBlock SourcePathText = new();
+    internal TextBlock IconPathText = new();
     internal ListBox UserIconList = new();
     internal ComboBox ElementTypeBox = new();
     internal ComboBox VideoSourceModeBox = new();
@@ -125,8 +125,8 @@ public partial class MainWindow
     internal ComboBox HotspotGroupFilter = new();
     internal TextBox HotspotGroupNameBox = new();
     /// <summary>
-    /// HotspotGroup_Click serves all three group buttons. HotspotOrder_Click serves both order
-    /// buttons below, so their order in each array carries no meaning of its own.
+    /// HotspotGroup_Click serves all three group buttons and HotspotOrder_Click both order buttons
+    /// below; each picks its action by the sender's place in its array (add, rename, remove; up, down).
     /// </summary>
     internal Button[] HotspotGroupButtons = { new(), new(), new() };
     internal ListBox ElementList = new();
@@ -185,7 +185,7 @@ public partial class MainWindow
     internal Button PageClearAudioButton = new();
     internal StackPanel PageChromaPanel = new();
     internal CheckBox PageChromaBox = new();
-    internal ComboBox PageColorBox = new();
+    internal ComboBox PageChromaColorBox = new();
     internal Button PagePickColorButton = new();
     internal TextBox PageKeyColorBox = new();
     internal Slider PageToleranceSlider = new();
@@ -423,7 +423,7 @@ public partial class MainWindow
         // boxes.
         PageChromaBox.Checked += PageProperty_Changed;
         PageChromaBox.Unchecked += PageProperty_Changed;
-        PageColorBox.SelectionChanged += PageProperty_Changed;
+        PageChromaColorBox.SelectionChanged += PageProperty_Changed;
         PagePickColorButton.Click += PagePickColor_Click;
         PageKeyColorBox.TextChanged += PageProperty_Changed;
         PageToleranceSlider.ValueChanged += PageProperty_Changed;
@@ -440,7 +440,7 @@ public partial class MainWindow
         MusicAcrossScenesBox.Checked += AudioSettings_Changed;
         MusicAcrossScenesBox.Unchecked += AudioSettings_Changed;
         MusicVolumeSlider.ValueChanged += AudioSettings_Changed;
-        // RemoveMedia_Click is shared by five remove buttons in the audio, effects, mask and
+        // RemoveMedia_Click is shared by six remove buttons in the audio, effects, mask and
         // sand-table panels. It must choose what to clear from the sender.
         RemoveMusicButton.Click += RemoveMedia_Click;
         BrowseVoiceOverButton.Click += BrowseVoiceOver_Click;

@@ -186,7 +186,7 @@ public partial class MainWindow : Window
 
     private sealed class ProjectOpenContext
     {
-        public RecentProjectEntry Request;
+        public RecentProjectEntry Entry;
         public MainWindow Window;
 
         internal async Task OpenProjectAsync()
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             // The snapshot is taken right after loading, so the reopened project starts with no
             // unsaved changes, and the undo history is cleared so it cannot step back into the
             // previous project.
-            Window._project = ProjectStore.Load(Request.Path);
+            Window._project = ProjectStore.Load(Entry.Path);
             Window._savedProjectSnapshot = ProjectStore.Snapshot(Window._project);
             Window.ResetUndoHistory();
             // An empty project leaves no scene selected; the hotspot and page selections are
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
             Window._item = null;
             Window._pageItem = null;
             Window.RefreshAll(true);
-            Window.RememberProject(Request.Path);
+            Window.RememberProject(Entry.Path);
             // true is passed for the first preview of a freshly opened project.
             await Window.RefreshPreviewAsync(true);
         }
@@ -248,16 +248,16 @@ public partial class MainWindow : Window
         {
             var handler = new NumberBoxHandler { Owner = this, MinValue = min, MaxValue = max, ValueApplied = onChanged };
             parent.Children.Add(new TextBlock { Text = text, Margin = new Thickness(0, 5, 0, 3) });
-            // The value is formatted with the project's field culture and with CurrentCulture as
+            // The value is formatted with the number box format and with CurrentCulture as
             // the format provider.
-            handler.InputBox = new TextBox { Text = value.ToString(TourProject.BillingFieldCulture, CultureInfo.CurrentCulture) };
+            handler.InputBox = new TextBox { Text = value.ToString(TourProject.NumberBoxFormat, CultureInfo.CurrentCulture) };
             handler.InputBox.TextChanged += handler.OnInputTextChanged;
             parent.Children.Add(handler.InputBox);
         }
 
-        internal void AddSlider(StackPanel parent, string text, double value, double min, double max, Action<double> onChanged, bool integer = false)
+        internal void AddSlider(StackPanel parent, string text, double value, double min, double max, Action<double> onChanged, bool showDecimals = false)
         {
-            var handler = new SliderHandler { Owner = this, Prefix = text, ShowDecimals = integer, ValueApplied = onChanged };
+            var handler = new SliderHandler { Owner = this, Prefix = text, ShowDecimals = showDecimals, ValueApplied = onChanged };
             handler.LabelBlock = new TextBlock { Margin = new Thickness(0, 6, 0, 3) };
             // The stored value is clamped into the slider range; it is written back only when the
             // slider raises ValueChanged.
@@ -284,23 +284,23 @@ public partial class MainWindow : Window
             var handler = new ResolutionLinkHandler { Owner = this, WidthSource = getWidth, HeightSource = getHeight, ApplyWidth = setWidth, IsLinked = isLinked, ApplyHeight = setHeight };
             // The check box starts ticked only when both stored values are exactly 0, and the two
             // input boxes are disabled while it is ticked.
-            handler.LinkCheckBox = new CheckBox { Content = AppLanguage.Get("Spot3D.StickToPano"), IsChecked = handler.WidthSource() == 0 && handler.HeightSource() == 0 };
-            parent.Children.Add(handler.LinkCheckBox);
+            handler.StickToPanoramaBox = new CheckBox { Content = AppLanguage.Get("Spot3D.StickToPano"), IsChecked = handler.WidthSource() == 0 && handler.HeightSource() == 0 };
+            parent.Children.Add(handler.StickToPanoramaBox);
             handler.LockPanel = new UniformGrid { Columns = 2 };
-            handler.WidthBox = new TextBox { Text = handler.WidthSource().ToString(TourProject.BillingFieldCulture), Margin = new Thickness(0, 0, 5, 0), ToolTip = AppLanguage.Get("Spot3D.PitchTip") };
-            handler.HeightBox = new TextBox { Text = handler.HeightSource().ToString(TourProject.BillingFieldCulture), ToolTip = AppLanguage.Get("Spot3D.YawTip") };
+            handler.WidthBox = new TextBox { Text = handler.WidthSource().ToString(TourProject.NumberBoxFormat), Margin = new Thickness(0, 0, 5, 0), ToolTip = AppLanguage.Get("Spot3D.PitchTip") };
+            handler.HeightBox = new TextBox { Text = handler.HeightSource().ToString(TourProject.NumberBoxFormat), ToolTip = AppLanguage.Get("Spot3D.YawTip") };
             foreach (var field in new[] { (AppLanguage.Get("Spot3D.Pitch"), handler.WidthBox), (AppLanguage.Get("Spot3D.Yaw"), handler.HeightBox) })
             {
                 var panel = new StackPanel(); panel.Children.Add(new TextBlock { Text = field.Item1 }); panel.Children.Add(field.Item2); handler.LockPanel.Children.Add(panel);
             }
-            handler.LockPanel.IsEnabled = !handler.LinkCheckBox.IsChecked.GetValueOrDefault();
+            handler.LockPanel.IsEnabled = !handler.StickToPanoramaBox.IsChecked.GetValueOrDefault();
             parent.Children.Add(handler.LockPanel);
             // Handlers are attached only after the initial text and check state are set, so
             // filling the controls does not write back to the element.
             handler.Syncing = false;
             handler.WidthBox.TextChanged += handler.OnWidthChanged;
             handler.HeightBox.TextChanged += handler.OnHeightChanged;
-            handler.LinkCheckBox.Click += handler.OnLinkToggled;
+            handler.StickToPanoramaBox.Click += handler.OnStickToPanoramaToggled;
             // This second check box is tied to isLinked and setLinked, not to the zero test used
             // by the check box above.
             AddCheckBox(parent, AppLanguage.Get("Spot3D.FreePlane"), handler.IsLinked(), setLinked);

@@ -154,7 +154,7 @@ namespace PanotourStudio
             public Action<double> ApplyWidth;
             public Func<bool> IsLinked;
             public Action<double> ApplyHeight;
-            public CheckBox LinkCheckBox;
+            public CheckBox StickToPanoramaBox;
             public UniformGrid LockPanel;
             public ElementDetailsContext Owner;
             internal void SyncDimension(bool fromWidth)
@@ -201,17 +201,17 @@ namespace PanotourStudio
             }
             internal void OnWidthChanged(object sender, TextChangedEventArgs e) => SyncDimension(true);
             internal void OnHeightChanged(object sender, TextChangedEventArgs e) => SyncDimension(false);
-            internal void OnLinkToggled(object sender, RoutedEventArgs e)
+            internal void OnStickToPanoramaToggled(object sender, RoutedEventArgs e)
             {
                 // Syncing is set so the text writes below do not reach SyncDimension. The 0
-                // written when linked would fail its minimum of 8 and turn the box red.
+                // written when ticked would fail its minimum of 8 and turn the box red.
                 Syncing = true;
-                var linked = LinkCheckBox.IsChecked.GetValueOrDefault();
-                LockPanel.IsEnabled = !linked;
-                // Linked sets both dimensions to 0 and unlinked sets both to 50; the boxes then
+                var sticks = StickToPanoramaBox.IsChecked.GetValueOrDefault();
+                LockPanel.IsEnabled = !sticks;
+                // Ticked sets both dimensions to 0 and unticked sets both to 50; the boxes then
                 // show whatever the element now holds.
-                ApplyWidth(linked ? 0 : 50);
-                ApplyHeight(linked ? 0 : 50);
+                ApplyWidth(sticks ? 0 : 50);
+                ApplyHeight(sticks ? 0 : 50);
                 WidthBox.Text = WidthSource().ToString(UiStrings.MF());
                 HeightBox.Text = HeightSource().ToString(UiStrings.MF());
                 Syncing = false;

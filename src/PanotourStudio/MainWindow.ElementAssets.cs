@@ -10,7 +10,7 @@ public partial class MainWindow
 {
     // Frames are appended to the carousel, so a picture it already shows is skipped rather than
     // shown twice.
-    private bool ValidateCarouselFrame(string path) => _pageItem is not null && !_pageItem.Frames.Any(frame => SamePath(frame, path));
+    private bool IsNewCarouselFrame(string path) => _pageItem is not null && !_pageItem.Frames.Any(frame => SamePath(frame, path));
 
     /// <summary>Replaces the viewer's pictures, or the model's file, with newly picked ones.</summary>
     private void SelectAssetReplacement()
@@ -32,7 +32,7 @@ public partial class MainWindow
         SetElementAssets(_item, HotspotLibrary.NaturalOrder(dialog.FileNames));
     }
 
-    private void RemoveAssetBinding()
+    private void ClearElementAssets()
     {
         if (_item is not null) SetElementAssets(_item, []);
     }
@@ -77,12 +77,12 @@ public partial class MainWindow
     /// The preview page's presentation editor holds its own copy of the element and would write it
     /// back over a change made meanwhile, so the action waits until that editor is closed.
     /// </summary>
-    private async Task<bool> RejectOpenPresentation(string action)
+    private async Task<bool> RejectOpenPresentation(string message)
     {
         if (!_previewReady) return false;
         var open = await PanoWebView.ExecuteScriptAsync("!!(window.PANOTOUR_PRESENTATION_OPEN && window.PANOTOUR_PRESENTATION_OPEN())");
         if (open != "true") return false;
-        MessageBox.Show(this, action, Title, MessageBoxButton.OK, MessageBoxImage.Information);
+        MessageBox.Show(this, message, Title, MessageBoxButton.OK, MessageBoxImage.Information);
         return true;
     }
 }

@@ -212,7 +212,7 @@ public partial class MainWindow : Window
     /// Prints up to three decimals with no trailing zeros. For example, 1.5 prints as "1.5", and
     /// null prints as an empty string.
     /// </summary>
-    private static string Format(double? value) => value?.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
+    private static string Format(double? value) => value?.ToString(TourProject.NumberBoxFormat, System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;
     private static string ModuleName(EditorModule module) => module switch
     {
         EditorModule.Global => Strings.Get("EditorGlobal"),
@@ -228,14 +228,14 @@ public partial class MainWindow : Window
     private static string BuildTemplateStatus()
     {
         var root = FindWorkspaceRoot();
-        var project = Path.Combine(root, "Templates/PanoStudioTour");
-        var web = Path.Combine(root, "Templates/web");
-        var ready = File.Exists(Path.Combine(project, "tour.zip")) && File.Exists(Path.Combine(project, "plugin", "PanoStudioPlugin.dll"));
-        var webReady = File.Exists(Path.Combine(web, "dist/assets/index.css")) && Directory.Exists(Path.Combine(web, "web"));
+        var runtimeFolder = Path.Combine(root, "Templates/PanoStudioTour");
+        var webFolder = Path.Combine(root, "Templates/web");
+        var runtimeReady = File.Exists(Path.Combine(runtimeFolder, "tour.zip")) && File.Exists(Path.Combine(runtimeFolder, "plugin", "PanoStudioPlugin.dll"));
+        var webReady = File.Exists(Path.Combine(webFolder, "dist/assets/index.css")) && Directory.Exists(Path.Combine(webFolder, "web"));
         // FindToolPath is only called after IsAvailable passes, because the && stops early when
         // the tool is not available.
         var panoReady = PanoToolService.IsAvailable && File.Exists(Path.Combine(Path.GetDirectoryName(PanoToolService.FindToolPath()!)!, "CudaExt", "CudaExt.exe"));
-        return $"{Strings.Get("TemplateRuntime")} {(ready ? Strings.Get("Ready") : Strings.Get("Missing"))} · {Strings.Get("TemplateWeb")} {(webReady ? Strings.Get("Ready") : Strings.Get("Missing"))} · {Strings.Get("TemplatePano")} {(panoReady ? Strings.Get("Ready") : Strings.Get("Missing"))}";
+        return $"{Strings.Get("TemplateRuntime")} {(runtimeReady ? Strings.Get("Ready") : Strings.Get("Missing"))} · {Strings.Get("TemplateWeb")} {(webReady ? Strings.Get("Ready") : Strings.Get("Missing"))} · {Strings.Get("TemplatePano")} {(panoReady ? Strings.Get("Ready") : Strings.Get("Missing"))}";
     }
 
     private static string FindWorkspaceRoot()

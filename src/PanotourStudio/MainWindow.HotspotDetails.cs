@@ -17,7 +17,7 @@ public partial class MainWindow
         // Expanders are matched by Tag across the rebuild, so the open/closed state survives only
         // when the same sections come back with the same Tag values; sections absent for the new
         // element type are dropped from the set.
-        var localExpanded = HotspotDetailsPanel.Children.OfType<Expander>().Where(expander => expander.IsExpanded).Select(expander => expander.Tag).ToHashSet();
+        var expandedHeaders = HotspotDetailsPanel.Children.OfType<Expander>().Where(expander => expander.IsExpanded).Select(expander => expander.Tag).ToHashSet();
         // The panel is rebuilt from scratch on every refresh, so handlers attached to the old
         // controls go away with them and nothing here needs to be unhooked.
         HotspotDetailsPanel.Children.Clear();
@@ -29,20 +29,20 @@ public partial class MainWindow
             return;
         }
 
-        var details = new ElementDetailsContext { Window = this, Element = element, ExpandedHeaders = localExpanded };
-        var local = details.AddSection(UiStrings.aK());
+        var details = new ElementDetailsContext { Window = this, Element = element, ExpandedHeaders = expandedHeaders };
+        var sizeSection = details.AddSection(UiStrings.aK());
 
         if (element.Type is SceneElementType.Mix or SceneElementType.Image)
         {
             var corners = details.AddSection(UiStrings.ak());
-            ComboBox quadControls = new();
-            quadControls.ItemsSource = new[] { UiStrings.aL(), UiStrings.al() };
+            ComboBox cornersCombo = new();
+            cornersCombo.ItemsSource = new[] { UiStrings.aL(), UiStrings.al() };
             // Exactly four stored corners selects the second entry; any other count, including
             // zero or a partial list, shows the first.
-            quadControls.SelectedIndex = element.ContentCorners.Count == 4 ? 1 : 0;
-            corners.Children.Add(quadControls);
-            var cornersHandler = new ContentCornersHandler { ContentCornersCombo = quadControls, Owner = details };
-            quadControls.SelectionChanged += cornersHandler.OnCornersSelectionChanged;
+            cornersCombo.SelectedIndex = element.ContentCorners.Count == 4 ? 1 : 0;
+            corners.Children.Add(cornersCombo);
+            var cornersHandler = new ContentCornersHandler { ContentCornersCombo = cornersCombo, Owner = details };
+            cornersCombo.SelectionChanged += cornersHandler.OnCornersSelectionChanged;
             Button centerQuad = new Button { Content = UiStrings.aM(), Margin = new Thickness(0, 6, 0, 0) };
             corners.Children.Add(centerQuad);
             centerQuad.Click += cornersHandler.OnCornersClicked;
@@ -50,17 +50,17 @@ public partial class MainWindow
 
         // Icon size edits re-run the deformation step because the corner quad depends on the icon
         // box; content size edits below use HotspotUpdating instead.
-        details.AddSizeRow(local, () => element.IconWidth, () => element.IconHeight, value => { element.IconWidth = value; HotspotDeformation(element); }, value => { element.IconHeight = value; HotspotDeformation(element); }, () => element.IconAspectLocked, value => element.IconAspectLocked = value);
+        details.AddSizeRow(sizeSection, () => element.IconWidth, () => element.IconHeight, value => { element.IconWidth = value; HotspotDeformation(element); }, value => { element.IconHeight = value; HotspotDeformation(element); }, () => element.IconAspectLocked, value => element.IconAspectLocked = value);
 
         var style = details.AddSection(UiStrings.am());
         style.Children.Add(new TextBlock { Text = UiStrings.aN() });
-        ComboBox fontControls = new ComboBox();
-        fontControls.ItemsSource = FontNames.Choices;
+        ComboBox fontCombo = new ComboBox();
+        fontCombo.ItemsSource = FontNames.Choices;
         // The model stores the actual family while the combo lists display names, so the value is
         // mapped both ways; a family missing from Choices leaves nothing selected.
-        fontControls.SelectedItem = FontNames.Display(element.TitleFontFamily);
-        fontControls.SelectionChanged += (_, _) => { element.TitleFontFamily = FontNames.Actual(fontControls.SelectedItem as string); HotspotStyle(element); };
-        style.Children.Add(fontControls);
+        fontCombo.SelectedItem = FontNames.Display(element.TitleFontFamily);
+        fontCombo.SelectionChanged += (_, _) => { element.TitleFontFamily = FontNames.Actual(fontCombo.SelectedItem as string); HotspotStyle(element); };
+        style.Children.Add(fontCombo);
         // The final flag passed to AddSlider is true only for ranges from 0 to 1 (opacity, volume,
         // chroma), and false for sliders with whole-unit ranges such as this 10 to 96 font size.
         details.AddSlider(style, UiStrings.an(), element.TitleFontSize, 10, 96, value => { element.TitleFontSize = value; HotspotStyle(element); }, false);
@@ -126,15 +126,13 @@ public partial class MainWindow
             // Unticking reads the current slider value back into the model, clamped to at least 1,
             // so turning the explicit height on never stores zero and thereby flips straight back
             // to following the font.
-            lineHeightFollowsFont.Click += (_, _) => { var enabled = lineHeightFollowsFont.IsChecked == true; element.LineHeight = enabled ? 0d : Math.Max(1d, lineHeightControls.Children.OfType<Slider>().First().Value); lineHeightControls.IsEnabled = !enabled; RefreshPreview(); RefreshPropertyDescriptions(); };
+            lineHeightFollowsFont.Click += (_, _) => { var followsFont = lineHeightFollowsFont.IsChecked == true; element.LineHeight = followsFont ? 0d : Math.Max(1d, lineHeightControls.Children.OfType<Slider>().First().Value); lineHeightControls.IsEnabled = !followsFont; RefreshPreview(); RefreshPropertyDescriptions(); };
             caption.Children.Add(lineHeightControls);
         }
 
         if (element.Type is SceneElementType.Viewer or SceneElementType.Model3D)
         {
             var media = details.AddSection(element.Type == SceneElementType.Viewer ? UiStrings.Bc() : UiStrings.BC());
-            Button swapAssets;
-            Button removeAssets;
             if (element.Type == SceneElementType.Viewer)
             {
                 // With no assets the maximum is still 1, so the number box never gets a range
@@ -160,13 +158,11 @@ public partial class MainWindow
                 details.AddCheckBox(media, UiStrings.Bg(), element.ModelTransparent, value => { element.ModelTransparent = value; RefreshPreview(); });
                 details.AddCheckBox(media, UiStrings.BE(), element.ModelAutoRotate, value => element.ModelAutoRotate = value);
             }
-            Button newAssets = new Button { Content = UiStrings.BH(), Margin = new Thickness(0, 8, 0, 0) };
-            swapAssets = newAssets;
+            Button swapAssets = new Button { Content = UiStrings.BH(), Margin = new Thickness(0, 8, 0, 0) };
             swapAssets.Click += (_, _) => SelectAssetReplacement();
             media.Children.Add(swapAssets);
-            Button deleteAssets = new Button { Content = element.Type == SceneElementType.Viewer ? UiStrings.BI() : UiStrings.Bh() };
-            removeAssets = deleteAssets;
-            removeAssets.Click += (_, _) => RemoveAssetBinding();
+            Button removeAssets = new Button { Content = element.Type == SceneElementType.Viewer ? UiStrings.BI() : UiStrings.Bh() };
+            removeAssets.Click += (_, _) => ClearElementAssets();
             media.Children.Add(removeAssets);
         }
 

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         await UpdateSelectedHotspotPreviewAsync();
     }
 
-    private async Task ImportPanoramaAsync()
+    private async Task RebuildMissingTilesAsync()
     {
         if (_importingPanorama)
         {

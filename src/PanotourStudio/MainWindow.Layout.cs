@@ -13,8 +13,6 @@ public partial class MainWindow
     // Controls the code reads that MainWindow.Controls.cs does not declare.
     internal Grid LayoutRoot = new();
     internal TextBlock PreviewStatusText = new();
-    // The thumbnail mode box, under the name the sand handlers read it by.
-    internal CheckBox SandThumbnailInSceneBox => SandThumbnailBox;
     internal TextBox PageXBox = new() { Text = "0" };
     internal TextBox PageYBox = new() { Text = "20" };
     internal TextBox PageWidthBox = new() { Text = "90" };
@@ -51,7 +49,7 @@ public partial class MainWindow
             box.Click += PageEditor_Changed;
         PageChromaBox.Checked += PageEditor_Changed;
         PageChromaBox.Unchecked += PageEditor_Changed;
-        foreach (var box in new[] { PageFontBox, PageCaptionPositionBox, PageCaptionWritingBox, PageTextAlignBox, PageColorBox })
+        foreach (var box in new[] { PageFontBox, PageCaptionPositionBox, PageCaptionWritingBox, PageTextAlignBox, PageChromaColorBox })
             box.SelectionChanged += PageEditor_Changed;
         foreach (var slider in new[] { PageBackgroundTransparency, PageToleranceSlider, PageSoftnessSlider })
             slider.ValueChanged += PageEditor_Changed;
@@ -61,12 +59,12 @@ public partial class MainWindow
         SandThumbnailBox.Unchecked += SandThumbnailBox_Changed;
         ConnectLayoutEvents();
         ConnectWebPageEvents();
-        // Upload_Click tells the remove buttons apart by the sender and drops that one of the scene's files.
+        // RemoveSceneFile_Click tells the remove buttons apart by the sender and drops that one of the scene's files.
         foreach (var button in new[] { RemoveMusicButton, RemoveVoiceOverButton, RemoveSkyMaskButton, RemoveGroundMaskButton, RemoveParticleButton, RemoveSandTableButton })
-            button.Click += Upload_Click;
+            button.Click += RemoveSceneFile_Click;
         // The page element the editor shows is the one the preview marks as selected.
         PageRendered += page => { if (_previewReady) _ = PanoWebView.ExecuteScriptAsync(Runtime.PreviewUiScript.SelectPageScript(System.Text.Json.JsonSerializer.Serialize(page?.Id ?? string.Empty))); };
-        // ApplyAppearance swaps these for their light twins by name, and the layout reads their
+        // ApplyAppearance swaps these for their light counterparts by name, and the layout reads their
         // brushes as dynamic resources, so a swap recolours it.
         foreach (var theme in new[] { "Dark", "ControlDark", "InputDark", "BlueDark", "Text", "TitlebarDark", "ActionDark", "ToolbarDark", "StatusDark" })
             Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri($"pack://application:,,,/Themes/{theme}.xaml") });
@@ -119,10 +117,10 @@ public partial class MainWindow
 
         RecentProjectsBox.MinWidth = 160;
         var importPackage = Captioned(new Button(), "导入项目包");
-        importPackage.Click += Import;
+        importPackage.Click += ImportPackage_Click;
         var topBar = With(new WrapPanel { Margin = new Thickness(6) },
             Captioned(NewProjectButton, "新建"), Captioned(OpenButton, "打开"), RecentProjectsBox, Captioned(SaveButton, "保存"),
-            Captioned(RedoButton, "重做"), Captioned(PackageProjectButton, "打包项目"), importPackage, Captioned(ExportButton, "导出"),
+            Captioned(RedoButton, "重做"), Captioned(PackageProjectButton, Packaging.PtsConstants.PackageButtonText), importPackage, Captioned(ExportButton, "导出"),
             Captioned(ExportVideoButton, "导出视频"), Captioned(PlaybackPreviewButton, "播放预览"), Captioned(LicenseButton, "授权"),
             Captioned(AppearanceButton, "外观"), Captioned(HelpButton, "帮助"), ProjectTitleText);
         ProjectTitleText.Margin = new Thickness(12, 6, 0, 0);
@@ -227,7 +225,7 @@ public partial class MainWindow
             Caption("分组"), HotspotGroupNameBox, With(new StackPanel { Orientation = Orientation.Horizontal },
                 Captioned(HotspotGroupButtons[0], "添加分组"), Captioned(HotspotGroupButtons[1], "重命名"), Captioned(HotspotGroupButtons[2], "删除分组")),
             HotspotGroupAssignment, SceneElementSummary,
-            Caption("图标"), IconStyleList, Captioned(BrowseIconButton, "自定义图标"), SourcePathText, UserIconList,
+            Caption("图标"), IconStyleList, Captioned(BrowseIconButton, "自定义图标"), IconPathText, UserIconList,
             Caption("类型"), ElementTypeBox, VideoSourceModeBox, ItemUrlLabel, ItemUrlBox, Check(OpenInNewWindowBox, "在新窗口打开"), LinkWindowPanel,
             SwitchConfigPanel, Captioned(BrowseSourceButton, ""), HotspotSourceText, AlbumPanel,
             ItemNameLabel, ItemNameBox, Check(ShowTitleBox, "显示标题"), ItemTextLabel, ItemTextBox, HotspotTextStylePanel,
@@ -243,7 +241,7 @@ public partial class MainWindow
         PageCaptionPositionBox.ItemsSource = new[] { "上", "下", "左", "右" };
         PageCaptionWritingBox.ItemsSource = new[] { "横排", "竖排" };
         PageTextAlignBox.ItemsSource = new[] { "左对齐", "居中", "右对齐" };
-        PageColorBox.ItemsSource = new[] { "绿色", "蓝色" };
+        PageChromaColorBox.ItemsSource = new[] { "绿色", "蓝色" };
         PageFontBox.IsEditable = true;
         PageList.Height = 140;
         PageNameBox.Name = nameof(PageNameBox);
@@ -266,7 +264,7 @@ public partial class MainWindow
         PageLoopBox.Content = "循环";
         With(PageHumanAudioPanel, PagePlayOnceBox, PageLoopBox, Check(PagePlaySoundBox, "播放声音"), Captioned(PageAudioSourceButton, "选择音频"),
             PageAudioSourceText, Captioned(PageClearAudioButton, "清除音频"));
-        With(PageChromaPanel, Check(PageChromaBox, "抠像"), PageColorBox, Captioned(PagePickColorButton, "取色"), PageKeyColorBox,
+        With(PageChromaPanel, Check(PageChromaBox, "抠像"), PageChromaColorBox, Captioned(PagePickColorButton, "取色"), PageKeyColorBox,
             Caption("容差"), Range(PageToleranceSlider, 0, 1), Caption("柔化"), Range(PageSoftnessSlider, 0, 1));
         return With(PagePanel, Caption("新元素类型"), PageKindBox,
             With(new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 }, Caption("水平"), PageXBox, Caption("垂直"), PageYBox, Caption("宽"), PageWidthBox, Caption("高"), PageHeightBox),
@@ -282,7 +280,7 @@ public partial class MainWindow
     private void ConnectWebPageEvents()
     {
         var layoutButton = Captioned(new Button(), "调整布局");
-        layoutButton.Click += UpdatePageTool;
+        layoutButton.Click += AdjustPageLayout_Click;
         // A window built in code has no name scope of its own, and FindName looks the button up there.
         NameScope.SetNameScope(this, new NameScope());
         RegisterName(UiStrings.WebLayoutButtonName(), layoutButton);

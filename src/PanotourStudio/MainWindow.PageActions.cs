@@ -18,7 +18,7 @@ using PanotourStudio.Runtime;
 
 namespace PanotourStudio;
 
-public partial class MainWindow { private async void Import(object s, RoutedEventArgs e) { if(_packagingProject || _importingPanorama) return; var dialog = new OpenFileDialog { Filter = PtsConstants.ImportFilter }; if(dialog.ShowDialog() != true || !ConfirmUnsavedChanges()) return; await TryAsync(async () => { await ReplaceProjectAsync(ProjectPackage.Import(dialog.FileName)); }, true); }
+public partial class MainWindow { private async void ImportPackage_Click(object s, RoutedEventArgs e) { if(_packagingProject || _importingPanorama) return; var dialog = new OpenFileDialog { Filter = PtsConstants.ImportFilter }; if(dialog.ShowDialog() != true || !ConfirmUnsavedChanges()) return; await TryAsync(async () => { await ReplaceProjectAsync(ProjectPackage.Import(dialog.FileName)); }, true); }
  /// <summary>
  /// Works on a snapshot-and-restore copy of the project so the background export never touches the
  /// live model while the user keeps editing. Invalid file-name characters become '_', and trailing
@@ -33,7 +33,7 @@ public partial class MainWindow { private async void Import(object s, RoutedEven
  /// the current view; the ReferenceEquals check drops the result if the selection changed while the
  /// view was awaited.
  /// </summary>
- private async void UpdatePageTool(object s, RoutedEventArgs e) { if(_pageItem is not { } item) return; if(item.IsScreenFixed) { var ox=item.ScreenCorners.Average(p=>p.X); var oy=item.ScreenCorners.Average(p=>p.Y); item.ScreenCorners=item.ScreenCorners.Select(p=>new ScreenPoint(p.X-ox,p.Y-oy)).ToList(); await UpdatePagePreviewAsync(true); return; } var view=await GetCurrentViewAsync(); if(view is null||!ReferenceEquals(item,_pageItem)) return; item.Corners=PageCorners(view.Ath,view.Atv); await UpdatePagePreviewAsync(true); }
+ private async void AdjustPageLayout_Click(object s, RoutedEventArgs e) { if(_pageItem is not { } item) return; if(item.IsScreenFixed) { var ox=item.ScreenCorners.Average(p=>p.X); var oy=item.ScreenCorners.Average(p=>p.Y); item.ScreenCorners=item.ScreenCorners.Select(p=>new ScreenPoint(p.X-ox,p.Y-oy)).ToList(); await UpdatePagePreviewAsync(true); return; } var view=await GetCurrentViewAsync(); if(view is null||!ReferenceEquals(item,_pageItem)) return; item.Corners=PageCorners(view.Ath,view.Atv); await UpdatePagePreviewAsync(true); }
  private async void PickAudio(object sender,RoutedEventArgs e) { if(_pageItem?.Kind==PageElementKind.DigitalHuman) { var p=PickFile("音频或视频|*.mp3;*.wav;*.ogg;*.m4a;*.mp4;*.webm;*.mov;*.mkv"); if(p is null) return; _pageItem.AudioSource=p; RefreshPagePanel(); await UpdatePagePreviewAsync(true); } }
  private async void ClearAudio(object s,RoutedEventArgs e) { if(_pageItem is not null) { _pageItem.AudioSource=string.Empty; RefreshPagePanel(); await UpdatePagePreviewAsync(true); } }
  /// <summary>

@@ -128,7 +128,7 @@ public partial class MainWindow
         PageLockAspectBox.IsChecked = _pageItem?.LockAspect ?? false;
         // Index -1 leaves the box blank for a custom key colour, which is still shown as text in
         // PageKeyColorBox below.
-        PageColorBox.SelectedIndex = _pageItem?.ChromaColor == Localization.UiStrings.bK()
+        PageChromaColorBox.SelectedIndex = _pageItem?.ChromaColor == Localization.UiStrings.bK()
             ? 1 : _pageItem?.ChromaColor == Localization.UiStrings.bk() ? 0 : -1;
         PageKeyColorBox.Text = _pageItem?.ChromaColor ?? Localization.UiStrings.bk();
         PageToleranceSlider.Value = _pageItem?.ChromaTolerance ?? .08;
@@ -139,7 +139,7 @@ public partial class MainWindow
 
     private async void AddPage_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if (_scene is null) return;
         // A kind box with no selection (-1) is treated as kind 0.
         var kind = (PageElementKind)Math.Max(0, PageKindBox.SelectedIndex);
@@ -289,7 +289,7 @@ public partial class MainWindow
         }
         // The font box and the size and content text boxes only restyle the preview here; every
         // other sender, checkboxes and the other combos included, is stored first.
-        bool previewProperty = sender is Control text && (text.Name is
+        bool previewProperty = sender is Control control && (control.Name is
             nameof(PageFontBox) or nameof(PageFontSizeBox) or nameof(PageContentBox));
         if (!previewProperty) await StorePage();
         else ApplyStyle(_pageItem);
@@ -309,16 +309,16 @@ public partial class MainWindow
         }
         else
         {
-            var file = new OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Filter = PageMediaFilter(_pageItem.Kind)
             };
-            if (file.ShowDialog(this) != true) return;
+            if (dialog.ShowDialog(this) != true) return;
             // The chosen file is checked before anything changes; a failure shows its message and
             // leaves the element untouched.
-            try { MediaInput.Picked(file.FileName, file.Filter); }
+            try { MediaInput.Picked(dialog.FileName, dialog.Filter); }
             catch (Exception ex) { MessageBox.Show(this, ex.Message); return; }
-            files = [file.FileName];
+            files = [dialog.FileName];
         }
         // Checked after the file choice but before any asset registration or element change, so a
         // rejection leaves nothing half-applied.
@@ -357,25 +357,25 @@ public partial class MainWindow
 
     private async void PageAudioSource_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if (_pageItem is null) return;
-        var file = new OpenFileDialog
+        var dialog = new OpenFileDialog
         {
             Filter = Localization.UiStrings.bL()
         };
-        if (file.ShowDialog(this) != true) return;
-        try{MediaInput.File(file.FileName,Localization.UiStrings.A8());}
+        if (dialog.ShowDialog(this) != true) return;
+        try{MediaInput.File(dialog.FileName,Localization.UiStrings.A8());}
         catch(Exception ex){MessageBox.Show(this,ex.Message);return;}
         if (await RejectOpenPresentation(Localization.UiStrings.BO())) return;
-        PresentationAssets.Add(file.FileName);
-        _pageItem.AudioSource = file.FileName;
+        PresentationAssets.Add(dialog.FileName);
+        _pageItem.AudioSource = dialog.FileName;
         await StorePage();
         RefreshPagePanel();
     }
 
     private async void PageClearAudio_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if (_pageItem is null) return;
         _pageItem.AudioSource = "";
         await StorePage();
@@ -391,7 +391,7 @@ public partial class MainWindow
 
     private async void PagePickColor_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if (_pageItem is null) return;
         var dlg = new InputDialog(Localization.UiStrings.BP(), Localization.UiStrings.BQ(),
                 _pageItem.ChromaColor ?? Localization.UiStrings.bk())
@@ -408,14 +408,14 @@ public partial class MainWindow
 
     private async void PageCenter_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         // Only flat element kinds are moved to the current view centre.
         if (_pageItem?.Kind is not (PageElementKind.Text or PageElementKind.Image or PageElementKind.Web)) return;
-        PanoramaRender frame = await Render();
-        _pageItem.Ath = frame.Ath;
-        _pageItem.Atv = frame.Atv;
-        // The page is drawn at the centre of its corners, so they move with it, as UpdatePageTool moves them.
-        _pageItem.Corners = PageCorners(frame.Ath, frame.Atv);
+        ViewCentre centre = await GetViewCentreAsync();
+        _pageItem.Ath = centre.Ath;
+        _pageItem.Atv = centre.Atv;
+        // The page is drawn at the centre of its corners, so they move with it, as AdjustPageLayout_Click moves them.
+        _pageItem.Corners = PageCorners(centre.Ath, centre.Atv);
         await StorePage();
         RefreshPagePanel();
         await UpdatePagePreviewAsync(false);
@@ -486,7 +486,7 @@ public partial class MainWindow
 
     private async void PagePalette_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if (_pageItem is null || sender is not Button button) return;
         bool background = button == PageBackgroundColorButton;
         // Reads the swatch colours back as "#RRGGBB", dropping alpha, so they pass ValidHexColor
@@ -511,7 +511,7 @@ public partial class MainWindow
 
     private async void PageReset_Click(object sender, RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if (_pageItem is null) return;
         _pageItem.FontFamily = "";
         _pageItem.FontSize = 32;
@@ -537,7 +537,7 @@ public partial class MainWindow
     {
         // Confirmation is asked before Restore runs, so cancelling changes nothing.
         if (_pageItem is null || MessageBox.Show(Localization.UiStrings.BI(), Title, MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-        Restore();
+        CommitFocusedEdit();
         int previousIndex = PageList.SelectedIndex;
         _scene!.PageElements.Remove(_pageItem);
         _pageItem = null;
@@ -558,7 +558,7 @@ public partial class MainWindow
         // The old overlay is cleared before the element is loaded, so the preview never shows two
         // copies; with no element (one just deleted), it stays empty.
         await PanoWebView.ExecuteScriptAsync("clearPageOverlay();");
-        if (_pageItem is not null) await PanoWebView.ExecuteScriptAsync("loadPage(" + JsonSerializer.Serialize(PageItem(_pageItem)) + ");");
+        if (_pageItem is not null) await PanoWebView.ExecuteScriptAsync("loadPage(" + JsonSerializer.Serialize(_previewService.PageData(_pageItem)) + ");");
     }
 
     private string[] PickFrameFiles()
@@ -637,11 +637,11 @@ public partial class MainWindow
     }
 
     private async void AddGallery_Click(object sender,RoutedEventArgs e)
-    {Restore();if(await RejectOpenPresentation(Localization.UiStrings.BS()))return;try{Utility.CreateHotspotGallery(_scene!.PageElements,_garden!.Width,_garden.Height,_scene,Scenes);RefreshPagePanel();PageRendered?.Invoke(_pageItem);await SavePresentation();}catch(Exception ex){MessageBox.Show(this,ex.Message);}}
+    {CommitFocusedEdit();if(await RejectOpenPresentation(Localization.UiStrings.BS()))return;try{SceneGallery.Add(_scene!.PageElements,PreviewAreaSize.Width,PreviewAreaSize.Height,_scene,Scenes);RefreshPagePanel();PageRendered?.Invoke(_pageItem);await SaveProjectAsync(false);}catch(Exception ex){MessageBox.Show(this,ex.Message);}}
 
     private async void EditPicture_Click(object sender,RoutedEventArgs e)
     {
-        Restore();
+        CommitFocusedEdit();
         if(_pageItem?.Kind!=PageElementKind.Image)return;
         if(await RejectOpenPresentation(Localization.UiStrings.B3()))return;
         // The source ranges are recorded before editing so a change in them can be detected after

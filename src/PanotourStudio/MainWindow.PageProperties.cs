@@ -92,9 +92,9 @@ public partial class MainWindow
         _pageItem.LockAspect = PageLockAspectBox.IsChecked == true;
         // A preset colour choice overwrites the hex box; the flag stops that assignment from
         // re-entering this handler.
-        if (ReferenceEquals(sender, PageColorBox) && PageColorBox.SelectedIndex >= 0)
+        if (ReferenceEquals(sender, PageChromaColorBox) && PageChromaColorBox.SelectedIndex >= 0)
         {
-            _pageItem.ChromaColor = PageColorBox.SelectedIndex == 1 ? UiStrings.bK() : UiStrings.bk();
+            _pageItem.ChromaColor = PageChromaColorBox.SelectedIndex == 1 ? UiStrings.bK() : UiStrings.bk();
             _refreshingPages = true;
             PageKeyColorBox.Text = _pageItem.ChromaColor;
             _refreshingPages = false;
@@ -118,7 +118,7 @@ public partial class MainWindow
     {
         if (_pageItem?.Kind == PageElementKind.Frames)
         {
-            _pageItem.Frames.AddRange(PickFrameFiles().Where(ValidateCarouselFrame));
+            _pageItem.Frames.AddRange(PickFrameFiles().Where(IsNewCarouselFrame));
             RefreshPagePanel();
             await UpdatePagePreviewAsync(true);
             return;

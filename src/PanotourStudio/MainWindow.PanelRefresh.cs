@@ -23,10 +23,8 @@ public partial class MainWindow
 
     private static PagePoint CloneCorner(PagePoint point) => new() { Ath = point.Ath, Atv = point.Atv };
 
-    private object PageItem(PageElement page) => _previewService.PageData(page);
-
     // A focused text box holds its edit until it loses focus, so handlers commit it first.
-    private static void Restore() => Keyboard.ClearFocus();
+    private static void CommitFocusedEdit() => Keyboard.ClearFocus();
 
     private Task ImportPanoramaFileAsync(TourScene scene) => ImportPanoramaAsync(scene, scene.PanoramaPath, false);
 
@@ -59,17 +57,15 @@ public partial class MainWindow
     private List<TourScene> Scenes => _project.Scenes;
 
     // Galleries are laid out in the space the preview has on screen.
-    private Size _garden => new(PreviewHost.ActualWidth, PreviewHost.ActualHeight);
+    private Size PreviewAreaSize => new(PreviewHost.ActualWidth, PreviewHost.ActualHeight);
 
     private void ExitIconPlacement() => CancelIconClick();
 
     private Task UpdateElementPreviewAsync(SceneElement element) => AddHotspotToPreviewAsync(element);
 
-    private Task SavePresentation() => SaveProjectAsPackageAsync(false);
-
     // Saving after an edit writes only a project that already has a file; only the user's own
     // save asks for a path.
-    private Task<bool> SaveProjectAsPackageAsync(bool askForPath) =>
+    private Task<bool> SaveProjectAsync(bool askForPath) =>
         Task.FromResult((askForPath || !string.IsNullOrWhiteSpace(_project.FilePath)) && SaveProject());
 
     private void PanoWebView_NavigationCompleted(object sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e) =>
@@ -144,7 +140,7 @@ public partial class MainWindow
         RefreshAll(true);
         await RefreshPreviewAsync(true);
         // A package brings panoramas but not their tiles, which are built again here.
-        await ImportPanoramaAsync();
+        await RebuildMissingTilesAsync();
     }
 
     private sealed partial class SceneViewChangeContext
@@ -155,34 +151,34 @@ public partial class MainWindow
 
     private sealed class ImportContext
     {
-        public MainWindow akr;
-        public TourScene aku;
-        public TourProject aks;
-        public Stopwatch akt;
+        public MainWindow Window;
+        public TourScene Scene;
+        public TourProject Project;
+        public Stopwatch Clock;
 
-        internal void A(PanoProgress progress)
+        internal void ShowProgress(PanoProgress progress)
         {
-            akr.ImportProgress.IsIndeterminate = false;
-            akr.ImportProgress.Value = progress.Percent;
-            akr.ImportStatusText.Text = $"{progress.Message} {akt.Elapsed.TotalSeconds:0}";
+            Window.ImportProgress.IsIndeterminate = false;
+            Window.ImportProgress.Value = progress.Percent;
+            Window.ImportStatusText.Text = $"{progress.Message} {Clock.Elapsed.TotalSeconds:0}";
         }
 
         // While tiles are built the preview shows the imported panorama as it is.
-        internal Task A() => akr.RefreshPreviewAsync(true);
+        internal Task ShowImportedPanoramaAsync() => Window.RefreshPreviewAsync(true);
     }
 
     private sealed class PreviewContext
     {
-        public TourScene akv;
-        public MainWindow akx;
-        public TourProject aky;
-        public TourScene a;
+        public TourScene Scene;
+        public MainWindow Window;
+        public TourProject ProjectCopy;
+        public TourScene SceneCopy;
         public long akz;
-        public string akw;
+        public string SceneImagePath;
 
-        internal bool A(TourScene scene) => scene.Id == akv.Id;
+        internal bool MatchesScene(TourScene scene) => scene.Id == Scene.Id;
 
-        internal void A() => akx._previewService.BuildPreview(aky, a.Id, akz);
+        internal void BuildPreview() => Window._previewService.BuildPreview(ProjectCopy, SceneCopy.Id, akz);
     }
 
     private sealed class DeleteElementContext
@@ -319,7 +315,7 @@ public partial class MainWindow
             LinkWindowWidthBox.Text = Format(item?.LinkWindowWidth);
             LinkWindowHeightBox.Text = Format(item?.LinkWindowHeight);
             SwitchEffectBox.SelectedItem = item?.SwitchType;
-            SourcePathText.Text = ShortPath(item?.IconPath);
+            IconPathText.Text = ShortPath(item?.IconPath);
             AthBox.Text = Format(item?.Ath);
             AtvBox.Text = Format(item?.Atv);
             HotspotFontBox.SelectedItem = item is null ? null : FontNames.Display(item.TitleFontFamily);

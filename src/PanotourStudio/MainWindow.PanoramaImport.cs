@@ -50,8 +50,8 @@ public partial class MainWindow
     private async Task ImportPanoramaAsync(TourScene scene, string path, bool clearElements)
     {
         ImportContext context = new();
-        context.akr = this;
-        context.aku = scene;
+        context.Window = this;
+        context.Scene = scene;
         // Only one panorama import runs at a time; a second request is ignored.
         if (_importingPanorama)
             return;
@@ -71,12 +71,12 @@ public partial class MainWindow
 
         scene.World3D = new Scene3DSettings();
         _importingPanorama = true;
-        context.aks = _project;
+        context.Project = _project;
         ImportStatusBar.Visibility = Visibility.Visible;
         ImportProgress.IsIndeterminate = true;
         ImportProgress.Value = 0d;
         ImportStatusText.Text = Localization.UiStrings.mz();
-        context.akt = Stopwatch.StartNew();
+        context.Clock = Stopwatch.StartNew();
         try
         {
             scene.PanoramaPath = path;
@@ -86,17 +86,17 @@ public partial class MainWindow
             _item = null;
             RefreshAll(true);
 
-            Progress<PanoProgress> progress = new(context.A);
+            Progress<PanoProgress> progress = new(context.ShowProgress);
             Task<PanoToolResult> buildTask = PanoToolService.BuildTilesAsync(path, scene.Id, progress);
             if (await GetCurrentViewAsync() == null)
-                await TryAsync(context.A, false);
+                await TryAsync(context.ShowImportedPanoramaAsync, false);
 
             // Tile building was started before the view query so both run together; awaiting it
             // only here keeps the UI responsive while tiles are produced.
             PanoToolResult buildResult = await buildTask;
             // The project or scene may have been replaced or deleted during the await; writing
             // results then would touch a stale model, so the import is dropped silently.
-            if (context.aks != _project || !context.aks.Scenes.Contains(scene))
+            if (context.Project != _project || !context.Project.Scenes.Contains(scene))
                 return;
 
             if (buildResult.Success)
@@ -129,20 +129,20 @@ public partial class MainWindow
     private async Task BuildPreviewAsync(TourScene scene, TourProject project)
     {
         PreviewContext context = new();
-        context.akv = scene;
-        context.akx = this;
+        context.Scene = scene;
+        context.Window = this;
         // The preview is built from a snapshot copy so the background build never reads the live
         // project while the user keeps editing.
-        context.aky = ProjectStore.Restore(ProjectStore.Snapshot(project));
-        context.a = context.aky.Scenes.Single(context.A);
+        context.ProjectCopy = ProjectStore.Restore(ProjectStore.Snapshot(project));
+        context.SceneCopy = context.ProjectCopy.Scenes.Single(context.MatchesScene);
         DateTimeOffset? expiry = await LicenseService.GetEditingExpiryAsync();
         context.akz = expiry.HasValue ? expiry.GetValueOrDefault().ToUnixTimeMilliseconds() : 0L;
-        context.akw = System.IO.Path.Combine(_previewService.PreviewFolder, Localization.UiStrings.NC() + scene.Id + Localization.UiStrings.JC());
+        context.SceneImagePath = System.IO.Path.Combine(_previewService.PreviewFolder, Localization.UiStrings.NC() + scene.Id + Localization.UiStrings.JC());
 
         await _previewBuildLock.WaitAsync();
         try
         {
-            await Task.Run(context.A);
+            await Task.Run(context.BuildPreview);
             // A newer project or selection makes this build obsolete, so it is not shown.
             if (project != _project || scene != _scene)
                 return;

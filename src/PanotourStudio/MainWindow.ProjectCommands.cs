@@ -36,7 +36,7 @@ public partial class MainWindow : Window
                 // host and page. A message from any other source or path is dropped silently.
                 if (!Uri.TryCreate(e.Source, UriKind.Absolute, out var source) || source.Host != UiStrings.CW() || source.AbsolutePath != UiStrings.Cw())
                     return;
-                BrowserWindow.OpenNavigationAsync((Window)this, PanoWebView.CoreWebView2, UiStrings.CW(), _previewService.PreviewFolder, message.Url, null);
+                BrowserWindow.OpenNavigationAsync(this, PanoWebView.CoreWebView2, UiStrings.CW(), _previewService.PreviewFolder, message.Url, null);
                 return;
             }
 
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                 // Ids are looked up among page elements first and then among scene elements. The
                 // message does not say which list the id belongs to.
                 if (_scene.PageElements.FirstOrDefault(item => item.Id == message.Id) is { } page) page.Languages = message.Languages;
-                else if (_scene.Elements.FirstOrDefault(item => item.Id == message.Id) is { } scene) scene.Languages = message.Languages;
+                else if (_scene.Elements.FirstOrDefault(item => item.Id == message.Id) is { } hotspot) hotspot.Languages = message.Languages;
                 CaptureUndoState();
                 RefreshPreviewAsync(false);
                 return;
@@ -166,7 +166,7 @@ public partial class MainWindow : Window
                 if (_scene?.Id != message.SceneId) return;
                 foreach (var rule in message.Interactions) PresentationValidation.Validate(rule);
                 if (_scene.PageElements.FirstOrDefault(item => item.Id == message.Id) is { } page) page.Interactions = message.Interactions;
-                else if (_scene.Elements.FirstOrDefault(item => item.Id == message.Id) is { } scene)
+                else if (_scene.Elements.FirstOrDefault(item => item.Id == message.Id) is { } hotspot)
                 {
                     if (message.Polygon is not null)
                     {
@@ -175,9 +175,9 @@ public partial class MainWindow : Window
                         // two points cannot form an area and are rejected. Three or more points
                         // are stored.
                         if (message.Polygon.Count is > 0 and < 3) throw new ArgumentException(UiStrings.cD());
-                        scene.Polygon = message.Polygon;
+                        hotspot.Polygon = message.Polygon;
                     }
-                    scene.Interactions = message.Interactions;
+                    hotspot.Interactions = message.Interactions;
                 }
                 CaptureUndoState();
                 RefreshPreviewAsync(false);
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
         await RefreshPreviewAsync(true);
     }
     private void Save_Click(object sender, RoutedEventArgs e) => SaveProject();
-    /// <summary>При наличии несохраненных изменений спрашивает пользователя перед заменой проекта.</summary>
+    /// <summary>With unsaved changes, asks the user before the project is replaced.</summary>
     private bool ConfirmUnsavedChanges()
     {
         // Unsaved changes are found by comparing serialized snapshots, not by tracking edits.
@@ -441,8 +441,7 @@ public partial class MainWindow : Window
 
     private void ModuleButton_Click(object sender, RoutedEventArgs e)
     {
-        Button? button = sender as Button;
-        var moduleName = button?.Tag?.ToString();
+        var moduleName = (sender as Button)?.Tag?.ToString();
         PanelDiagnostic(UiStrings.cn() + moduleName + UiStrings.cO() + _importingPanorama + UiStrings.co() + _previewReady);
         if (!Enum.TryParse(moduleName, out EditorModule module))
         {
@@ -485,7 +484,7 @@ public partial class MainWindow : Window
         // While a project has scenes but no preview yet, the primary button opens the preview.
         // Otherwise it saves the project as a package.
         if (_project.Scenes.Count > 0 && !_previewReady) Preview_Click(sender, e);
-        else if (await SaveProjectAsPackageAsync(true)) MessageBox.Show(this, UiStrings.@do() + Environment.NewLine + _project.FilePath, UiStrings.dp(), MessageBoxButton.OK, MessageBoxImage.Information);
+        else if (await SaveProjectAsync(true)) MessageBox.Show(this, UiStrings.@do() + Environment.NewLine + _project.FilePath, UiStrings.dp(), MessageBoxButton.OK, MessageBoxImage.Information);
     }
     private bool CheckSceneExportLimit(TourProject project, bool allowed, string reason)
     {
@@ -502,7 +501,7 @@ public partial class MainWindow : Window
             if (!CheckSceneExportLimit(_project, WebProtectionService.AllowsSceneExport(), UiStrings.du()) || !await CanAddSceneAsync()) return;
             var path = PickPanoramaFile();
             if (path is null || path.Length == 0) return;
-            PackageImportReport report = new();
+            SceneImportReport report = new();
             string sceneName = Path.GetFileNameWithoutExtension(path);
             // The new scene is numbered one past the current scene count.
             TourScene? scene = await Task.Run(() => ProjectStore.ImportScene(path, _project.Scenes.Count + 1, sceneName, report));
@@ -517,9 +516,9 @@ public partial class MainWindow : Window
                 {
                     // Every added scene is compared against the first scene's panorama. If the
                     // check returns true, the addition is refused.
-                    if (await Task.Run(() => sourceExporter.SameFqCam(_project.Scenes[0].PanoramaPath, scene.PanoramaPath)))
+                    if (await Task.Run(() => sourceExporter.SameFileContent(_project.Scenes[0].PanoramaPath, scene.PanoramaPath)))
                     {
-                        PanotourStudio.Services.ProjectStore.RestoreDisplay(scene, scene.PanoramaPath);
+                        PanotourStudio.Services.ProjectStore.DiscardImportedPanorama(scene, scene.PanoramaPath);
                         MessageBox.Show(this, UiStrings.dz(), UiStrings.dB(), MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
@@ -531,7 +530,7 @@ public partial class MainWindow : Window
             }
             _project.Scenes.Add(scene);
             RefreshAll();
-            await SaveProjectAsPackageAsync(false);
+            await SaveProjectAsync(false);
             await LoadScene(scene, false);
             MessageBox.Show(this, UiStrings.dC(displayPath), UiStrings.dD(), MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -579,8 +578,8 @@ public partial class MainWindow : Window
                 string icon = Path.Combine(_project.AssetsRootFolder, iconPackagePath);
                 // This widens the default field of view: the tangent of the half-angle is doubled
                 // before converting back. At a 90° FOV this gives 2·atan(2), about 127°.
-                double viewWidth = 2 * Math.Atan(Math.Tan(FrameworkConstants.Deg2Rad * _scene.Panorama.DefaultViewFov / 2) * 2);
-                double angularWidth = 9 / Math.Max(1, viewWidth * ImageBackLibrary.ProjectionFactor(_scene.Panorama.ProjectionType));
+                double viewWidth = 2 * Math.Atan(Math.Tan(MathConstants.Deg2Rad * _scene.Panorama.DefaultViewFov / 2) * 2);
+                double angularWidth = 9 / Math.Max(1, viewWidth * PanoramaProjection.ProjectionFactor(_scene.Panorama.ProjectionType));
                 double angularHeight = angularWidth * 2500d / 2500;
                 const double pole = 82.6;
                 double alt = dropPosition?.Y ?? 0;
@@ -609,7 +608,7 @@ public partial class MainWindow : Window
             _dragIconPath = null;
             _dragIconScene = null;
             RefreshAll();
-            await SaveProjectAsPackageAsync(false);
+            await SaveProjectAsync(false);
             ExitIconPlacement();
             if (!isContent)
             {

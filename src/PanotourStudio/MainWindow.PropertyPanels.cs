@@ -363,8 +363,7 @@ public partial class MainWindow : Window
         ShowTitleBox.IsChecked = _item.ShowTitle;
         ShowSceneNameBox.IsChecked = _item.ShowTitle;
         _updating = false;
-        // An invalid or out-of-range entry falls back to the current value, going by the Parse
-        // call pattern.
+        // A non-numeric entry keeps the current value; an out-of-range one is clamped.
         _item.Ath = Parse(AthBox.Text, _item.Ath, -180, 180);
         _item.Atv = Parse(AtvBox.Text, _item.Atv, -90, 90);
         if (type is SceneElementType.Hotspot or SceneElementType.Switch)
@@ -554,7 +553,7 @@ public partial class MainWindow : Window
     {
         if (_scene is null) return;
         // The thumbnail replacement runs only for exactly five thumbnail views.
-        if (SandThumbnailInSceneBox.IsChecked == true && _scene.SandTable.ThumbnailViews.Count == 5)
+        if (SandThumbnailBox.IsChecked == true && _scene.SandTable.ThumbnailViews.Count == SceneSandTable.ThumbnailViewCount)
         {
             var dialog = new OpenFileDialog { CheckFileExists = true, Filter = $"{Localization.UiStrings.cQ()}|*.jpg;*.jpeg;*.png;*.webp|{Localization.UiStrings.cR()}|*.*" };
             foreach (var path in _scene.SandTable.ThumbnailViews.Select(x => x.Panorama))
@@ -601,7 +600,7 @@ public partial class MainWindow : Window
         // Nothing happens when this scene is the only one; at least one other scene is needed as a
         // source.
         if (_scene is null || _project.Scenes.All(x => x == _scene)) return;
-        SandThumbnailInSceneBox.IsChecked = false;
+        SandThumbnailBox.IsChecked = false;
         foreach (var source in _project.Scenes.Where(x => x != _scene && HotspotLibrary.IsImage(x.PanoramaPath)))
         {
             var assetName = HotspotLibrary.AssetName(source.PanoramaPath);
@@ -612,7 +611,7 @@ public partial class MainWindow : Window
             for (var index = 0; index < source.Elements.Count; index++)
             {
                 var element = source.Elements[index];
-                if (!HotspotLibrary.HasImageRasterFilter(element) || element.Url != oldPath) continue;
+                if (!HotspotLibrary.ShowsRasterImage(element) || element.Url != oldPath) continue;
                 element.Icon = _scene.PanoramaPath;
                 element.IconStyle = assetName;
                 element.IconStretch = HotspotIconStretch.Fit;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using UiTimer = System.Windows.Threading.DispatcherTimer;
 
 namespace PanotourStudio
 {
@@ -51,7 +50,7 @@ namespace PanotourStudio
             finally { _restoringUndo = false; }
         }
 
-        private async void Upload_Click(object sender, RoutedEventArgs e)
+        private async void RemoveSceneFile_Click(object sender, RoutedEventArgs e)
         {
             if (_scene == null) return;
             if (sender == RemoveMusicButton)

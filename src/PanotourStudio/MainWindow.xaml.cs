@@ -333,6 +333,6 @@ public partial class MainWindow : Window
         if (_refreshingRecent || RecentProjectsBox.SelectedItem is not RecentProjectEntry recent || recent.Path.Length == 0) return;
         // As with Open, unsaved changes are saved or dropped by the user's choice; a cancel keeps the project.
         if (!ConfirmUnsavedChanges()) { RefreshRecentProjects(); return; }
-        await TryAsync(new ProjectOpenContext { Request = recent, Window = this }.OpenProjectAsync);
+        await TryAsync(new ProjectOpenContext { Entry = recent, Window = this }.OpenProjectAsync);
     }
 }

@@ -108,7 +108,7 @@ public sealed class ProjectFileTests : IDisposable
     public void SceneImportCopiesThePanoramaUntilARejectionClearsIt()
     {
         var picked = _temp.MakeFile("picked/lobby.jpg", "pano");
-        var report = new PackageImportReport();
+        var report = new SceneImportReport();
         var scene = ProjectStore.ImportScene(picked, 3, " 大堂 ", report);
         Assert.Equal(("大堂", ""), (scene.Name, report.ReplacedSceneName));
         Assert.NotEqual(picked, scene.PanoramaPath);

@@ -5,7 +5,7 @@ namespace PanotourStudio.Models;
 public sealed class TourProject
 {
     /// <summary>The number format of the inspector's size and number boxes.</summary>
-    public const string BillingFieldCulture = "0.###";
+    public const string NumberBoxFormat = "0.###";
     /// <summary>The folder beside the project file that holds the project's own files.</summary>
     public const string AssetsFolderName = "assets";
 

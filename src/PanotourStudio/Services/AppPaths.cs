@@ -6,7 +6,7 @@ public static class AppPaths
     public static string Directory => AppContext.BaseDirectory;
 }
 
-public static class FrameworkConstants
+public static class MathConstants
 {
     public const double Deg2Rad = Math.PI / 180;
 }

@@ -13,8 +13,8 @@ public static class ContentViewport
     public static List<PagePoint> MakePlane(double ath, double atv, double width, double depth, double aspect)
     {
         var distance = UnitDistance * depth;
-        var halfWidth = Math.Atan(width / 2 / distance) / FrameworkConstants.Deg2Rad;
-        var halfHeight = Math.Atan(width / aspect / 2 / distance) / FrameworkConstants.Deg2Rad;
+        var halfWidth = Math.Atan(width / 2 / distance) / MathConstants.Deg2Rad;
+        var halfHeight = Math.Atan(width / aspect / 2 / distance) / MathConstants.Deg2Rad;
         // Clockwise from top-left, as the corner lists are stored; up is a smaller atv.
         return
         [
@@ -26,7 +26,7 @@ public static class ContentViewport
     }
 }
 
-public static class ImageBackLibrary
+public static class PanoramaProjection
 {
     /// <summary>
     /// The projection's scale against a sphere's: a flat picture is seen at twice the scale for the
@@ -43,13 +43,13 @@ public static class Sanitizer
         double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out var value) && double.IsFinite(value) ? Math.Clamp(value, min, max) : fallback;
 }
 
-public static class Utility
+public static class SceneGallery
 {
     /// <summary>
     /// Adds a screen-fixed picture gallery of the other scenes' panoramas, centred in the view and
     /// at most four fifths of its width.
     /// </summary>
-    public static void CreateHotspotGallery(List<PageElement> pages, double width, double height, TourScene scene, IEnumerable<TourScene> scenes)
+    public static void Add(List<PageElement> pages, double width, double height, TourScene scene, IEnumerable<TourScene> scenes)
     {
         var items = scenes.Where(other => other != scene && HotspotLibrary.IsImage(other.PanoramaPath))
             .Select(other => new GalleryItem { SourcePath = other.PanoramaPath }).ToList();
@@ -107,7 +107,7 @@ public static class ImageEditing
 public static class SceneSandTable
 {
     // The thumbnail editor works on five views of the panorama (SandThumbnail_Changed needs all five).
-    private const int ThumbnailViewCount = 5;
+    internal const int ThumbnailViewCount = 5;
 
     /// <summary>A sand table with its starting values; a picture panorama also gives its thumbnail views.</summary>
     public static SandTable Create(string panorama, bool isImage) => new()

@@ -18,7 +18,7 @@ public static class FontNames
 
     public static string Source(string display) => Actual(display);
 
-    /// <summary>The known family a typed name stands for, or null.</summary>
+    /// <summary>The display name of the known font a typed name stands for, or null.</summary>
     public static string? Resolve(string typed) =>
         Fonts.FirstOrDefault(font => string.Equals(font.Display, typed?.Trim(), StringComparison.OrdinalIgnoreCase) || string.Equals(font.Family, typed?.Trim(), StringComparison.OrdinalIgnoreCase)).Display;
 }

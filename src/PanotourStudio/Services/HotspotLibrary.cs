@@ -206,5 +206,5 @@ public static class HotspotLibrary
     }
 
     /// <summary>Whether the element shows a raster picture as its content.</summary>
-    public static bool HasImageRasterFilter(SceneElement element) => IsImage(element.Url);
+    public static bool ShowsRasterImage(SceneElement element) => IsImage(element.Url);
 }

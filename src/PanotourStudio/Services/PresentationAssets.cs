@@ -22,7 +22,7 @@ public static class PresentationAssetPackageService
         if (string.IsNullOrWhiteSpace(project.FilePath)) return false;
         var target = Target(project, path, name);
         using var exporter = new TourExporter();
-        return File.Exists(target) && !exporter.SameFqCam(path, target);
+        return File.Exists(target) && !exporter.SameFileContent(path, target);
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ public static class PreviewServer
             bitmap.CopyPixels(pixels, stride, 0);
             // The upper half of a panorama thumbnail is sky and the lower half ground.
             var half = bitmap.PixelHeight / 2 * stride;
-            return (ThumbnailColors?)new ThumbnailColors(AverageColor(pixels, 0, half), AverageColor(pixels, half, pixels.Length));
+            return new ThumbnailColors(AverageColor(pixels, 0, half), AverageColor(pixels, half, pixels.Length));
         }
         catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException or ArgumentException or FileFormatException)
         {
@@ -195,4 +195,4 @@ public sealed record PreviewOrientation(double? Yaw, double? Pitch, double? Fov)
 public sealed record ThumbnailColors(string SkyColor, string GroundColor);
 
 /// <summary>The point on the panorama at the centre of the rendered view.</summary>
-public sealed record PanoramaRender(double Ath, double Atv);
+public sealed record ViewCentre(double Ath, double Atv);

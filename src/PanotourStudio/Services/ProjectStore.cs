@@ -46,7 +46,7 @@ public static class ProjectStore
     /// A new scene from a panorama file, its copy kept apart until the project is saved. Null
     /// when the file holds nothing; a blank name becomes the scene's number, told in the report.
     /// </summary>
-    public static TourScene? ImportScene(string path, int number, string name, PackageImportReport report)
+    public static TourScene? ImportScene(string path, int number, string name, SceneImportReport report)
     {
         var source = Path.GetFullPath(path);
         if (new FileInfo(source).Length == 0) return null;
@@ -65,7 +65,7 @@ public static class ProjectStore
     }
 
     /// <summary>A refused scene gives up its imported copy and shows no panorama.</summary>
-    public static void RestoreDisplay(TourScene scene, string panorama)
+    public static void DiscardImportedPanorama(TourScene scene, string panorama)
     {
         var folder = Path.GetDirectoryName(Path.GetFullPath(panorama))!;
         if (Path.GetDirectoryName(folder) == SceneImportFolder) DeleteImport(folder);
@@ -82,7 +82,7 @@ public static class ProjectStore
 }
 
 /// <summary>What a scene import had to change, for the message shown after it.</summary>
-public sealed class PackageImportReport
+public sealed class SceneImportReport
 {
     public string ReplacedSceneName { get; set; } = "";
 }

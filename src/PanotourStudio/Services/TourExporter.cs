@@ -47,7 +47,7 @@ public sealed class TourExporter : IDisposable
     }
 
     /// <summary>True when both panoramas are the same image file content.</summary>
-    public bool SameFqCam(string first, string second)
+    public bool SameFileContent(string first, string second)
     {
         if (string.Equals(Path.GetFullPath(first), Path.GetFullPath(second), StringComparison.OrdinalIgnoreCase)) return true;
         var a = new FileInfo(first);
