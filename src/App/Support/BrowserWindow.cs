@@ -82,8 +82,8 @@ internal sealed class BrowserWindow : Window
         {
             // Page-requested sizes are clamped to a 320 by 240 minimum and to the screen work
             // area, so a page cannot open an unusably small or off-screen window.
-            window.Width = Math.Clamp((double)features.Width, 320, SystemParameters.WorkArea.Width);
-            window.Height = Math.Clamp((double)features.Height, 240, SystemParameters.WorkArea.Height);
+            window.Width = Math.Clamp(features.Width, 320, SystemParameters.WorkArea.Width);
+            window.Height = Math.Clamp(features.Height, 240, SystemParameters.WorkArea.Height);
         }
 
         // The window is shown before the web view initialises, and the user may close it during
